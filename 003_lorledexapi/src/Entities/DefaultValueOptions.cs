@@ -1,0 +1,34 @@
+using lorledex.entities.Base;
+using lorledex.entities.Common;
+using lorledex.entities.Enums;
+using lorledex.entities.Helper;
+using lorledex.entities.Interfaces;
+using lorledex.entities.Jobs;
+using System.Text.Json.Serialization;
+
+namespace lorledex.api.Entities
+{
+    public class DefaultValueOptions
+    {
+        /// <summary>
+        /// Null means the option was not given, which is distinct from an explicit false.
+        /// </summary>
+        [JsonPropertyName("use_default_if_invisible")]
+        public bool? UseDefaultIfInvisible { get; set; }
+        [JsonPropertyName("from_another_record")]
+        public bool? FromAnotherRecord { get; set; }
+
+        /// <summary>
+        /// Nullable bools are value types, so the copy is fully independent of the source.
+        /// </summary>
+        public DefaultValueOptions copy()
+        {
+            return new DefaultValueOptions()
+            {
+                UseDefaultIfInvisible = this.UseDefaultIfInvisible,
+                FromAnotherRecord = this.FromAnotherRecord
+            };
+        }
+
+    }
+}

@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using lorledex.api.Entities;
+
+namespace lorledex.api.Repositories
+{
+    /// <summary>
+    /// Reads lists for an environment; both calls can be cancelled with the token.
+    /// </summary>
+    public interface IListDataService
+    {
+        Task<ListDTO> GetList(string envId, string id, CancellationToken token);
+        Task<List<ListDTO>> GetLists(string envId, CancellationToken token);
+    }
+}

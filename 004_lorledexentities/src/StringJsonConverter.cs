@@ -1,0 +1,35 @@
+using System;
+using System.Text;
+using System.Text.Json.Serialization;
+using System.Text.Json;
+
+namespace lorledex.entities
+{
+    /// <summary>
+    /// Reads a JSON string or number into a string, so an id sent as 42 or "42" gives "42".
+    /// </summary>
+    public class StringJsonConverter : JsonConverter<string>
+    {
+        public override string Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+        {
+            if (reader.TokenType == JsonTokenType.Number)
+            {
+                // GetInt32 throws for decimals or values outside the int range, so 1.5 fails here.
+                return reader.GetInt32().ToString();
+            }
+
+            if (reader.TokenType == JsonTokenType.String)
+            {
+                return reader.GetString();
+            }
+
+            // Any other token, including null, is rejected rather than mapped.
+            throw new JsonException();
+        }
+
+        public override void Write(Utf8JsonWriter writer, string value, JsonSerializerOptions options)
+        {
+            writer.WriteStringValue(value);
+        }
+    }
+}
