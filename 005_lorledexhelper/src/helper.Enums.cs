@@ -14,7 +14,7 @@ namespace lorledex.helper
         /// flags value), has no T attribute, or when its first T attribute does not implement
         /// IAttribute&lt;R&gt;. Only the first attribute is read.
         /// </summary>
-        public static R? GetAttributeValue<T, R>(IConvertible @enum)
+        public static R? GetAttributeValue<T, R>(this IConvertible @enum)
         {
             R? value = default;
             if (@enum != null)
@@ -41,7 +41,7 @@ namespace lorledex.helper
         /// DescriptionAttribute, and only by its field name when it has neither. Matching is
         /// case-sensitive. Throws when nothing matches.
         /// </summary>
-        public static T? GetEnumFromAttributeValue<T, R>(string value)
+        public static T? GetEnumFromAttributeValue<T, R>(this string value)
         {
             if (typeof(T).IsEnum == false)
             {
@@ -123,7 +123,7 @@ namespace lorledex.helper
             return desc.Description;
         }
 
-        public static string GetDescription(Enum enumValue)
+        public static string GetDescription(this Enum enumValue)
         {
             var desc = enumValue.GetType().GetField(enumValue.ToString())
                                           .GetCustomAttributes(typeof(DescriptionAttribute), false)

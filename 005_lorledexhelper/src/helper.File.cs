@@ -1,6 +1,8 @@
 using lorledex.entities.Extensions;
 using System.Text.RegularExpressions;
 using System;
+using lorledex.entities.Attributes;
+using lorledex.entities.Enums;
 
 namespace lorledex.helper
 {
@@ -23,6 +25,17 @@ namespace lorledex.helper
                 filename = "A" + filename;
 
             return filename.Truncate(30) + ".tab";
+        }
+
+        /// <summary>
+        /// The import action log goes in logFolder, named logFileName when one is given, else
+        /// "&lt;dataset&gt;_import_log", with the extension of the import's file type.
+        /// </summary>
+        public static string GetFullImportLogFilePath(ImportExportFileType fileType, string dataset, string logFolder, string logFileName)
+        {
+            var extension = EnumHelper.GetAttributeValue<FileExtensionAttribute, string>(fileType);
+            var name = SanitizeFileName(Path.GetFileNameWithoutExtension(string.IsNullOrEmpty(logFileName) ? dataset + "_import_log" : logFileName));
+            return Path.Combine(logFolder ?? "", name + "." + extension);
         }
 
         public static string? SanitizeFileName(string fileName)

@@ -36,6 +36,12 @@ namespace lorledex.entities.Enums
         ImportExport,
 
         [Description("User group")]
-        UserGroup
+        UserGroup,
+
+        [Description("Dataset")]
+        FeatureTypes,
+
+        [Description("Layer")]
+        Layer
     }
 }

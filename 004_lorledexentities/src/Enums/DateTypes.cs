@@ -38,7 +38,19 @@ namespace lorledex.entities.Enums
         /// </summary>
         [DataType("time_of_day")]
         [Description("Now")]
-        TimeOfDay
+        TimeOfDay,
+
+        [DataType("date_plus_minus")]
+        [Description("Date +/-")]
+        DatePlusOrMinus,
+
+        [DataType("today_plus_minus")]
+        [Description("Today +/-")]
+        TodayPlusOrMinus,
+
+        [DataType("tomorrow_minus")]
+        [Description("Tomorrow -")]
+        TomorrowMinus
     }
 
     /// <summary>

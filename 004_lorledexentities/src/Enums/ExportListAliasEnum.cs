@@ -16,6 +16,10 @@ namespace lorledex.entities.Enums
         Display,
         [ListValue("both")]
         [Description("Export display value & unique value")]
-        Both
+        Both,
+        [Description("No list option given")]
+        None,
+        [Description("Export no list value")]
+        ExportNone
     }
 }

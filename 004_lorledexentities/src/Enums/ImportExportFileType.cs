@@ -64,7 +64,9 @@ namespace lorledex.entities.Enums
         CreateNewRecords = 2,
 
         [ImportMode(entities.Enums.ImportMode.Update)]
-        UpdateRecordsById = 4
+        UpdateRecordsById = 4,
+
+        CreateParent = 8
     }
 
     /// <summary>
@@ -101,6 +103,7 @@ namespace lorledex.entities.Enums
         /// </summary>
         Cancel,
         NewDefinition,
-        Replicate
+        Replicate,
+        EnvironmentImport
     }
 }

@@ -48,6 +48,13 @@ namespace lorledex.entities.Enums
 
         Is,
 
-        IsNot
+        IsNot,
+
+        /// <summary>
+        /// Display variants of Or and And used when an expression is written out.
+        /// </summary>
+        OrWithParenthesis,
+
+        AndWithoutParenthesis
     }
 }

@@ -9,6 +9,7 @@ namespace lorledex.entities.Enums
         CascadeDelete,
         Restrict,
         NoAction,
-        SetDefault
+        SetDefault,
+        Cascade
     }
 }

@@ -7,6 +7,7 @@ namespace lorledex.entities.Enums
     {
         refresh,        
         sync,        
-        keep_local
+        keep_local,
+        Create
     }
 }
