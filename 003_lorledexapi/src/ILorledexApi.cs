@@ -1,6 +1,5 @@
 using lorledex.entities.Base;
 using lorledex.entities.Extensions;
-using lorledex.entities.Helpers;
 using lorledex.api.Entities;
 
 namespace lorledex.api;

@@ -16,5 +16,4 @@ global using Microsoft.Extensions.Logging;
 global using lorledex.api.Entities;
 global using lorledex.entities.Attributes;
 global using lorledex.entities.Extensions;
-global using lorledex.entities.Helpers;
 global using lorledex.api.Enums;

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using lorledex.entities;
 using lorledex.entities.Base;
-using lorledex.entities.Common;
 using lorledex.entities.Enums;
-using lorledex.entities.Helper;
 using lorledex.entities.Interfaces;
 using System.Text.Json.Serialization;
 

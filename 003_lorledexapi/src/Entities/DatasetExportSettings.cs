@@ -1,7 +1,5 @@
 using System;
-using lorledex.entities.Jobs;
 using lorledex.entities.Interfaces;
-using lorledex.entities.Common;
 
 namespace lorledex.api.Entities
 {

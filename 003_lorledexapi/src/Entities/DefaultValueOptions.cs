@@ -1,9 +1,6 @@
 using lorledex.entities.Base;
-using lorledex.entities.Common;
 using lorledex.entities.Enums;
-using lorledex.entities.Helper;
 using lorledex.entities.Interfaces;
-using lorledex.entities.Jobs;
 using System.Text.Json.Serialization;
 
 namespace lorledex.api.Entities

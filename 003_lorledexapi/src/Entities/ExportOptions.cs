@@ -1,7 +1,5 @@
 using lorledex.entities;
-using lorledex.entities.Common;
 using lorledex.entities.Enums;
-using lorledex.entities.Helper;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using lorledex.entities.Common;
 using lorledex.entities.Enums;
 using System.Text.Json.Serialization;
 using lorledex.api.Helpers;

@@ -74,17 +74,17 @@ namespace lorledex.api.Helpers
         /// </summary>
         public static bool IsCalendarDateUnit(DateUnitType? dateUnitType)
         {
-            return dateUnitType == DateUnitType.CalendarDayFirst
-                || dateUnitType == DateUnitType.CalendarMonthFirst
-                || dateUnitType == DateUnitType.CalendarWeekFirst
-                || dateUnitType == DateUnitType.CalendarYearFirst;
+            return dateUnitType == DateUnitType.CalendarDay
+                || dateUnitType == DateUnitType.CalendarMonth
+                || dateUnitType == DateUnitType.CalendarWeek
+                || dateUnitType == DateUnitType.CalendarYear;
         }
         #endregion
 
         #region Quick Filter
         /// <summary>
         /// Splits a signed value into its magnitude and a direction, and zero counts as positive.
-        /// For example, -3 gives (3, SubtractNegative) and 5 gives (5, AddPositive). A null value
+        /// For example, -3 gives (3, Minus) and 5 gives (5, Plus). A null value
         /// converts to 0, and a non-numeric string throws.
         /// </summary>
         public static Tuple<int, DateCalculationType> GetDateCalculationType(object value)
@@ -92,10 +92,10 @@ namespace lorledex.api.Helpers
             var intValue = Convert.ToInt32(value);
             if (intValue >= 0)
             {
-                return new Tuple<int, DateCalculationType>(Math.Abs(intValue), DateCalculationType.AddPositive);
+                return new Tuple<int, DateCalculationType>(Math.Abs(intValue), DateCalculationType.Plus);
 
             }
-            return new Tuple<int, DateCalculationType>(Math.Abs(intValue), DateCalculationType.SubtractNegative);
+            return new Tuple<int, DateCalculationType>(Math.Abs(intValue), DateCalculationType.Minus);
         }
 
         public static string GetDateCalculationTypeDescription(lorledex.entities.Enums.DateCalculationType dateCalculationType)

@@ -9,7 +9,7 @@ namespace lorledex.api.Repositories
     /// </summary>
     public interface IListDataService
     {
-        Task<ListDTO> GetList(string envId, string id, CancellationToken token);
+        Task<ListDTO> GetList(string envId, string id, CancellationToken token = default);
         Task<List<ListDTO>> GetLists(string envId, CancellationToken token);
     }
 }

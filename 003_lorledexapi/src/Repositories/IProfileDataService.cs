@@ -11,7 +11,7 @@ namespace lorledex.api.Repositories
     /// </summary>
     public interface IProfileDataService
     {
-        public Task<DeleteResult> DeleteProfileDataset(string envId, string featureTypeId, CancellationToken token);
+        public Task<DeleteResult> DeleteProfileDataset(string envId, string featureTypeId, CancellationToken token = default);
         public Task<List<FeatureType>> GetProfiles(string envId, CancellationToken token);
         /// <summary>
         /// The summary flag selects the shorter listing, as in the feature type endpoint.

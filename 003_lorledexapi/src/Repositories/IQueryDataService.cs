@@ -14,7 +14,7 @@ namespace lorledex.api.Repositories
         /// <summary>
         /// The list itself may be null, not only empty.
         /// </summary>
-        Task<List<Query>?> GetQueries(string envId, CancellationToken token);
+        Task<List<Query>?> GetQueries(string envId, CancellationToken token = default);
         /// <summary>
         /// Takes the whole Query object rather than its id.
         /// </summary>

@@ -1,4 +1,4 @@
-namespace lorledex.DTOs;
+namespace lorledex.api;
 
 public class ProxyDetails
 {

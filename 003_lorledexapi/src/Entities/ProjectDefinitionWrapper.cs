@@ -1,0 +1,13 @@
+using System.Text.Json.Serialization;
+
+namespace lorledex.api.Entities
+{
+    /// <summary>
+    /// A project definition as the packaging api sends and takes it.
+    /// </summary>
+    public class ProjectDefinitionWrapper
+    {
+        [JsonPropertyName("project")]
+        public Project Project { get; set; }
+    }
+}
