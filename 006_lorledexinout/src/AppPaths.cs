@@ -17,15 +17,16 @@ public class AppPaths
 
     /// <summary>
     /// GDAL tools are expected in a folder beside the application's base directory, one level up.
+    /// Elsewhere than on Windows the tools are found by name on the PATH (e.g. Debian's gdal-bin).
     /// </summary>
     public static readonly string GDALPath = Path.GetFullPath(Path.Combine(
            AppDomain.CurrentDomain.BaseDirectory, @"..\GDAL"));
 
-    public static readonly string OGR2OGRExe = Path.GetFullPath(Path.Combine(GDALPath,  "ogr2ogr.exe"));
+    public static readonly string OGR2OGRExe = OperatingSystem.IsWindows() ? Path.GetFullPath(Path.Combine(GDALPath,  "ogr2ogr.exe")) : "ogr2ogr";
 
-    public static readonly string OGRInfoExe = Path.GetFullPath(Path.Combine(GDALPath,  "ogrinfo.exe"));
+    public static readonly string OGRInfoExe = OperatingSystem.IsWindows() ? Path.GetFullPath(Path.Combine(GDALPath,  "ogrinfo.exe")) : "ogrinfo";
 
-    public static readonly string GDALTransformExe = Path.GetFullPath(Path.Combine(GDALPath,  "gdaltransform.exe"));
+    public static readonly string GDALTransformExe = OperatingSystem.IsWindows() ? Path.GetFullPath(Path.Combine(GDALPath,  "gdaltransform.exe")) : "gdaltransform";
 
     public static async Task DeleteMBTilesWorkingFolder()
     {

@@ -206,8 +206,33 @@ namespace lorledex.inout.FileWorkers
 
     }
 
-    public class GeoJsonFileWorker : IGeoJsonFileWorker
+    /// <summary>
+    /// Also serves as IGeoJSONFileImportService: that service's calls are the GeoJSON steps below.
+    /// </summary>
+    public class GeoJsonFileWorker : IGeoJsonFileWorker, IGeoJSONFileImportService
     {
+        public Task<GDALTransformResult> SaveAsGeoJSONFile(string sourceGeoJsonFilePath, string destinationGeoJSONFilePath, Field[] orderedFields, FieldTransformationOptions[] transformOptions)
+        {
+            return SaveFile(sourceGeoJsonFilePath, destinationGeoJSONFilePath, orderedFields, transformOptions);
+        }
+
+        public async Task<ImportResult?> GetFields(string geoJSONFilePath)
+        {
+            var info = await GetFileColumns(geoJSONFilePath);
+            return new ImportResult { Success = info.Success, Message = info.Message, ImportedFeatureCollection = info.FeatureCollection };
+        }
+
+        /// <summary>
+        /// Converts into a new file in the temporary folder, named in FeatureCollectionJsonFile.
+        /// </summary>
+        public async Task<ImportResult> ConvertToGeoJSON(string geoJSONFilePath)
+        {
+            Directory.CreateDirectory(PathHelper.TemporaryFolder);
+            string outFile = Path.Combine(PathHelper.TemporaryFolder, string.Format("geojson_{0}.json", Guid.NewGuid().ToString()));
+            var result = await ConvertToGeoJSON(geoJSONFilePath, outFile);
+            return new ImportResult { Success = result.Success, Message = result.Message, FeatureCollectionJsonFile = outFile };
+        }
+
         public async Task<GetFileInformationResult> GetFileColumns(string geoJSONFilePath)
         {
             GetFileInformationResult payload = new GetFileInformationResult();

@@ -17,5 +17,5 @@ public interface ICsvFileWorker
     /// The isMerge overload gives the caller a choice of conversion for merge imports.
     /// </summary>
     Task<ProcessResult> ConvertToGeoJSON(string csvFilePath, string outFile, bool isMerge, string longitudeFieldName, string latitudeFieldName);
-    Task<GDALTransformResult> SaveFile(string sourceGeoJsonFilePath, string destinationCSVFilePath, lorledex.api.Entities.Field[] orderedFields, FieldTransformationOptions[] transformOptions);
+    Task<GDALTransformResult> SaveFile(string sourceGeoJsonFilePath, string destinationCSVFilePath, lorledex.api.Entities.Field[] orderedFields = null, FieldTransformationOptions[] transformOptions = null);
 }

@@ -2,9 +2,7 @@ using lorledex.api.Entities;
 using lorledex.api;
 using lorledex.entities;
 using lorledex.entities.Interfaces;
-using lorledex.api.Entities.Settings;
 using lorledex.entities.Enums;
-using Attributes = lorledex.entities.Enums.Attributes;
 
 namespace lorledex.inout.Interfaces;
 

@@ -14,7 +14,7 @@ public interface IGeoJSONFileImportService
     /// orderedFields sets the order of the output columns, and transformOptions applies per-field
     /// changes.
     /// </summary>
-    Task<GDALTransformResult> SaveAsGeoJSONFile(string sourceGeoJsonFilePath, string destinationGeoJSONFilePath, lorledex.api.Entities.Field[] orderedFields, FieldTransformationOptions[] transformOptions);
+    Task<GDALTransformResult> SaveAsGeoJSONFile(string sourceGeoJsonFilePath, string destinationGeoJSONFilePath, lorledex.api.Entities.Field[] orderedFields = null, FieldTransformationOptions[] transformOptions = null);
     Task<ImportResult?> GetFields(string geoJSONFilePath);
 
     /// <summary>

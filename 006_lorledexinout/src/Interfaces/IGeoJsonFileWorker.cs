@@ -11,6 +11,6 @@ namespace lorledex.inout.Interfaces
         /// Both paths are GeoJSON; every worker's SaveFile reads from a GeoJSON source like this
         /// one.
         /// </summary>
-        Task<GDALTransformResult> SaveFile(string sourceGeoJsonFilePath, string destinationGeoJSONFilePath, Field[] orderedFields, FieldTransformationOptions[] transformOptions);
+        Task<GDALTransformResult> SaveFile(string sourceGeoJsonFilePath, string destinationGeoJSONFilePath, Field[] orderedFields = null, FieldTransformationOptions[] transformOptions = null);
     }
 }

@@ -14,6 +14,6 @@ namespace lorledex.inout.Interfaces
         /// <summary>
         /// Unlike the reading methods, saving takes no layer name, only the destination path.
         /// </summary>
-        Task<GDALTransformResult> SaveFile(string sourceGeoJsonFilePath, string destinationGeoPackageFilePath, Field[] orderedFields, FieldTransformationOptions[] transformOptions);
+        Task<GDALTransformResult> SaveFile(string sourceGeoJsonFilePath, string destinationGeoPackageFilePath, Field[] orderedFields = null, FieldTransformationOptions[] transformOptions = null);
     }
 }

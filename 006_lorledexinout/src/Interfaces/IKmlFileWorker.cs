@@ -15,6 +15,6 @@ namespace lorledex.inout.Interfaces
         /// The source is the GeoJSON form; orderedFields and transformOptions shape the written
         /// columns.
         /// </summary>
-        Task<GDALTransformResult> SaveFile(string sourceGeoJsonFilePath, string destinationKMLFilePath, Field[] orderedFields,FieldTransformationOptions[] transformOptions);
+        Task<GDALTransformResult> SaveFile(string sourceGeoJsonFilePath, string destinationKMLFilePath, Field[] orderedFields = null,FieldTransformationOptions[] transformOptions = null);
     }
 }

@@ -13,6 +13,6 @@ namespace lorledex.inout.Interfaces
         /// <summary>
         /// The source must already be GeoJSON, as in the other workers' saves.
         /// </summary>
-        Task<GDALTransformResult> SaveFile(string sourceGeoJsonFilePath, string destinationTabFilePath, Field[] orderedFields, FieldTransformationOptions[] transformOptions);
+        Task<GDALTransformResult> SaveFile(string sourceGeoJsonFilePath, string destinationTabFilePath, Field[] orderedFields = null, FieldTransformationOptions[] transformOptions = null);
     }
 }

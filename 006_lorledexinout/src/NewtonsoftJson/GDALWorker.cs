@@ -651,13 +651,13 @@ namespace lorledex.inout.NewtonsoftJson
 
                         switch (exportLists)
                         {
-                            case ExportListAliasEnum.AddListValues:
-                            case ExportListAliasEnum.DoNothing:
+                            case ExportListAliasEnum.Both:
+                            case ExportListAliasEnum.Unique:
                                 newProperties.Add(exportPropertiesNames[exportPropertiesIds[i]], fieldValue);
-                                // AddListValues keeps the raw value and adds the display value
-                                // beside it. UseListValues, below, writes only the display value
+                                // Both keeps the raw value and adds the display value
+                                // beside it. Display, below, writes only the display value
                                 // when a lookup exists.
-                                if (exportLists == ExportListAliasEnum.AddListValues &&
+                                if (exportLists == ExportListAliasEnum.Both &&
                                     lookup.HasLookUp(exportPropertiesIds[i]))
                                 {
                                     newProperties.Add(
@@ -667,7 +667,7 @@ namespace lorledex.inout.NewtonsoftJson
                                 }
 
                                 break;
-                            case ExportListAliasEnum.UseListValues:
+                            case ExportListAliasEnum.Display:
                                 if (lookup.HasLookUp(exportPropertiesIds[i]))
                                 {
                                     newProperties.Add(
@@ -687,12 +687,12 @@ namespace lorledex.inout.NewtonsoftJson
                     {
                         switch (exportLists)
                         {
-                            case ExportListAliasEnum.AddListValues:
-                            case ExportListAliasEnum.DoNothing:
+                            case ExportListAliasEnum.Both:
+                            case ExportListAliasEnum.Unique:
                                 // Every export field gets a key even when it is missing, so all
                                 // features share the same property set.
                                 newProperties.Add(exportPropertiesNames[exportPropertiesIds[i]], null);
-                                if (exportLists == ExportListAliasEnum.AddListValues &&
+                                if (exportLists == ExportListAliasEnum.Both &&
                                     lookup.HasLookUp(exportPropertiesIds[i]))
                                 {
                                     newProperties.Add(
@@ -701,7 +701,7 @@ namespace lorledex.inout.NewtonsoftJson
                                 }
 
                                 break;
-                            case ExportListAliasEnum.UseListValues:
+                            case ExportListAliasEnum.Display:
                                 if (lookup.HasLookUp(exportPropertiesIds[i]))
                                 {
                                     newProperties.Add(

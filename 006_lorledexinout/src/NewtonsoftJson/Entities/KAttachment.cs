@@ -104,7 +104,7 @@ namespace lorledex.inout.NewtonsoftJson.Entities
     {
 
         [JsonProperty(PropertyName = "raw", NullValueHandling = NullValueHandling.Ignore)]
-        public object Raw { get; set; }
+        public dynamic Raw { get; set; }
 
         [JsonProperty(PropertyName = "datetime", NullValueHandling = NullValueHandling.Ignore)]
         public string Datetime { get; set; }

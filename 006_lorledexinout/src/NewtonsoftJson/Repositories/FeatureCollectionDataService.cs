@@ -1,6 +1,5 @@
 using lorledex.api;
 using lorledex.api.Entities;
-using lorledex.api.Entities.Base;
 using lorledex.api.Helpers;
 using lorledex.entities;
 using lorledex.entities.Base;

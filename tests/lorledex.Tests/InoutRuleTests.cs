@@ -1,0 +1,78 @@
+using System.Text.Json;
+using lorledex.inout.FileWorkers;
+using lorledex.inout.NewtonsoftJson;
+
+namespace lorledex.Tests;
+
+public class InoutRuleTests
+{
+    [Fact]
+    public async Task OgrTypesThatOgrinfoPrintsBecomeTheFieldTypes()
+    {
+        var file = Path.Combine(Path.GetTempPath(), $"ogr_types_{Guid.NewGuid()}.geojson");
+        File.WriteAllText(file, """
+            {"type":"FeatureCollection","features":[{"type":"Feature","geometry":{"type":"Point","coordinates":[151.2,-33.8]},
+             "properties":{"count":5,"big":5000000000,"height":1.5,"name":"oak","alive":true,
+                           "planted":"2024-01-02","seen":"2024-01-02T10:20:30","at":"10:20:30","tags":["a","b"]}}]}
+            """);
+        try
+        {
+            var info = await new GeoJsonFileWorker().GetFileColumns(file);
+            Assert.True(info.Success, info.Message);
+
+            var fields = GDALWorker.CreateFeatureType("trees", info.FeatureCollection).Fields.ToDictionary(f => f.Label, f => (f.DataType, f.InputType));
+            Assert.Equal(("int", "number"), fields["count"]);
+            Assert.Equal(("int", "number"), fields["big"]);
+            Assert.Equal(("number", "number"), fields["height"]);
+            Assert.Equal(("text", "text"), fields["name"]);
+            Assert.Equal(("boolean", "boolean"), fields["alive"]);
+            Assert.Equal(("date", "date"), fields["planted"]);
+            Assert.Equal(("datetime", "datetime"), fields["seen"]);
+            Assert.Equal(("time", "time"), fields["at"]);
+            Assert.Equal(("text", "text"), fields["tags"]);
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public void MergeAddsTheLogToEachFeatureAndCountsEachResult()
+    {
+        var features = Path.Combine(Path.GetTempPath(), $"features_{Guid.NewGuid()}.json");
+        var log = Path.Combine(Path.GetTempPath(), $"import_log_{Guid.NewGuid()}.json");
+        File.WriteAllText(features, """
+            {"type":"FeatureCollection","features":[
+             {"type":"Feature","geometry":{"type":"Point","coordinates":[1.5,2.5]},"properties":{"name":"a","_row_id":1}},
+             {"type":"Feature","geometry":{"type":"Point","coordinates":[1.5,2.5]},"properties":{"name":"b","_row_id":2}},
+             {"type":"Feature","geometry":{"type":"Point","coordinates":[1.5,2.5]},"properties":{"name":"c","_row_id":3}}]}
+            """);
+        File.WriteAllText(log, """
+            [{"_row_id":1,"_lorledex_id":"a1","_result":"created","_message":"ok"},
+             {"_row_id":2,"_lorledex_id":"b1","_result":"updated","_link_result":"linked"},
+             {"_row_id":2,"_lorledex_id":"b2","_result":"updated","_link_result":"linked"},
+             {"_result":"failed","_message":"no row"}]
+            """);
+        try
+        {
+            var result = ImportLogWorker.merge(features, log);
+
+            var rows = JsonDocument.Parse(File.ReadAllText(result.JsonFeatureCollectionImportLogFilePath)).RootElement
+                .GetProperty("features").EnumerateArray().Select(f => f.GetProperty("properties")).ToList();
+            Assert.Equal(new[] { "a", "b", "b", "c" }, rows.Select(p => p.GetProperty("name").GetString()));
+            Assert.Equal(new[] { "a1", "b1", "b2" }, rows.Take(3).Select(p => p.GetProperty("_lorledex_id").GetString()));
+            Assert.Equal("ok", rows[0].GetProperty("_message").GetString());
+            Assert.Equal("", rows[0].GetProperty("_link_result").GetString());
+            Assert.False(rows[3].TryGetProperty("_result", out _));
+
+            var counts = result.AggregateDetails.Select(d => $"{d.ColumnName}:{d.ResultType}={d.ResultCount}").OrderBy(s => s);
+            Assert.Equal(new[] { "Link result:linked=2", "Result:created=1", "Result:failed=1", "Result:updated=2" }, counts);
+        }
+        finally
+        {
+            File.Delete(features);
+            File.Delete(log);
+        }
+    }
+}
