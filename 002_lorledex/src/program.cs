@@ -129,9 +129,9 @@ internal class Program
 
                 if (options.Beta)
                 {
-                    // The beta flag only switches the deployment to Uat. It is passed to
+                    // The beta flag only switches the deployment to Beta. It is passed to
                     // LorledexDomain when that singleton is built.
-                    deploymentType = LorledexDeployment.Uat;
+                    deploymentType = LorledexDeployment.Beta;
                 }
 
                 var apiKey = options.ApiKey;
@@ -160,12 +160,12 @@ internal class Program
                     return 1;
                 }
 
-                ImportAction typeOfImport = ImportAction.Create;
+                ImportAction typeOfImport = ImportAction.New;
                 try
                 {
-                    // With no action given, the import defaults to Create. The text is matched
+                    // With no action given, the import defaults to New. The text is matched
                     // against DescriptionAttribute values.
-                    typeOfImport = options is IFileImportOptions && !string.IsNullOrEmpty((options as IFileImportOptions).TypeOfImport) ? (options as IFileImportOptions).TypeOfImport.GetEnumFromAttributeValue<ImportAction, DescriptionAttribute>() : ImportAction.Create;
+                    typeOfImport = options is IFileImportOptions && !string.IsNullOrEmpty((options as IFileImportOptions).TypeOfImport) ? (options as IFileImportOptions).TypeOfImport.GetEnumFromAttributeValue<ImportAction, DescriptionAttribute>() : ImportAction.New;
                 }
                 catch (Exception)
                 {
@@ -177,7 +177,7 @@ internal class Program
                 // Null for export verbs. The check below requires at least one field only for
                 // update_nominated.
                 var fieldsToUpdate = options is IFileImportOptions ? (options as IFileImportOptions).FieldsToUpdate : null;
-                if (typeOfImport == ImportAction.UpdateNominated)
+                if (typeOfImport == ImportAction.Update)
                 {
                     // Count() walks the whole sequence, but any non-empty list passes this check.
                     if (fieldsToUpdate == null || fieldsToUpdate.Count() == 0)
@@ -223,7 +223,7 @@ internal class Program
                     _logger.LogWarning($"No log files will be generated");
                 }
 
-                if (deploymentType == LorledexDeployment.Uat)
+                if (deploymentType == LorledexDeployment.Beta)
                 {
                     _logger.LogInformation("***BETA***");
                 }
@@ -293,8 +293,10 @@ internal class Program
                                     });
 
                                     // The factory passes deploymentType, which the container could
-                                    // not supply by itself.
-                                    services.AddSingleton<ILorledexDomain>(sp => new LorledexDomain(deploymentType));
+                                    // not supply by itself. The LorledexHost setting (host:port)
+                                    // points the client at another server.
+                                    var lorledexHost = c.Configuration["LorledexHost"];
+                                    services.AddSingleton<ILorledexDomain>(sp => string.IsNullOrEmpty(lorledexHost) ? new LorledexDomain(deploymentType) : new LorledexDomain("Custom", "http://", lorledexHost, "/api/"));
                                     services.AddTransient<ILorledexApi, LorledexApi>();
                                     services.AddTransient<ImportActionHandler>();
                                     services.AddTransient<CsvExporter>();
@@ -326,7 +328,7 @@ internal class Program
                                     services.AddSingleton<ICsvFileWorker, CsvFileWorker>();
                                     services.AddSingleton<IKpkFileWorker, KpkFileWorker>();
                                     services.AddSingleton<IGeoJsonFileWorker, GeoJsonFileWorker>();
-                                    services.AddSingleton<IGeoJSONFileImportService, GeoJSONFileImportService>();
+                                    services.AddSingleton<IGeoJSONFileImportService, GeoJsonFileWorker>();
                                     services.AddSingleton<IExportWorker, ExportWorker>();
                                     services.AddSingleton<IJsonSerializationWorker, inout.NewtonsoftJson.JsonSerializationWorker>();
                                     services.AddSingleton<IJsonDeserializationWorker, inout.NewtonsoftJson.JsonDeserializationWorker>();

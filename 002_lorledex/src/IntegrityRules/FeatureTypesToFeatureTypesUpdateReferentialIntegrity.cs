@@ -4,7 +4,7 @@ namespace lorledex.IntegrityRules;
 ///   This referential integrity rule handles the case where a parent dataset with a copy value field has been changed and the field affected should now be updated.
 /// </summary>
 public class FeatureTypesToFeatureTypesUpdateReferentialIntegrity(api.Repositories.IProfileDataService profileDataService,
-    inout.Interfaces.IFeatureCollectionDataService featureCollectionDataService) : interfaces.IReferentialIntegrity
+    inout.Interfaces.IFeatureCollectionDataService featureCollectionDataService) : IReferentialIntegrity
 {
     internal api.Repositories.IProfileDataService _profileDataService = profileDataService;
     internal inout.Interfaces.IFeatureCollectionDataService _featureCollectionDataService = featureCollectionDataService;
@@ -33,7 +33,7 @@ public class FeatureTypesToFeatureTypesUpdateReferentialIntegrity(api.Repositori
     {
         get
         {
-            return entities.Enums.ReferentialAction.Update;
+            return entities.Enums.ReferentialAction.CascadeUpdate;
         }
     }
 
@@ -102,6 +102,11 @@ public class FeatureTypesToFeatureTypesUpdateReferentialIntegrity(api.Repositori
         // Reached only when the profile task ends neither completed nor faulted, such as when
         // cancelled; callers then receive null rather than a list.
         return null!;
+    }
+
+    public List<string> GetRelatedSubItems(entities.Interfaces.ICatalogueItem oldParent, entities.Interfaces.ICatalogueItem newParent, entities.Interfaces.ICatalogueItem child, string subItem)
+    {
+        throw new NotImplementedException();
     }
 
     /// <summary>
@@ -243,7 +248,7 @@ public class FeatureTypesToFeatureTypesUpdateReferentialIntegrity(api.Repositori
     /// it. For example, if rule R1 targets B from A and R2 targets C from B, clearing A removes R1,
     /// clears B, removes R2 and clears C.
     /// </summary>
-    private void removeListRecurse(api.Entities.FeatureType featureType, api.Entities.Field f)
+    internal static void removeListRecurse(api.Entities.FeatureType featureType, api.Entities.Field f)
     {
         List<api.Entities.Field> childFields = [];
         List<api.Entities.FieldRule> removeRules = [];

@@ -19,7 +19,7 @@ public class FeatureTypesToProjectsReferentialIntegrity : IReferentialIntegrity
     }
 
     public CatalogueType Type => CatalogueType.Layer;
-    public ReferentialAction Action => ReferentialAction.Delete;
+    public ReferentialAction Action => ReferentialAction.CascadeDelete;
     public List<string> CatalogueSubTypes => new List<string>();
     
     //Projects that contain the feature type

@@ -19,7 +19,7 @@ public class FeatureTypesToQueriesReferentialIntegrity : IReferentialIntegrity
     }
 
     public CatalogueType Type => CatalogueType.Dataset;
-    public ReferentialAction Action => ReferentialAction.Delete;
+    public ReferentialAction Action => ReferentialAction.CascadeDelete;
     public List<string> CatalogueSubTypes => new List<string>();
 
     public async Task<List<ICatalogueItem>> GetRelatedItems(ICatalogueItem oldParent, ICatalogueItem newParent, string accountId)

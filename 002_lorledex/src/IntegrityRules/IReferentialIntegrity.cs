@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using lorledex.entities.Base;
-using lorledex.entities.Entities;
 using lorledex.entities.Enums;
 using lorledex.entities.Interfaces;
 

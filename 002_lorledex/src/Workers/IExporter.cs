@@ -3,8 +3,6 @@ using lorledex.api.Entities;
 using lorledex.CommandLineHelper;
 using lorledex.entities.Enums;
 using lorledex.helper;
-using lorledex.inout.GeoJson;
-using lorledex.inout.GeoPackage;
 using Microsoft.Extensions.Logging;
 using System.Threading.Tasks;
 

@@ -19,7 +19,7 @@ namespace lorledex.Workers.Export
     {
         #region **** VARIABLES ****
 
-        private const ImportExportFileType _fileType = ImportExportFileType.CSV;
+        private const ImportExportFileType _fileType = ImportExportFileType.Csv;
 
         private LorledexEnvironment _environment;
         private PreExportResult _preExportResult;

@@ -16,7 +16,7 @@ namespace lorledex.Workers.Export;
 /// </summary>
 public class KmlExporter : IExporter
 {
-    private const ImportExportFileType _fileType = ImportExportFileType.kml;
+    private const ImportExportFileType _fileType = ImportExportFileType.Kml;
     private LorledexEnvironment _environment;
     private PreExportResult _preExportResult;
     private readonly ILogger<KmlExporter> _logger;

@@ -17,7 +17,7 @@ namespace lorledex.Workers.Export
     /// </summary>
     public class KpkExporter : IExporter
     {
-        const ImportExportFileType _fileType = ImportExportFileType.KPK;
+        const ImportExportFileType _fileType = ImportExportFileType.Kpk;
         private List<ICatalogueItem>? _catalogueItems;
         private readonly ILogger<KpkExporter> _logger;
         private readonly IKpkFileWorker _kpkFileWorker;
@@ -95,7 +95,7 @@ namespace lorledex.Workers.Export
         {
             // The output path is prepared before the empty check, so it is set up even when there
             // is nothing to export.
-            var fullPath = PathHelper.InitExportFile(_fileType: _fileType, _settings.File);
+            var fullPath = PathHelper.InitExportFile(importFileType: _fileType, _settings.File);
 
             // CatalogueItems is never null here because of its getter. This catches the case where
             // no datasets or projects were configured or none were resolved.
@@ -225,7 +225,7 @@ namespace lorledex.Workers.Export
             {
                 // exportFeatureCollections controls whether records are exported. The dataset
                 // definition is collected either way.
-                var exportResult = await _exportWorker.ExportDataset(_fileType: FileType, importPath: null, serviceRoot: EnvironmentId, catalogueItem: dataset, exportOptions: ExportDetails, exportFeatureCollections: exportFeatureCollections, settings: _settings);
+                var exportResult = await _exportWorker.ExportDataset(fileType: FileType, filePath: null, envId: EnvironmentId, item: dataset, exportDetails: ExportDetails, exportFeatureCollection: exportFeatureCollections, lorledexSettings: _settings);
                 if (exportResult.Success)
                 {
                     var datasetExportResult = exportResult.ReturnedValue as DatasetExportSettings;
@@ -373,7 +373,7 @@ namespace lorledex.Workers.Export
                             {
                                 exportedFeatureCollectionIds.Add(dataSetId);
 
-                                var layerHasDataResult = await _exportWorker.GetRecordCount(serviceRoot: EnvironmentId!, featureCollectionId: dataSetId);
+                                var layerHasDataResult = await _exportWorker.GetRecordCount(envId: EnvironmentId!, featureTypeId: dataSetId);
                                 // The export proceeds whenever the count call succeeds. The
                                 // returned count itself is not inspected here.
                                 if (layerHasDataResult.Success)
@@ -387,7 +387,7 @@ namespace lorledex.Workers.Export
                                     }
                                     if (!featureCollectionJsonFiles.Contains(folderPath))
                                     {
-                                        var exportFeatureCollectionResult2 = await _exportWorker.ExportFeatureCollection(_fileType: FileType, serviceRoot: EnvironmentId!, featureTypeId: featureTypeId, featureCollectionId: dataSetId, exportFolder: folderPath, exportOptions: ExportDetails, settings: _settings);
+                                        var exportFeatureCollectionResult2 = await _exportWorker.ExportFeatureCollection(fileType: FileType, envId: EnvironmentId!, featureTypeId: featureTypeId, dataSetId: dataSetId, filePath: folderPath, exportDetails: ExportDetails, lorledexSettings: _settings);
                                         if (exportFeatureCollectionResult2.Success)
                                         {
                                             var exportWorkerResult = exportFeatureCollectionResult2.ReturnedValue as ExportResult;

@@ -1,6 +1,6 @@
 using lorledex.api;
 using lorledex.api.Entities;
-using lorledex.api.Helper;
+using lorledex.api.Helpers;
 using lorledex.entities;
 using lorledex.entities.Enums;
 using lorledex.entities.Interfaces;
@@ -19,7 +19,7 @@ namespace lorledex.Workers.Export
     {
         #region Private
 
-        private const ImportExportFileType _fileType = ImportExportFileType.Shape;
+        private const ImportExportFileType _fileType = ImportExportFileType.ShapeFile;
         private LorledexEnvironment _environment;
         private PreExportResult _preExportResult;
         private readonly ILogger<ShapeExporter> _logger = logger;
@@ -32,7 +32,7 @@ namespace lorledex.Workers.Export
 
         #region Public
 
-        public ImportExportFileType FileType => ImportExportFileType.Shape;
+        public ImportExportFileType FileType => ImportExportFileType.ShapeFile;
         /// <summary>
         /// Stays null until Run assigns an environment.
         /// </summary>

@@ -11,7 +11,7 @@ using lorledex.helper;
 using lorledex.inout;
 using lorledex.inout.Interfaces;
 using lorledex.inout.NewtonsoftJson;
-using lorledex.workers.Import;
+using lorledex.Workers.Import;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using System;
@@ -34,7 +34,7 @@ public class CsvImporter : IImporter
     /// <summary>
     /// Same value as FileType; used to build the log file path.
     /// </summary>
-    private const ImportExportFileType _fileType = ImportExportFileType.CSV;
+    private const ImportExportFileType _fileType = ImportExportFileType.Csv;
 
     // Object to store data throughout the conversion and checking process
     private ImportResult _payload;
@@ -81,7 +81,7 @@ public class CsvImporter : IImporter
 
     #region Property Getters
 
-    public ImportExportFileType FileType => ImportExportFileType.CSV;
+    public ImportExportFileType FileType => ImportExportFileType.Csv;
 
     /// <summary>
     /// FilePath to file being imported from Lorledex Command Line Settings
@@ -266,8 +266,8 @@ public class CsvImporter : IImporter
 
         // Convert GDAL
         _logger.LogInformation($"Converting {fileExtension} file to JSON file 'w_feature-collection.json'");
-        // Merge only for Append or Update; any other action, or none, converts without merging.
-        bool mergeFile = TypeOfImport == ImportAction.Append || TypeOfImport == ImportAction.Update;
+        // Merge only for update_matching or update_nominated; any other action, or none, converts without merging.
+        bool mergeFile = TypeOfImport == ImportAction.UpdateMatchingFields || TypeOfImport == ImportAction.Update;
         Task<ImportResult> taskConvertToGeoJSON = ConvertToGeoJSON(FilePath, mergeFile, longitudeFieldName, latitudeFieldName);
 
         try
@@ -314,7 +314,7 @@ public class CsvImporter : IImporter
 
         // Run GDAL to get columns and types
         Task<GetFileInformationResult> result = _fileWorker.GetFileColumns(
-            inputFilePath: inputFilePath,
+            csvFilePath: inputFilePath,
             longitudeFieldName: longitudeFieldName,
             latitudeFieldName: latitudeFieldName);
 
@@ -341,7 +341,7 @@ public class CsvImporter : IImporter
                     {
                         // properties copied from GetFileInforamtionResult
                         Success = fileInformation.Success,
-                        Message = fileInformation.Message != null ? fileInformation.Error.Message : "",
+                        Message = fileInformation.Message != null ? fileInformation.Message : "",
 
                         ImportedFeatureCollection = fileInformation.FeatureCollection,
 
@@ -426,7 +426,7 @@ public class CsvImporter : IImporter
                     importResult = new ImportResult
                     {
                         Success = gdalResult.Success,
-                        Message = gdalResult.Message != null ? gdalResult.Error.Message : "",
+                        Message = gdalResult.Message != null ? gdalResult.Message : "",
 
                         // New Property, Unused for now
                         FeatureCollectionJsonFile = _importWorker.WorkingFeatureCollectionPath

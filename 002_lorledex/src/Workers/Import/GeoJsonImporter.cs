@@ -11,7 +11,7 @@ using lorledex.helper;
 using lorledex.inout;
 using lorledex.inout.Interfaces;
 using lorledex.inout.NewtonsoftJson;
-using lorledex.workers.Import;
+using lorledex.Workers.Import;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using System;
@@ -31,7 +31,7 @@ public class GeoJsonImporter : IImporter
     /// <summary>
     /// Same value as FileType; used to build the log file path.
     /// </summary>
-    private const ImportExportFileType _fileType = ImportExportFileType.GEOJSON;
+    private const ImportExportFileType _fileType = ImportExportFileType.GeoJSON;
     /// <summary>
     /// Object to store data throughout the conversion and checking process
     /// </summary>
@@ -79,7 +79,7 @@ public class GeoJsonImporter : IImporter
 
     #region Property Getters
 
-    public ImportExportFileType FileType => ImportExportFileType.GEOJSON;
+    public ImportExportFileType FileType => ImportExportFileType.GeoJSON;
 
     /// <summary>
     /// FilePath to file being imported from Lorledex Command Line Settings
@@ -314,7 +314,7 @@ public class GeoJsonImporter : IImporter
                     {
                         // properties copied from getFileInformationResult
                         Success = getFileInformationResult.Success,
-                        Message = getFileInformationResult.Message != null ? getFileInformationResult.Error.Message : "",
+                        Message = getFileInformationResult.Message != null ? getFileInformationResult.Message : "",
                         ImportedFeatureCollection = getFileInformationResult.FeatureCollection,
 
                         ImportedFeatureType = ft,
@@ -385,7 +385,7 @@ public class GeoJsonImporter : IImporter
                     importResult = new ImportResult
                     {
                         Success = processResult.Success,
-                        Message = processResult.Message != null ? processResult.Error.Message : "",
+                        Message = processResult.Message != null ? processResult.Message : "",
 
                         // New Property, Unused for now
                         FeatureCollectionJsonFile = _importWorker.WorkingFeatureCollectionPath

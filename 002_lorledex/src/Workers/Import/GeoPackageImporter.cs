@@ -293,7 +293,7 @@ public class GeoPackageImporter : IImporter
                     {
                         Success = getFieldResult.Success,
                         Message = getFieldResult.Message != null
-                            ? getFieldResult.Error!.Message
+                            ? getFieldResult.Message
                             : "",
                         ImportedFeatureCollection = getFieldResult.FeatureCollection,
                         ImportedFeatureType = featureType,
@@ -354,7 +354,7 @@ public class GeoPackageImporter : IImporter
                     {
                         Success = getConvertResult.Success,
                         Message = getConvertResult.Message != null
-                            ? getConvertResult.Error!.Message
+                            ? getConvertResult.Message
                             : "",
                         FeatureCollectionJsonFile = _importWorker.WorkingFeatureCollectionPath
                     };

@@ -71,7 +71,7 @@ namespace lorledex.Workers.Import
             {
                 case ImportAction.New:
                     return await HandleNew();
-                case ImportAction.AppendReplace:
+                case ImportAction.Replace:
                     return await HandleAppendOrReplace();
                 case ImportAction.Append:
                     // A plain Append with the unique field option goes through the external Id
@@ -85,11 +85,11 @@ namespace lorledex.Workers.Import
                     {
                         return await HandleAppendOrReplace();
                     }
-                case ImportAction.AppendUpdate:
+                case ImportAction.AppendAndUpdate:
                     return await HandleAppendUpdate();
-                case ImportAction.Update:
+                case ImportAction.UpdateMatchingFields:
                     return await HandleUpdateMatchingFields();
-                case ImportAction.UpdateNominated:
+                case ImportAction.Update:
                     return await HandleUpdateNominatedFields();
                 default:
                     // Any ImportAction value not handled above stops the import before anything is
@@ -178,7 +178,7 @@ namespace lorledex.Workers.Import
             // Deleting happens only after the JSON file has been prepared and checked, so a failed
             // preparation throws before any records are removed. Plain Append skips this block and
             // keeps the existing records.
-            if (_fileImportSettings.TypeOfImport == ImportAction.AppendReplace)
+            if (_fileImportSettings.TypeOfImport == ImportAction.Replace)
             {
                 _logger.LogInformation($"Deleting records in dataset '{_fileImportSettings.Dataset}'");
                 await _importWorker.DeleteAllRecords(EnvironmentId, _destDataset.Id);
@@ -187,11 +187,11 @@ namespace lorledex.Workers.Import
             Task<ResultBase> appendRecordsTask;
             if (_parentDestDataset is null)
             {
-                appendRecordsTask = _featureCollectionDataService.RefreshExistingDataset(EnvironmentId, _destDataset.Id, jsonPath, _importLogFilePath, ImportMode.Append);
+                appendRecordsTask = _featureCollectionDataService.RefreshExistingDataset(EnvironmentId, _destDataset.Id, jsonPath, _importLogFilePath, ImportMode.Create);
             }
             else
             {
-                appendRecordsTask = _featureCollectionDataService.RefreshExistingDatasetAndLinkToParent(EnvironmentId, _destDataset.Id, jsonPath, _importLogFilePath, ImportMode.Append, _parentDestDataset.Id);
+                appendRecordsTask = _featureCollectionDataService.RefreshExistingDatasetAndLinkToParent(EnvironmentId, _destDataset.Id, jsonPath, _importLogFilePath, ImportMode.Create, _parentDestDataset.Id);
             }
             try
             {
@@ -240,11 +240,11 @@ namespace lorledex.Workers.Import
             Task<ResultBase> appendRecordsTask;
             if (_parentDestDataset is null)
             {
-                appendRecordsTask = _featureCollectionDataService.RefreshExistingDatasetByExternalId(EnvironmentId, _destDataset.Id, jsonPath, _importLogFilePath, ImportMode.Append, _externalIdField.Id);
+                appendRecordsTask = _featureCollectionDataService.RefreshExistingDatasetByExternalId(EnvironmentId, _destDataset.Id, jsonPath, _importLogFilePath, ImportMode.Create, _externalIdField.Id);
             }
             else
             {
-                appendRecordsTask = _featureCollectionDataService.RefreshExistingDatasetByExternalIdAndLinkToParent(EnvironmentId, _destDataset.Id, jsonPath, _importLogFilePath, ImportMode.Append, _externalIdField.Id, _parentDestDataset.Id);
+                appendRecordsTask = _featureCollectionDataService.RefreshExistingDatasetByExternalIdAndLinkToParent(EnvironmentId, _destDataset.Id, jsonPath, _importLogFilePath, ImportMode.Create, _externalIdField.Id, _parentDestDataset.Id);
             }
             try
             {
@@ -289,22 +289,22 @@ namespace lorledex.Workers.Import
             {
                 if (_parentDestDataset is null)
                 {
-                    appendUpdateRecordsTask = _featureCollectionDataService.RefreshExistingDatasetByExternalId(EnvironmentId, _destDataset.Id, jsonPath, _importLogFilePath, ImportMode.AppendUpdate, _externalIdField.Id);
+                    appendUpdateRecordsTask = _featureCollectionDataService.RefreshExistingDatasetByExternalId(EnvironmentId, _destDataset.Id, jsonPath, _importLogFilePath, ImportMode.CreateUpdate, _externalIdField.Id);
                 }
                 else
                 {
-                    appendUpdateRecordsTask = _featureCollectionDataService.RefreshExistingDatasetByExternalIdAndLinkToParent(EnvironmentId, _destDataset.Id, jsonPath, _importLogFilePath, ImportMode.AppendUpdate, _externalIdField.Id, _parentDestDataset.Id);
+                    appendUpdateRecordsTask = _featureCollectionDataService.RefreshExistingDatasetByExternalIdAndLinkToParent(EnvironmentId, _destDataset.Id, jsonPath, _importLogFilePath, ImportMode.CreateUpdate, _externalIdField.Id, _parentDestDataset.Id);
                 }
             }
             else
             {
                 if (_parentDestDataset is null)
                 {
-                    appendUpdateRecordsTask = _featureCollectionDataService.RefreshExistingDataset(EnvironmentId, _destDataset.Id, jsonPath, _importLogFilePath, ImportMode.AppendUpdate);
+                    appendUpdateRecordsTask = _featureCollectionDataService.RefreshExistingDataset(EnvironmentId, _destDataset.Id, jsonPath, _importLogFilePath, ImportMode.CreateUpdate);
                 }
                 else
                 {
-                    appendUpdateRecordsTask = _featureCollectionDataService.RefreshExistingDatasetAndLinkToParent(EnvironmentId, _destDataset.Id, jsonPath, _importLogFilePath, ImportMode.AppendUpdate, _parentDestDataset.Id);
+                    appendUpdateRecordsTask = _featureCollectionDataService.RefreshExistingDatasetAndLinkToParent(EnvironmentId, _destDataset.Id, jsonPath, _importLogFilePath, ImportMode.CreateUpdate, _parentDestDataset.Id);
                 }
             }
             try

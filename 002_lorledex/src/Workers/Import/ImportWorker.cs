@@ -104,9 +104,9 @@ namespace lorledex.Workers.Import
 
             this._logger.LogInformation("Import Action: {0}", typeOfImport.GetDescription());
 
-            // A null action is also not Create, so it is validated like an update and needs
+            // A null action is also not New, so it is validated like an update and needs
             // exactly one existing dataset.
-            if (typeOfImport != ImportAction.Create) // update or refresh or refresh new records only or merge
+            if (typeOfImport != ImportAction.New) // update or refresh or refresh new records only or merge
             {
                 _logger.LogInformation("Checking if dataset '{0}' exists", datasetAlias);
 
@@ -128,7 +128,7 @@ namespace lorledex.Workers.Import
                     throw new Exception($"the parent dataset '{parentDataset}' does not exist");
                 }
 
-                // Create leaves DestDataset null. DoPostConversionChecks reads it only for other
+                // New leaves DestDataset null. DoPostConversionChecks reads it only for other
                 // actions.
                 result.DestDataset = destDatasets[0];
                 if (useParentDataset)
@@ -152,12 +152,12 @@ namespace lorledex.Workers.Import
                 }
             }
 
-            // Create is not checked against parent datasets at all.
-            if (typeOfImport == ImportAction.Create && destDatasets.Count >= 1)
+            // New is not checked against parent datasets at all.
+            if (typeOfImport == ImportAction.New && destDatasets.Count >= 1)
             {
-                throw new Exception($"import action is '{ImportAction.Create.GetDescription()}' but dataset '{datasetAlias}' already exists. Use --action={ImportAction.Replace.GetDescription()} to replace all the records in an existing dataset");
+                throw new Exception($"import action is '{ImportAction.New.GetDescription()}' but dataset '{datasetAlias}' already exists. Use --action={ImportAction.Replace.GetDescription()} to replace all the records in an existing dataset");
             }
-            if (typeOfImport == ImportAction.Refresh)
+            if (typeOfImport == ImportAction.Update)
             {
                 _logger.LogInformation("Checking if update fields exist");
                 // Resolved by export name, and throws on the first name the dataset lacks.
@@ -192,9 +192,9 @@ namespace lorledex.Workers.Import
             bool hasLorledexIdField = payload.HasLorledexIdField;
             KDataset destinationDataset = datasetImportSettings.DestDataset;
 
-            if (typeOfImport == ImportAction.Update ||
-                typeOfImport == ImportAction.Merge ||
-                typeOfImport == ImportAction.ForcedMerge ||
+            if (typeOfImport == ImportAction.Append ||
+                typeOfImport == ImportAction.AppendAndUpdate ||
+                typeOfImport == ImportAction.UpdateMatchingFields ||
                 typeOfImport == ImportAction.Replace)
             {
 
@@ -214,19 +214,19 @@ namespace lorledex.Workers.Import
                     _logger.LogInformation(String.Format("Skipped destination fields: {0}", String.Join(", ", mergeFieldResult.Item2.Select(f => f.ExportName))));
                 }
                 // For these four actions this overwrites any UpdateFields set before conversion.
-                // Refresh keeps the fields resolved in DoPreConversionChecks.
+                // Update (update_nominated) keeps the fields resolved in DoPreConversionChecks.
                 datasetImportSettings.UpdateFields = mergeFieldResult.Item1;
             }
 
 
 
 
-            // Update needs a key only when an external id field is chosen. The other three actions
+            // Append needs a key only when an external id field is chosen. The other three actions
             // always need one.
-            if ((typeOfImport == ImportAction.Update && useExternalIdField) ||
-                 typeOfImport == ImportAction.ForcedMerge ||
-                 typeOfImport == ImportAction.Merge ||
-                 typeOfImport == ImportAction.Refresh)
+            if ((typeOfImport == ImportAction.Append && useExternalIdField) ||
+                 typeOfImport == ImportAction.UpdateMatchingFields ||
+                 typeOfImport == ImportAction.AppendAndUpdate ||
+                 typeOfImport == ImportAction.Update)
             {
                 //require key field
                 if (useExternalIdField)
@@ -251,7 +251,7 @@ namespace lorledex.Workers.Import
             }
             // This uses only the parent dataset name, not UseParentDataset, and a null action also
             // reaches it.
-            if (typeOfImport != ImportAction.Create &&
+            if (typeOfImport != ImportAction.New &&
                 typeOfImport != ImportAction.Replace &&
                 !string.IsNullOrEmpty(parentDataset))
             {

@@ -8,7 +8,6 @@ using lorledex.inout;
 using lorledex.inout.Interfaces;
 using lorledex.inout.NewtonsoftJson;
 using lorledex.interfaces;
-using lorledex.interfaces.Helpers;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
@@ -24,7 +23,7 @@ namespace lorledex.Workers.Import
         /// The _file type of the data to import. This must be an
         /// element in the ImportExportFileType enumerator.
         /// </summary>
-        private const ImportExportFileType _fileType = ImportExportFileType.kml;
+        private const ImportExportFileType _fileType = ImportExportFileType.Kml;
 
         /// <summary>
         /// Set by each Run from the result of LoadFile.
@@ -222,7 +221,7 @@ namespace lorledex.Workers.Import
             // Dataset and LogFolder are assumed to be set; the path depends on the dataset, the
             // log folder and the optional log file name.
             string destLogFilePath = FileHelper.GetFullImportLogFilePath(
-                ImportExportFileType.kml,
+                ImportExportFileType.Kml,
                 _options.Dataset!,
                 _settings.LogFolder!,
                 _options.LogFileName);
@@ -351,7 +350,7 @@ namespace lorledex.Workers.Import
                         importResult = new()
                         {
                             Success = fileResult.Success,
-                            Message = fileResult.Message != null ? fileResult.Error!.Message : "",
+                            Message = fileResult.Message != null ? fileResult.Message : "",
                             ImportedFeatureCollection = fileResult.FeatureCollection,
                             ImportedFeatureType = fc,
                             ProfileJson = null,
@@ -411,7 +410,7 @@ namespace lorledex.Workers.Import
                         importResult = new()
                         {
                             Success = conversionResult.Success,
-                            Message = (conversionResult.Message != null) ? conversionResult.Error!.Message : "",
+                            Message = (conversionResult.Message != null) ? conversionResult.Message : "",
                             FeatureCollectionJsonFile = _importWorker.WorkingFeatureCollectionPath
                         };
                     }

@@ -7,7 +7,7 @@ using lorledex.inout.Interfaces;
 using lorledex.inout.NewtonsoftJson;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using static lorledex.entities.Enums;
+using lorledex.entities.Enums;
 
 namespace lorledex.Workers.Import;
 
@@ -26,7 +26,7 @@ public class TabImporter(
     /// LoadFile reads the extension used in messages from this value's FileExtensionAttribute.
     /// SaveLogFile builds the log file path from it.
     /// </summary>
-    private const ImportExportFileType _fileType = ImportExportFileType.Tab;
+    private const ImportExportFileType _fileType = ImportExportFileType.MapInfoTab;
 
     #region declarations
 
@@ -228,7 +228,7 @@ public class TabImporter(
                     importResult = new ImportResult
                     {
                         Success = information.Success,
-                        Message = information.Message is null ? "" : information.Error!.Message,
+                        Message = information.Message is null ? "" : information.Message,
                         ImportedFeatureCollection = information.FeatureCollection,
                         ImportedFeatureType = featureType,
                         ProfileJson = null,
@@ -271,7 +271,7 @@ public class TabImporter(
             {
                 lorledex.entities.Base.ProcessResult processResult = result.Result;
                 if (processResult.Success)
-                    importResult = new ImportResult { Success = processResult.Success, Message = processResult.Message is null ? "" : processResult.Error!.Message, FeatureCollectionJsonFile = _importWorker.WorkingFeatureCollectionPath };
+                    importResult = new ImportResult { Success = processResult.Success, Message = processResult.Message is null ? "" : processResult.Message, FeatureCollectionJsonFile = _importWorker.WorkingFeatureCollectionPath };
                 else
                     importResult = new ImportResult() { Success = false, Message = processResult.Error is null ? "No message" : processResult.Error.Message };
             }
