@@ -409,7 +409,9 @@ public class AttachmentDownloadWorker : IAttachmentDownloadWorker
                             g.DrawImage(overlayBitmap, 0, 0);
                         }
 
-                        ExifWorker.AddImageMetaData(metadata, joinedBitmap);
+                        // libgdiplus sets no properties on an in-memory bitmap ("Property is not
+                        // supported"); the composite is then saved without the metadata.
+                        try { ExifWorker.AddImageMetaData(metadata, joinedBitmap); } catch (ArgumentException) { }
 
                         joinedBitmap.Save(fileName, formatForFileName(fileName));
                     }

@@ -127,13 +127,13 @@ namespace lorledex.inout
         public async Task<List<ICatalogueItem>> GetDatasetsByIdOrAlias(LorledexEnvironment env, IEnumerable<string> datasets)
         {
             var all = await GetDatasets(env.Id);
-            return datasets.Select(name => all.FirstOrDefault(ds => ds.Id == name || ds.Alias == name)).Where(ds => ds != null).ToList<ICatalogueItem>();
+            return datasets.Select(name => all.FirstOrDefault(ds => ds.Id == name || ds.Alias == name) ?? throw new Exception($"dataset '{name}' does not exist")).ToList<ICatalogueItem>();
         }
 
         public async Task<List<ICatalogueItem>> GetProjectsByIdOrAlias(LorledexEnvironment env, IEnumerable<string> projects)
         {
             var all = await _projectDataService.GetProjects(default, env.Id);
-            return projects.Select(name => all.FirstOrDefault(p => p.Id == name || p.Alias == name)).Where(p => p != null).Select(p => new KProject(p)).ToList<ICatalogueItem>();
+            return projects.Select(name => all.FirstOrDefault(p => p.Id == name || p.Alias == name) ?? throw new Exception($"project '{name}' does not exist")).Select(p => new KProject(p)).ToList<ICatalogueItem>();
         }
 
         public async Task<Result> GetRecordCount(string envId, string featureTypeId)

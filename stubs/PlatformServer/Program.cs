@@ -87,8 +87,13 @@ void SaveDatasetDefinition(Env e, JsonNode definition)
     Store.Fill(e.Queries, definition["queries"], Store.QueryId);
 }
 
-// A ProjectDefinitionWrapper: {"project": Project}.
-JsonObject ProjectDefinition(Env e, JsonObject project) => new JsonObject { ["project"] = project.DeepClone() };
+// A ProjectDefinitionWrapper: {"project": Project, "datasets": [the layers' dataset definitions]}.
+JsonObject ProjectDefinition(Env e, JsonObject project) => new JsonObject
+{
+    ["project"] = project.DeepClone(),
+    ["datasets"] = new JsonArray(project["map"]?["layers"]?.AsArray().Select(l => (string)l["layer_source"]?["feature_type_id"])
+        .Where(ft => ft != null && e.FeatureTypes.ContainsKey(ft)).Distinct().Select(ft => (JsonNode)DatasetDefinition(e, ft)).ToArray() ?? [])
+};
 
 void SaveProjectDefinition(Env e, JsonNode definition)
 {

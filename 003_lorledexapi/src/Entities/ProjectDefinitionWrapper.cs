@@ -9,5 +9,11 @@ namespace lorledex.api.Entities
     {
         [JsonPropertyName("project")]
         public Project Project { get; set; }
+
+        /// <summary>
+        /// The definitions of the project's datasets, with their lists and queries.
+        /// </summary>
+        [JsonPropertyName("datasets")]
+        public IEnumerable<DatasetDefinitionWrapper> Datasets { get; set; }
     }
 }

@@ -125,7 +125,7 @@ public class ShapeFileWorker : Interfaces.IShapeFileWorker
                 await AppPathWorker.PrepareForExport(lineDestShapeFile);
             }
 
-            if (allowedGeometryTypes is null || (allowedGeometryTypes is not null && allowedGeometryTypes.Contains("region")))
+            if (allowedGeometryTypes is null || (allowedGeometryTypes is not null && allowedGeometryTypes.Contains("polygon")))
             {
                 await AppPathWorker.PrepareForExport(polygonDestShapeFile);
             }
@@ -206,7 +206,7 @@ public class ShapeFileWorker : Interfaces.IShapeFileWorker
                 payload.Message += "\nLine features saved to " + lineDestShapeFile;
             }
 
-            if (allowedGeometryTypes is null || (allowedGeometryTypes is not null && allowedGeometryTypes.Contains("region")))
+            if (allowedGeometryTypes is null || (allowedGeometryTypes is not null && allowedGeometryTypes.Contains("polygon")))
             {
                 var resultPolygon = ProcessWorker.ExecuteProcess(AppPaths.OGR2OGRExe, processArgsPolygons);
                 await Task.WhenAll(resultPolygon);

@@ -1285,15 +1285,14 @@ namespace lorledex.inout.NewtonsoftJson
                         int intVal;
                         long lngVal;
                         // The value is tried as an int first, then as a long, and anything else
-                        // falls back to a string. A non-string value goes through "as string" as
-                        // null, fails both parses, and becomes its string form.
-                        if (int.TryParse(val as string, out intVal))
+                        // falls back to a string.
+                        if (int.TryParse(Convert.ToString(val), out intVal))
                         {
                             converted = intVal;
                         }
                         else
                         {
-                            if (long.TryParse(val as string, out lngVal))
+                            if (long.TryParse(Convert.ToString(val), out lngVal))
                             {
                                 converted = lngVal;
                             }

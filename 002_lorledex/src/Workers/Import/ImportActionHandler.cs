@@ -448,7 +448,7 @@ namespace lorledex.Workers.Import
 
         private async Task CheckListValues()
         {
-            var taskCheckListValues = _importWorker.ValidateListValues(EnvironmentId, _updateFields.ToArray(), _payload.FeatureCollectionJsonFile);
+            var taskCheckListValues = _importWorker.ValidateListValues(EnvironmentId, _updateFields?.ToArray() ?? [], _payload.FeatureCollectionJsonFile);
             await taskCheckListValues;
             // Each key is a field name, and each value lists the incoming values that are missing
             // from that field's list. An empty dictionary logs nothing.

@@ -373,7 +373,7 @@ namespace lorledex.Workers.Import
             KField[] mergeFields,
             string featureCollectionJsonFile)
         {
-            // Keyed by field id. A field appears only if some feature had an invalid or missing
+            // Keyed by field name. A field appears only if some feature had an invalid or missing
             // value, so an empty dictionary means every list value was found.
             Dictionary<string, List<string>> invalidListItems = new Dictionary<string, List<string>>();
             List<KField> listFields = new List<KField>();
@@ -389,8 +389,9 @@ namespace lorledex.Workers.Import
             {
                 // One list fetch per list field, all made before the file is read.
                 var l = await this._listDataService.GetList(envId, listField.ListId);
-                // Two merge fields with the same id would make Add throw.
-                listDTOs.Add(listField.Id, l);
+                // Keyed by export name, the name of the file's column. Two merge fields with the
+                // same name would make Add throw.
+                listDTOs.Add(listField.ExportName, l);
             }
 
             using (GeoJSONFeatureTransformer reader = new GeoJSONFeatureTransformer(featureCollectionJsonFile))

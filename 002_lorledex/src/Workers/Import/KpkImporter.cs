@@ -107,8 +107,11 @@ public class KpkImporter : IImporter
         _logger.LogInformation($"Loading KPK file '{FilePath}'");
         var payload = await _kpkFileWorker.Load(FilePath, new Progress<string>(message => _logger.LogInformation(message)));
 
-        // 2. Save the definitions
-        foreach (var datasetDefinition in payload.Definitions.DatasetDefinitions ?? Enumerable.Empty<DatasetDefinitionWrapper>())
+        // 2. Save the definitions: the datasets (a project's own among them) before the projects
+        var projectDefinitions = payload.Definitions.ProjectDefinitions ?? Enumerable.Empty<ProjectDefinitionWrapper>();
+        var datasetDefinitions = (payload.Definitions.DatasetDefinitions ?? Enumerable.Empty<DatasetDefinitionWrapper>())
+            .Concat(projectDefinitions.SelectMany(project => project.Datasets ?? Enumerable.Empty<DatasetDefinitionWrapper>()));
+        foreach (var datasetDefinition in datasetDefinitions)
         {
             _logger.LogInformation($"Saving dataset definition '{datasetDefinition.FeatureType.FeatureType.Alias}'");
             var result = await _featureCollectionDataService.SaveDatasetDefinition(EnvironmentId, datasetDefinition);
@@ -117,7 +120,7 @@ public class KpkImporter : IImporter
                 throw new Exception($"Failed to save dataset definition '{datasetDefinition.FeatureType.FeatureType.Alias}'. {result.Message}");
             }
         }
-        foreach (var projectDefinition in payload.Definitions.ProjectDefinitions ?? Enumerable.Empty<ProjectDefinitionWrapper>())
+        foreach (var projectDefinition in projectDefinitions)
         {
             _logger.LogInformation($"Saving project definition '{projectDefinition.Project.Alias}'");
             var result = await _projectDataService.SaveProjectDefinition(EnvironmentId, projectDefinition);
