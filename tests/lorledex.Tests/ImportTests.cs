@@ -23,20 +23,25 @@ public class ImportTests(PlatformServerFixture server) : IDisposable
     /// <summary>
     /// Writes name.geojson with one point per row and, with a driver, turns it into name.ext.
     /// </summary>
-    private string Input(string name, string driver, string ext, (string Name, double Height, int Age, string Planted)[] rows, string extraProperty = "")
+    private string Input(string name, string driver, string ext, (string Name, double Height, int Age, string Planted)[] rows, params string[] extraProperties)
     {
-        var features = rows.Select((r, i) => $$"""
-            {"type":"Feature","geometry":{"type":"Point","coordinates":[{{151.2 + i / 100.0}},-33.87]},
-             "properties":{"name":"{{r.Name}}","height":{{r.Height}},"age":{{r.Age}},"planted":"{{r.Planted}}"{{extraProperty}}}}
-            """);
-        var geojson = Path.Combine(_folder, name + ".geojson");
-        File.WriteAllText(geojson, $$"""{"type":"FeatureCollection","features":[{{string.Join(",", features)}}]}""");
+        var geojson = GeoJson(name, rows.Select((r, i) => $$$"""
+            {"type":"Feature","geometry":{"type":"Point","coordinates":[{{{(151.2 + i / 100.0).ToString(CultureInfo.InvariantCulture)}}},-33.87]},
+             "properties":{"name":"{{{r.Name}}}","height":{{{r.Height.ToString(CultureInfo.InvariantCulture)}}},"age":{{{r.Age}}},"planted":"{{{r.Planted}}}"{{{extraProperties.ElementAtOrDefault(i)}}}}}
+            """).ToArray());
         if (driver == null)
         {
             return geojson;
         }
         var file = Path.Combine(_folder, name + "." + ext);
-        Tool("ogr2ogr", "-f", driver, file, geojson, "-lco", driver == "CSV" ? "GEOMETRY=AS_XY" : "ENCODING=UTF-8");
+        Tool("ogr2ogr", ["-f", driver, file, geojson, .. driver == "CSV" ? new[] { "-lco", "GEOMETRY=AS_XY" } : []]);
+        return file;
+    }
+
+    private string GeoJson(string name, params string[] features)
+    {
+        var file = Path.Combine(_folder, name + ".geojson");
+        File.WriteAllText(file, $$"""{"type":"FeatureCollection","features":[{{string.Join(",", features)}}]}""");
         return file;
     }
 
@@ -52,7 +57,7 @@ public class ImportTests(PlatformServerFixture server) : IDisposable
 
     private (int ExitCode, string Output) Run(params string[] args)
     {
-        var run = Lorledex.Run(server.Host, ["-k", "key1", "-e", "env1", .. args]);
+        var run = Lorledex.Run(server.Host, [args[0], "-k", "key1", "-e", "env1", .. args[1..]]);
         return (run.ExitCode, run.StdOut + run.StdErr);
     }
 
@@ -121,7 +126,7 @@ public class ImportTests(PlatformServerFixture server) : IDisposable
             return Results(log);
         }
 
-        Import("new", Oak_Elm_Ash);
+        Import("new", Oak_Elm_Ash, "--checklistvalues");
         Assert.Equal(["updated", "created"], Import("append_update", [("Oak", 20, 41, "2020-03-02"), ("Pine", 3, 1, "2022-01-01")], "--uif", "name"));
         Assert.Equal(Rows([("Oak", 20, 41, "2020-03-02"), ("Elm", 8, 12, "2021-07-15"), ("Ash", 5.25, 7, "2019-11-30"), ("Pine", 3, 1, "2022-01-01")]), Rows(dataset));
 
@@ -132,7 +137,10 @@ public class ImportTests(PlatformServerFixture server) : IDisposable
         Assert.Equal(["updated", "updated", "updated"], Import("update_nominated", Oak_Elm_Ash, "--uif", "name", "--fields", "height"));
         Assert.Equal(Rows([("Oak", 12.5, 42, "2020-03-03"), ("Elm", 8, 12, "2021-07-15"), ("Ash", 5.25, 7, "2019-11-30"), ("Pine", 3, 1, "2022-01-01")]), Rows(dataset));
 
-        Assert.Equal(["created"], Import("append", [("Birch", 1, 1, "2023-01-01")]));
+        // GDAL warns of the out-of-range integer in a column the dataset lacks; a warning fails nothing.
+        var birch = Input("append", null, null, [("Birch", 1, 1, "2023-01-01")], ""","big":99999999999999999999999""");
+        Assert.Equal(0, Run("geojsonimport", "-f", birch, "-d", dataset, "--action", "append").ExitCode);
+        Assert.Equal(["created"], Results(log));
         Assert.Equal(5, Records(dataset).Length);
 
         Assert.Equal(["created", "created", "created"], Import("replace", Oak_Elm_Ash));
@@ -145,7 +153,7 @@ public class ImportTests(PlatformServerFixture server) : IDisposable
         var logs = Directory.CreateDirectory(Path.Combine(_folder, "logs")).FullName;
         Assert.Equal(0, Run("geojsonimport", "-f", nests, "-d", child, "--action", "new", "--excludelogfile").ExitCode);
         Assert.Equal(0, Run("geojsonimport", "-f", nests, "-d", child, "--action", "append", "--parentlink", dataset, "--logfolder", logs, "--logfilename", "nests").ExitCode);
-        Assert.Equal([null, oak], Records(child).Select(r => (string)r["parent_id"]).Order());
+        Assert.Equal(new[] { null, oak }, Records(child).Select(r => (string)r["parent_id"]).Order());
         Assert.Equal(["created"], Results(Path.Combine(logs, "nests.geojson")));
         Assert.False(File.Exists(Path.Combine(_folder, $"{child}_import_log.geojson")));
     }
@@ -154,8 +162,7 @@ public class ImportTests(PlatformServerFixture server) : IDisposable
     public void ChecksStopTheImportWithTheirMessageAndExitCodeOne()
     {
         var file = Input("trees", null, null, Oak_Elm_Ash);
-        var colours = Input("colours", "CSV", "csv", [("Red", 1, 1, "2020-01-01")]).Replace("colours.csv", "colours.geojson");
-        File.WriteAllText(colours, """{"type":"FeatureCollection","features":[{"type":"Feature","geometry":{"type":"Point","coordinates":[1,2]},"properties":{"colour":"red"}}]}""");
+        var colours = GeoJson("colours", """{"type":"Feature","geometry":{"type":"Point","coordinates":[1,2]},"properties":{"colour":"red"}}""");
         var cases = new (string[] Args, string Message)[]
         {
             (["geojsonimport", "-f", file, "-d", "Trees", "--action", "new"], "import action is 'new' but dataset 'Trees' already exists. Use --action=replace to replace all the records in an existing dataset"),
@@ -178,8 +185,8 @@ public class ImportTests(PlatformServerFixture server) : IDisposable
     [Fact]
     public void ListValuesNotInTheFieldsListAreReported()
     {
-        var file = Input("species", null, null, [("Nobody", 1, 1, "2020-01-01"), ("Nobody else", 1, 1, "2020-01-01")], ""","species":"Fig" """);
-        File.WriteAllText(file, File.ReadAllText(file).Replace("\"Fig\" }", "\"Fig\"}").Replace("Nobody else\",\"height\":1,\"age\":1,\"planted\":\"2020-01-01\",\"species\":\"Fig\"", "Nobody else\",\"height\":1,\"age\":1,\"planted\":\"2020-01-01\",\"species\":\"Oak\""));
+        // No name matches a record, so Trees stays as it is.
+        var file = Input("species", null, null, [("Nobody", 1, 1, "2020-01-01"), ("Nobody else", 1, 1, "2020-01-01")], ""","species":"Fig" """, ""","species":"Oak" """);
 
         var (exitCode, output) = Run("geojsonimport", "-f", file, "-d", "Trees", "--action", "update_matching", "--uif", "name", "--checklistvalues", "--excludelogfile");
 
