@@ -3,20 +3,12 @@ using System.Text.Json.Serialization;
 namespace lorledex.api.Entities
 {
     /// <summary>
-    /// A pick list: the values a list field allows.
+    /// A list as the lists api sends it: a KList, whose item values are the values a list field
+    /// allows.
     /// </summary>
-    public class ListDTO
+    public class ListDTO : KList
     {
-        [JsonPropertyName("_id")]
-        public string Id { get; set; }
-
-        [JsonPropertyName("values")]
-        public List<string> Values { get; set; }
-
-        /// <summary>
-        /// The list items with their display aliases; exports read them for --listvalue display|both.
-        /// </summary>
-        [JsonPropertyName("items")]
-        public List<KListItem> Items { get; set; }
+        [JsonIgnore]
+        public List<string> Values => Fields?.Select(i => i.Value).ToList() ?? new List<string>();
     }
 }
