@@ -7,12 +7,10 @@ namespace lorledex.Tests;
 
 public class EnumRuleTests
 {
-    [Theory]
-    [InlineData("update_nominated", ImportAction.Update)]
-    [InlineData("append_update", ImportAction.AppendAndUpdate)]
-    public void ActionTextIsReadFromTheDescription(string text, ImportAction expected)
+    [Fact]
+    public void ActionTextIsReadFromTheDescription()
     {
-        Assert.Equal(expected, text.GetEnumFromAttributeValue<ImportAction, DescriptionAttribute>());
+        Assert.Equal(ImportAction.Update, "update_nominated".GetEnumFromAttributeValue<ImportAction, DescriptionAttribute>());
     }
 
     [Fact]

@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.Diagnostics;
 
 namespace lorledex.Tests;
 
@@ -33,18 +32,7 @@ public class ExportTests(PlatformServerFixture server) : IDisposable
 
     private string[] Csv(params string[] options) => CsvOf("Trees", options);
 
-    private static string OgrInfo(string file)
-    {
-        var start = new ProcessStartInfo("ogrinfo") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in new[] { "-ro", "-al", "-q", file })
-        {
-            start.ArgumentList.Add(arg);
-        }
-        using var process = Process.Start(start)!;
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return output;
-    }
+    private static string OgrInfo(string file) => Lorledex.Tool("ogrinfo", "-ro", "-al", "-q", file);
 
     private static int Count(string text, string part) => text.Split(part).Length - 1;
 

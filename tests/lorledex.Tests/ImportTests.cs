@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -34,7 +33,7 @@ public class ImportTests(PlatformServerFixture server) : IDisposable
             return geojson;
         }
         var file = Path.Combine(_folder, name + "." + ext);
-        Tool("ogr2ogr", ["-f", driver, file, geojson, .. driver == "CSV" ? new[] { "-lco", "GEOMETRY=AS_XY" } : []]);
+        Lorledex.Tool("ogr2ogr", ["-f", driver, file, geojson, .. driver == "CSV" ? new[] { "-lco", "GEOMETRY=AS_XY" } : []]);
         return file;
     }
 
@@ -43,16 +42,6 @@ public class ImportTests(PlatformServerFixture server) : IDisposable
         var file = Path.Combine(_folder, name + ".geojson");
         File.WriteAllText(file, $$"""{"type":"FeatureCollection","features":[{{string.Join(",", features)}}]}""");
         return file;
-    }
-
-    private static string Tool(string name, params string[] args)
-    {
-        var start = new ProcessStartInfo(name) { RedirectStandardOutput = true, RedirectStandardError = true };
-        args.ToList().ForEach(start.ArgumentList.Add);
-        using var process = Process.Start(start)!;
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return output;
     }
 
     private (int ExitCode, string Output) Run(params string[] args)
@@ -91,7 +80,7 @@ public class ImportTests(PlatformServerFixture server) : IDisposable
     /// <summary>
     /// The _result of each row of an import action log file, in row order.
     /// </summary>
-    private static string[] Results(string log) => Tool("ogrinfo", "-ro", "-al", "-q", log).Split('\n')
+    private static string[] Results(string log) => Lorledex.Tool("ogrinfo", "-ro", "-al", "-q", log).Split('\n')
         .Where(l => l.Trim().StartsWith("_result (String) =")).Select(l => l.Split('=')[1].Trim()).ToArray();
 
     [Theory]
@@ -200,7 +189,7 @@ public class ImportTests(PlatformServerFixture server) : IDisposable
     public void WithoutLayerNameSeveralLayersAreListedAndNothingImported()
     {
         var file = Input("first", "GPKG", "gpkg", Oak_Elm_Ash);
-        Tool("ogr2ogr", "-update", "-nln", "second", file, Input("second", null, null, [("Pine", 3, 1, "2022-01-01")]));
+        Lorledex.Tool("ogr2ogr", "-update", "-nln", "second", file, Input("second", null, null, [("Pine", 3, 1, "2022-01-01")]));
         var dataset = NewName("layers");
 
         var (exitCode, output) = Run("gpkgimport", "-f", file, "-d", dataset, "--action", "new");

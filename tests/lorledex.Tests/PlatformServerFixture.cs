@@ -109,6 +109,19 @@ public static class Lorledex
         return Process.Start(info);
     }
 
+    /// <summary>
+    /// Runs a tool such as ogrinfo or ogr2ogr and returns what it printed.
+    /// </summary>
+    public static string Tool(string name, params string[] args)
+    {
+        var start = new ProcessStartInfo(name) { RedirectStandardOutput = true, RedirectStandardError = true };
+        args.ToList().ForEach(start.ArgumentList.Add);
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return output;
+    }
+
     private static string FindRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using lorledex.CommandLineHelper;
 
 namespace lorledex.Tests;
@@ -10,19 +9,8 @@ public class ProgramTests
 {
     private static (int ExitCode, string Output) Run(params string[] args)
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "lorledex.sln")))
-        {
-            root = Path.GetDirectoryName(root)!;
-        }
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(root, "002_lorledex", "bin", "Debug", "net10.0", "lorledex.dll"));
-        args.ToList().ForEach(start.ArgumentList.Add);
-        using var process = Process.Start(start)!;
-        var error = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return (process.ExitCode, output + error.Result);
+        var result = Lorledex.Run(null, args);
+        return (result.ExitCode, result.StdOut + result.StdErr);
     }
 
     [Fact]
