@@ -1,6 +1,6 @@
 // A stand-in for the platform's server, for running and testing lorledex here: it serves the
-// endpoints that lorledex's jobs call (../../shared/API.md), keeps everything in memory, and is
-// filled at start from seed.json beside it. Start it with
+// endpoints that lorledex's jobs call, keeps everything in memory, and is filled at start from
+// seed.json beside it. Start it with
 //   dotnet run --project stubs/PlatformServer -- --urls http://127.0.0.1:5080
 // and point lorledex at it with the environment variable LorledexHost=127.0.0.1:5080.
 using System.Text.Json.Nodes;

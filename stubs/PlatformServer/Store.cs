@@ -129,13 +129,13 @@ namespace PlatformServer
                         break;
                     case "create_update":
                     case "append_update":
-                        resultId = Put(env, data, matchId ?? Guid.NewGuid().ToString(), feature["geometry"], props, incoming, parentFt, false);
+                        resultId = Put(env, data, matchId ?? Guid.NewGuid().ToString(), feature["geometry"], matchId == null ? props : Merge(data.Records[matchId], props), incoming, parentFt, false);
                         result = matchId == null ? "created" : "updated";
                         break;
                     case "update":
                         if (matchId != null)
                         {
-                            resultId = Put(env, data, matchId, feature["geometry"], props, incoming, parentFt, false);
+                            resultId = Put(env, data, matchId, feature["geometry"], Merge(data.Records[matchId], props), incoming, parentFt, false);
                         }
                         result = matchId == null ? "skipped" : "updated";
                         break;
@@ -155,12 +155,7 @@ namespace PlatformServer
                         }
                         else
                         {
-                            var merged = (JsonObject)Props(data.Records[matchId]).DeepClone();
-                            foreach (var (name, value) in props)
-                            {
-                                merged[name] = value?.DeepClone();
-                            }
-                            resultId = Put(env, data, matchId, feature["geometry"], merged, incoming, parentFt, false);
+                            resultId = Put(env, data, matchId, feature["geometry"], Merge(data.Records[matchId], props), incoming, parentFt, false);
                             result = "updated";
                         }
                         break;
@@ -203,6 +198,19 @@ namespace PlatformServer
         public static string QueryId(JsonNode wrapper) => (string)wrapper["details"]["_id"];
 
         public static JsonObject Props(JsonObject record) => record["feature"]["properties"].AsObject();
+
+        /// <summary>
+        /// The record's properties with the sent ones set over them: an update keeps what it isn't sent.
+        /// </summary>
+        static JsonObject Merge(JsonObject record, JsonObject props)
+        {
+            var merged = (JsonObject)Props(record).DeepClone();
+            foreach (var (name, value) in props)
+            {
+                merged[name] = value?.DeepClone();
+            }
+            return merged;
+        }
 
         /// <summary>
         /// Stores the record under id (created or replaced; a null geometry keeps the old one) and

@@ -115,12 +115,14 @@ public class ImportTests(PlatformServerFixture server) : IDisposable
             return Results(log);
         }
 
-        Import("new", Oak_Elm_Ash, "--checklistvalues");
+        Assert.Equal(0, Run("geojsonimport", "-f", Input("new", null, null, Oak_Elm_Ash, ""","note":"kept" """), "-d", dataset, "--action", "new", "--checklistvalues").ExitCode);
         Assert.Equal(["updated", "created"], Import("append_update", [("Oak", 20, 41, "2020-03-02"), ("Pine", 3, 1, "2022-01-01")], "--uif", "name"));
         Assert.Equal(Rows([("Oak", 20, 41, "2020-03-02"), ("Elm", 8, 12, "2021-07-15"), ("Ash", 5.25, 7, "2019-11-30"), ("Pine", 3, 1, "2022-01-01")]), Rows(dataset));
 
         Assert.Equal(["updated", "skipped"], Import("update_matching", [("Oak", 30, 42, "2020-03-03"), ("Birch", 1, 1, "2023-01-01")], "--uif", "name"));
         Assert.Equal(Rows([("Oak", 30, 42, "2020-03-03"), ("Elm", 8, 12, "2021-07-15"), ("Ash", 5.25, 7, "2019-11-30"), ("Pine", 3, 1, "2022-01-01")]), Rows(dataset));
+        // A field that the files don't carry keeps its value.
+        Assert.Equal("kept", (string)Records(dataset).Single(r => (string)r["feature"]!["properties"]!["name"] == "Oak")["feature"]!["properties"]!["note"]);
 
         // Only the nominated field changes.
         Assert.Equal(["updated", "updated", "updated"], Import("update_nominated", Oak_Elm_Ash, "--uif", "name", "--fields", "height"));
