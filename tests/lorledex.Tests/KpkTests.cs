@@ -53,6 +53,28 @@ public class KpkTests(PlatformServerFixture server) : IDisposable
     }
 
     [Fact]
+    public void ImportBringsADatasetThatCopiesValuesFromTheImportedOneInLine()
+    {
+        var package = Path.Combine(_folder, "trees.kpk");
+        Assert.Equal(0, Lorledex.Run(server.Host, "kpkexport", "-k", "key1", "-e", "env1", "-f", package, "-d", "Trees", "-i").ExitCode);
+        var copies = Guid.NewGuid().ToString();
+        using (var client = new HttpClient())
+        {
+            client.DefaultRequestHeaders.Add("x-api-key", "key2");
+            var definition = $$"""
+                {"_id":"{{copies}}","alias":"Copies","fields":[{"id":"f_copy","field_name":"copy","data_type":"text","input_type":"text",
+                 "input_options":{"autovalue_options":{"feature_type_id":"{{Trees}}","field_id":"f_height"} } }]}
+                """;
+            client.PostAsync($"http://{server.Host}/api/feature-types/env2/feature-types", new StringContent(definition)).Result.EnsureSuccessStatusCode();
+        }
+
+        Assert.Equal(0, Lorledex.Run(server.Host, "kpkimport", "-k", "key2", "-e", "env2", "-f", package).ExitCode);
+
+        var copy = Get("key2", "/api/feature-types/env2/feature-types").AsArray().Single(f => (string)f!["feature_type_id"] == copies)!["details"]!["fields"]![0]!;
+        Assert.Equal("number", (string)copy["data_type"]);
+    }
+
+    [Fact]
     public void ProjectPackageHoldsTheProjectAndItsDatasetsAndUnknownNamesFail()
     {
         var package = Path.Combine(_folder, "project.kpk");

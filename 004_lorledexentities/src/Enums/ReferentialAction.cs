@@ -9,7 +9,6 @@ namespace lorledex.entities.Enums
         CascadeDelete,
         Restrict,
         NoAction,
-        SetDefault,
-        Cascade
+        SetDefault
     }
 }

@@ -916,8 +916,8 @@ namespace lorledex.Workers.Import
                 for (int i = 0; i < this._integrityRules.Count; i++)
                 {
                     IReferentialIntegrity rule = _integrityRules[i];
-                    // Rules whose action is not Cascade are skipped entirely.
-                    if (rule.Action == ReferentialAction.Cascade)
+                    // Only the update rules run: the form is updated, not deleted.
+                    if (rule.Action == ReferentialAction.CascadeUpdate)
                     {
                         var relatedItemsResult = rule.GetRelatedItems(null, profileItem, envId);
                         await Task.WhenAll(relatedItemsResult);
