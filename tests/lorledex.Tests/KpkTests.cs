@@ -1,5 +1,13 @@
 using System.IO.Compression;
+using System.Reflection;
 using System.Text.Json.Nodes;
+using lorledex.api.Entities;
+using lorledex.api.Repositories;
+using lorledex.entities.Base;
+using lorledex.entities.Enums;
+using lorledex.inout.Interfaces;
+using lorledex.Workers.Import;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace lorledex.Tests;
 
@@ -90,5 +98,40 @@ public class KpkTests(PlatformServerFixture server) : IDisposable
             Assert.Equal(1, run.ExitCode);
             Assert.Contains(message, run.StdOut + run.StdErr);
         }
+    }
+
+    [Fact]
+    public async Task AFailedCascadeStopsTheImportBeforeTheRecords()
+    {
+        var trees = new FeatureType { Id = Trees, Alias = "Trees", Fields = [new Field { Id = "f_height", DataType = "number" }] };
+        var copies = new FeatureType { Id = "copies", Alias = "Copies", Fields = [new Field { Id = "f_copy", DataType = "text",
+            InputOptions = new FieldInputOptions { AutovalueOptions = new AutovalueOptions { FeatureTypeId = Trees, FieldId = "f_height" } } }] };
+        var replicated = false;
+        var data = Fake<IFeatureCollectionDataService>.With((m, a) => m.Name == "UpdateFeatureType"
+            ? Task.FromResult(new SaveResult { Success = a![1] == trees, Message = "Copies not saved" })
+            : Task.FromResult(new SaveResult { Success = replicated = true }));
+        var profiles = Fake<IProfileDataService>.With((m, a) => Task.FromResult(new List<FeatureType> { copies }));
+        var queries = Fake<IQueryDataService>.With((m, a) => Task.FromResult<List<Query>?>([]));
+        var worker = new ImportWorker(NullLogger<ImportWorker>.Instance, data, queries, profiles, null!, new(profiles, null!), new(profiles, queries), new(profiles, data), new(profiles, data));
+
+        var result = await worker.Import("env2", new KDataset(trees, "records.json"), ImportExportFileType.Kpk, ImportType.EnvironmentImport, ImportFlags.None);
+
+        Assert.False(result.Success);
+        Assert.Contains("Copies not saved", result.Message);
+        Assert.False(replicated);
+    }
+
+    public class Fake<T> : DispatchProxy
+    {
+        private Func<MethodInfo, object?[]?, object?> _on = null!;
+
+        public static T With(Func<MethodInfo, object?[]?, object?> on)
+        {
+            var fake = Create<T, Fake<T>>();
+            ((Fake<T>)(object)fake!)._on = on;
+            return fake;
+        }
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) => _on(method!, args);
     }
 }

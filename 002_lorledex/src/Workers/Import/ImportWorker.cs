@@ -307,8 +307,12 @@ namespace lorledex.Workers.Import
             {
                 SaveResult response = null;
                 // Related items and the feature type are updated before records are replicated. A
-                // faulted step throws and stops the import.
-                await UpdateForm(envId, profileItem);
+                // faulted step throws and an unsuccessful one is returned, so either stops the import.
+                SaveResult formResult = await UpdateForm(envId, profileItem);
+                if (!formResult.Success)
+                {
+                    return formResult;
+                }
 
                 string jsonFileName = profileItem.FeatureCollectionJson;
                 FeatureType associateFeatureType = profileItem.GetAssociatedObject();
