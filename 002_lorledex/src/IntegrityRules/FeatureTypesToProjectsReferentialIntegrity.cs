@@ -18,7 +18,7 @@ public class FeatureTypesToProjectsReferentialIntegrity : IReferentialIntegrity
         _profileDataService = profileDataService;
     }
 
-    public CatalogueType Type => CatalogueType.Layer;
+    public CatalogueType Type => CatalogueType.Dataset;
     public ReferentialAction Action => ReferentialAction.CascadeDelete;
     public List<string> CatalogueSubTypes => new List<string>();
     
