@@ -48,7 +48,7 @@ internal class Program
         {
             options.IncludeScopes = true;
             options.SingleLine = true;
-            options.TimestampFormat = "hh:mm:ss ";
+            options.TimestampFormat = "HH:mm:ss ";
         }));
 
         _logger = loggerFactory.CreateLogger<Program>();
@@ -126,6 +126,12 @@ internal class Program
                 // Every verb except OptionsFileCommandLineOptions is expected to derive from
                 // BaseCommandLineOptions. For that verb this is null.
                 var options = parserResult.Value as BaseCommandLineOptions;
+                if (options == null)
+                {
+                    DisplayHelp(parserResult, null);
+                    _logger.LogCritical($"Option --optionsfile {(preParserResult.Value as OptionsFileCommandLineOptions).OptionsFile} specified. The file names the options verb again.");
+                    return 1;
+                }
 
                 if (options.Beta)
                 {
@@ -240,7 +246,7 @@ internal class Program
                                 {
                                     options.IncludeScopes = true;
                                     options.SingleLine = true;
-                                    options.TimestampFormat = "hh:mm:ss ";
+                                    options.TimestampFormat = "HH:mm:ss ";
                                 }))
                                 .ConfigureServices((c, services) =>
                                 {
@@ -373,8 +379,8 @@ internal class Program
                     var returnValue = 0;
                     try
                     {
-                        // A null environment skips the transfer and still returns 0, so the exit
-                        // code doesn't show that the environment was not found.
+                        // ValidateEnvironment throws for an environment it cannot find, so the
+                        // catch below returns 1.
                         var env = await api.ValidateEnvironment(envId);
                         if (env is not null)
                         {
@@ -461,9 +467,7 @@ internal class Program
         await importer.Run(env);
 
         watch.Stop();
-        // Minutes is the minutes part only, not the total. A run of 1 h 5 min 3 s prints "5
-        // minutes and 3 seconds".
-        _logger.LogInformation($"* Completed in {watch.Elapsed.Minutes} minutes and {watch.Elapsed.Seconds} seconds *");
+        _logger.LogInformation($"* Completed in {(int)watch.Elapsed.TotalHours} hours, {watch.Elapsed.Minutes} minutes and {watch.Elapsed.Seconds} seconds *");
 
         return await Task.FromResult(0);
     }
@@ -479,7 +483,7 @@ internal class Program
         await exporter.Run(env);
 
         watch.Stop();
-        _logger.LogInformation($"* Completed in {watch.Elapsed.Minutes} minutes and {watch.Elapsed.Seconds} seconds *");
+        _logger.LogInformation($"* Completed in {(int)watch.Elapsed.TotalHours} hours, {watch.Elapsed.Minutes} minutes and {watch.Elapsed.Seconds} seconds *");
 
         return await Task.FromResult(0);
     }
