@@ -18,7 +18,7 @@ namespace lorledex.api.Helpers
             // The extension keeps its leading dot (for example ".pdf"), which is also the key name
             // under HKEY_CLASSES_ROOT. This uses the Windows registry. Returns null when there is
             // no extension, no key or no value.
-            RegistryKey contentTypeKey = Registry.ClassesRoot.OpenSubKey(ext);
+            using RegistryKey contentTypeKey = Registry.ClassesRoot.OpenSubKey(ext);
             if (contentTypeKey == null)
                 return null;
 

@@ -74,6 +74,7 @@ namespace lorledex.api.Repositories
                     // message.
                     result.Message = response.Result.ReasonPhrase;
                     result.Success = response.Result.IsSuccessStatusCode;
+                    response.Result.Dispose();
                 }
                 else if (response.Status == TaskStatus.Faulted)
                 {
