@@ -14,8 +14,8 @@ namespace lorledex.entities
         {
             if (reader.TokenType == JsonTokenType.Number)
             {
-                // GetInt32 throws for decimals or values outside the int range, so 1.5 fails here.
-                return reader.GetInt32().ToString();
+                // The number's own text is returned, so 1.5 gives "1.5" and 5000000000 gives "5000000000".
+                return Encoding.UTF8.GetString(reader.HasValueSequence ? System.Buffers.BuffersExtensions.ToArray(reader.ValueSequence) : reader.ValueSpan);
             }
 
             if (reader.TokenType == JsonTokenType.String)
