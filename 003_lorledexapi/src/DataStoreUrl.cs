@@ -828,9 +828,9 @@ namespace lorledex.api
         }
         public Uri? GetReverseGeocode(double longitude, double latitude)
         {
-            // string.Format uses the current culture, so under a culture whose decimal separator
-            // is a comma, 151.2 is written as "151,2". Longitude comes before latitude.
-            return new Uri(SearchUri, string.Format("reverse-geocode/{0}/{1}", longitude, latitude));
+            // The invariant culture writes 151.2 as "151.2" whatever the current culture.
+            // Longitude comes before latitude.
+            return new Uri(SearchUri, string.Format(System.Globalization.CultureInfo.InvariantCulture, "reverse-geocode/{0}/{1}", longitude, latitude));
         }
 
         public Uri? GetAutoUpdateFile(string salt)

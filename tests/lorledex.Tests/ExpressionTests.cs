@@ -1,4 +1,5 @@
 using lorledex.api.Entities;
+using System.Globalization;
 using System.Text.Json;
 
 namespace lorledex.Tests;
@@ -32,5 +33,29 @@ public class ExpressionTests
         Assert.Throws<ArgumentException>(() => expression.ToParsableString(fields));
         // Copies and JSON round trips keep each operand's own type.
         Assert.Equal(expression.ToString(), JsonSerializer.Deserialize<Expression>(JsonSerializer.Serialize(expression.copy()))!.ToString());
+    }
+
+    [Fact]
+    public void ExtractingAFlavourAgainCopiesEachRuleOnce()
+    {
+        var type = new FeatureType { Alias = "Trees", Fields = [new Field { Id = "f1", Constraints = new FieldConstraint() }],
+            Rules = [new FieldRule { FieldId = "f1", TargetId = "f2", ChangeProperty = "vis" }], Flavours = [] };
+        type.Flavours.Add(type.extractFlavour(type, "survey"));
+        Assert.Single(type.extractFlavour(type, "survey").Rules);
+    }
+
+    [Fact]
+    public void ReverseGeocodeWritesTheCoordinatesWithAPointUnderAnyCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.EndsWith("reverse-geocode/151.2/-33.8", new lorledex.api.DataStoreUrl().GetReverseGeocode(151.2, -33.8)!.AbsoluteUri);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }

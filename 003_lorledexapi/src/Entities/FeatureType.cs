@@ -292,6 +292,8 @@ namespace lorledex.api.Entities
             if (Flavours.Any(f => f.FlavourName.Equals(flavourName)))
             {
                 flavour = Flavours.First(f => f.FlavourName.Equals(flavourName));
+                // Its rules are built again below, as its fields are.
+                flavour.Rules = new List<FieldRule>();
             }
             else
             {
@@ -319,8 +321,8 @@ namespace lorledex.api.Entities
                 updatedFields.Add(fieldFlavour);
 
 
-                // Rules are appended, so calling this again on an existing flavour adds the
-                // visibility rules a second time.
+                // A reused flavour starts with no rules, so each call copies the visibility rules
+                // once.
                 if (flavour.Rules == null)
                 {
                     flavour.Rules = new List<FieldRule>();
