@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Text.Json.Nodes;
 
 namespace lorledex.Tests;
 
@@ -35,6 +36,37 @@ public class ExportTests(PlatformServerFixture server) : IDisposable
     private static string OgrInfo(string file) => Lorledex.Tool("ogrinfo", "-ro", "-al", "-q", file);
 
     private static int Count(string text, string part) => text.Split(part).Length - 1;
+
+    /// <summary>
+    /// Makes a dataset with the fields of Trees that holds the given GeoJSON features, and returns
+    /// its alias.
+    /// </summary>
+    private string Dataset(params string[] features)
+    {
+        using var client = new HttpClient { BaseAddress = new Uri($"http://{server.Host}/api/") };
+        client.DefaultRequestHeaders.Add("x-api-key", "key1");
+        var definition = JsonNode.Parse(client.GetStringAsync("feature-types/env1/feature-types").Result)!["payload"]!.AsArray()
+            .Single(f => (string)f!["details"]!["alias"] == "Trees")!["details"]!;
+        var id = Guid.NewGuid().ToString();
+        definition["_id"] = id;
+        definition["alias"] = "trees" + id[..8];
+        client.PostAsync("feature-types/env1/feature-types", new StringContent(definition.ToJsonString())).Result.EnsureSuccessStatusCode();
+        client.PostAsync($"features-write/env1/feature-types/{id}/replicate/create",
+            new StringContent($$"""{"type":"FeatureCollection","features":[{{string.Join(",", features)}}]}""")).Result.EnsureSuccessStatusCode();
+        return (string)definition["alias"];
+    }
+
+    [Fact]
+    public void WholeNumberCoordinatesAndGeometryCollectionsArePacked()
+    {
+        var dataset = Dataset(
+            """{"type":"Feature","geometry":{"type":"Point","coordinates":[151,-34]},"properties":{"f_name":"Whole"}}""",
+            """{"type":"Feature","geometry":{"type":"GeometryCollection","geometries":[{"type":"Point","coordinates":[151.5,-34.5]}]},"properties":{"f_name":"Pair"}}""");
+        var package = Path.Combine(_folder, "odd.kpk");
+
+        Assert.Equal(0, Run("kpkexport", package, "-d", dataset, "-i").ExitCode);
+        Assert.True(File.Exists(package));
+    }
 
     [Theory]
     [InlineData("csvexport", "csv")]

@@ -6,6 +6,45 @@ namespace lorledex.Tests;
 
 public class InoutRuleTests
 {
+    private static string Temp(string json)
+    {
+        var file = Path.Combine(Path.GetTempPath(), $"inout_{Guid.NewGuid()}.geojson");
+        File.WriteAllText(file, json);
+        return file;
+    }
+
+    [Fact]
+    public void TransformerGivesAFeatureWithoutPropertiesAnEmptyObjectAndKeepsATrailingBbox()
+    {
+        var input = Temp("""{"type":"FeatureCollection","features":[{"type":"Feature","geometry":null,"properties":null}],"bbox":[1,2,3,4]}""");
+        var output = Temp("");
+        using (var transformer = new GeoJSONFeatureTransformer(input, output))
+        {
+            Assert.True(transformer.Next());
+            Assert.Empty(transformer.CurrentFeature.PropertyNames);
+            Assert.False(transformer.Next());
+        }
+
+        Assert.Equal("[1,2,3,4]", JsonDocument.Parse(File.ReadAllText(output)).RootElement.GetProperty("bbox").GetRawText());
+        File.Delete(input);
+        File.Delete(output);
+    }
+
+    [Fact]
+    public void TransformerFindsNoFeaturesInASingleFeature()
+    {
+        var input = Temp("""{"type":"Feature","geometry":{"type":"Point","coordinates":[1.5,2.5]},"properties":{"name":"a"}}""");
+        var next = Task.Run(() =>
+        {
+            using var transformer = new GeoJSONFeatureTransformer(input);
+            return transformer.Next();
+        });
+
+        Assert.True(next.Wait(10000));
+        Assert.False(next.Result);
+        File.Delete(input);
+    }
+
     [Fact]
     public async Task OgrTypesThatOgrinfoPrintsBecomeTheFieldTypes()
     {

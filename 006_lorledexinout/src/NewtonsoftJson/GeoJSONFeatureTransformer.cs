@@ -43,8 +43,16 @@ namespace lorledex.inout.NewtonsoftJson
             reader.MaxDepth = 10000;
             write = true;
             // FileMode.Create truncates an existing output file, so the output path must differ
-            // from the input path.
-            writer = new JsonTextWriter(new StreamWriter(new FileStream(outFile, FileMode.Create, FileAccess.Write)));
+            // from the input path. The input is closed when the output can't be created.
+            try
+            {
+                writer = new JsonTextWriter(new StreamWriter(new FileStream(outFile, FileMode.Create, FileAccess.Write)));
+            }
+            catch
+            {
+                reader.Close();
+                throw;
+            }
             WriteBBOXsIfMissing = false;
         }
 
@@ -63,8 +71,13 @@ namespace lorledex.inout.NewtonsoftJson
 
                 if(currentFeature != null)
                 {
-                    // A feature without a "properties" object makes this cast yield null and the
-                    // loop throws.
+                    // A feature whose "properties" is null or absent gets an empty object, so it
+                    // can be read and given properties like any other.
+                    if (!(currentFeature.GetValue("properties") is JObject))
+                    {
+                        currentFeature["properties"] = new JObject();
+                    }
+
                     foreach (var p in (currentFeature.GetValue("properties") as JObject).Properties())
                     {
                         propertyNames.Add(p.Name);
@@ -78,7 +91,7 @@ namespace lorledex.inout.NewtonsoftJson
 
         /// <summary>
         /// An existing bbox is never recomputed; one is only added when the feature has none and
-        /// has a geometry object.
+        /// has a geometry object with a coordinates array (a geometry collection has none).
         /// </summary>
         private void checkBBox(JObject feature)
         {
@@ -96,6 +109,11 @@ namespace lorledex.inout.NewtonsoftJson
                     }
 
                     var coordinates = geometry.GetValue("coordinates") as JArray;
+
+                    if (coordinates == null)
+                    {
+                        return;
+                    }
 
                     bbox = new JArray(buildBBox(coordinates));
                     feature.Add("bbox", bbox);
@@ -136,15 +154,15 @@ namespace lorledex.inout.NewtonsoftJson
                 {
                     pointParsed = true;
 
-                    // The cast unboxes the raw value and succeeds only when it is a double; an
-                    // integer coordinate such as 5 is stored as a long and throws here.
-                    currentCoordX = (double)((coordiantes[i] as JValue).Value);
+                    // An integer coordinate such as 5 is stored as a long, so the value is converted
+                    // rather than unboxed.
+                    currentCoordX = Convert.ToDouble((coordiantes[i] as JValue).Value);
                 }
                 else if (i == 1)
                 {
                     pointParsed = true;
 
-                    currentCoordY = (double)((coordiantes[i] as JValue).Value);
+                    currentCoordY = Convert.ToDouble((coordiantes[i] as JValue).Value);
                 }
             }
 
@@ -218,11 +236,14 @@ namespace lorledex.inout.NewtonsoftJson
                 // Read the first object and confirm it's a feature collection
                 reader.Read();
 
-                // If neither "features" nor "bbox" is ever found, this loop never ends once the
-                // reader stops at the end of the input.
+                // If neither "features" nor "bbox" is ever found, the loop stops at the end of the
+                // input and no feature is read.
                 while (!reader.Path.Equals(featurePath) && !reader.Path.Equals(bboxPath))
                 {
-                    reader.Read();
+                    if (!reader.Read())
+                    {
+                        break;
+                    }
                 }
 
                 if (reader.Path.Equals(bboxPath))
@@ -235,7 +256,10 @@ namespace lorledex.inout.NewtonsoftJson
                     bbox = JArray.Load(reader);
                     while (!reader.Path.Equals(featurePath))
                     {
-                        reader.Read();
+                        if (!reader.Read())
+                        {
+                            break;
+                        }
                     }
                 }
 
@@ -276,15 +300,20 @@ namespace lorledex.inout.NewtonsoftJson
                     // a feature collection could have the bbox after the features array ('features' key is empty)
                     if (bbox == null)
                     {
-                        // A successful Read breaks straight away, so this loop does not look ahead
-                        // for a trailing bbox.
+                        // The reader looks ahead for a trailing bbox and loads it when found.
                         while (!reader.Path.Equals(bboxPath))
                         {
-                            if (reader.Read())
+                            if (!reader.Read())
                             {
                                 break;
                             }
                             // should end here if no bbox is present
+                        }
+
+                        if (reader.Path.Equals(bboxPath))
+                        {
+                            reader.Read();
+                            bbox = JArray.Load(reader);
                         }
                     }
                     else
