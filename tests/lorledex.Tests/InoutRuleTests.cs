@@ -46,6 +46,31 @@ public class InoutRuleTests
     }
 
     [Fact]
+    public void FeatureWriterBoxesWholeNumberCoordinatesAndLeavesAGeometryCollectionUnboxed()
+    {
+        var input = Temp("""
+            {"type":"FeatureCollection","features":[
+             {"type":"Feature","geometry":{"type":"LineString","coordinates":[[1,2],[3.5,0]]},"properties":{}},
+             {"type":"Feature","geometry":{"type":"GeometryCollection","geometries":[]},"properties":{}}]}
+            """);
+        var output = Temp("");
+        using (var transformer = new GeoJSONFeatureTransformer(input))
+        using (var writer = new GeoJSONFeatureWriter(output) { WriteBBOXsIfMissing = true })
+        {
+            while (transformer.Next())
+            {
+                Assert.True(writer.AddFeature(transformer.CurrentFeature.copy()));
+            }
+        }
+
+        var features = JsonDocument.Parse(File.ReadAllText(output)).RootElement.GetProperty("features");
+        Assert.Equal([1, 0, 3.5, 2], features[0].GetProperty("bbox").EnumerateArray().Select(c => c.GetDouble()));
+        Assert.False(features[1].TryGetProperty("bbox", out _));
+        File.Delete(input);
+        File.Delete(output);
+    }
+
+    [Fact]
     public async Task OgrTypesThatOgrinfoPrintsBecomeTheFieldTypes()
     {
         var file = Path.Combine(Path.GetTempPath(), $"ogr_types_{Guid.NewGuid()}.geojson");

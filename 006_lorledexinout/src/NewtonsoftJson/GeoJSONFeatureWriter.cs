@@ -50,7 +50,7 @@ namespace lorledex.inout.NewtonsoftJson
 
         /// <summary>
         /// A feature that already has a bbox keeps it; otherwise a box is computed from the
-        /// geometry coordinates, but only when the geometry is an object.
+        /// geometry coordinates, but only when the geometry is an object with a coordinates array.
         /// </summary>
         private void checkBBox(JObject feature)
         {
@@ -68,6 +68,11 @@ namespace lorledex.inout.NewtonsoftJson
                     }
 
                     var coordinates = geometry.GetValue("coordinates") as JArray;
+
+                    if(coordinates == null)
+                    {
+                        return;
+                    }
 
                     bbox = new JArray(buildBBox(coordinates));
                     feature.Add("bbox", bbox);
@@ -104,15 +109,15 @@ namespace lorledex.inout.NewtonsoftJson
                 {
                     pointParsed = true;
 
-                    // The cast needs a boxed double; an integer coordinate such as 5 is stored as
-                    // a long and throws.
-                    currentCoordX = (double)((coordiantes[i] as JValue).Value);
+                    // An integer coordinate such as 5 is stored as a long, so the value is
+                    // converted rather than unboxed.
+                    currentCoordX = Convert.ToDouble((coordiantes[i] as JValue).Value);
                 }
                 else if(i  == 1)
                 {
                     pointParsed = true;
 
-                    currentCoordY = (double)((coordiantes[i] as JValue).Value);
+                    currentCoordY = Convert.ToDouble((coordiantes[i] as JValue).Value);
                 }
             }
 
