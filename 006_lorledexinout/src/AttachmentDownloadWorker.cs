@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -171,7 +172,8 @@ public class AttachmentDownloadWorker : IAttachmentDownloadWorker
 
         var attachmentId = feature.GetProperty(propertyName) as string;
 
-        var fileName = Path.Combine(downloadFolder, attachmentId);
+        // An empty or missing id gives the folder itself, which the check below refuses.
+        var fileName = Path.Combine(downloadFolder, attachmentId ?? string.Empty);
 
         attachmentDownloadResult.FeatureId = feature.GetProperty("_id") as string;
         attachmentDownloadResult.AttachmentId = attachmentId;
@@ -519,10 +521,11 @@ public class AttachmentDownloadWorker : IAttachmentDownloadWorker
     private static Bitmap ConvertByteArrayToBitmap(byte[] array)
     {
         using (MemoryStream ms = new MemoryStream(array))
+        using (var bitmap = new Bitmap(ms))
         {
-            // Bitmap can need its source stream for its whole life; this relies on the bitmap
-            // being usable after the stream is disposed here.
-            return new Bitmap(ms);
+            // Bitmap can need its source stream for its whole life, so a copy made while the
+            // stream is open is returned.
+            return new Bitmap(bitmap);
         }
     }
 
@@ -616,7 +619,7 @@ public class AttachmentDownloadWorker : IAttachmentDownloadWorker
         {
             // Dates are converted to local time with a fixed format so all exported values share
             // one layout.
-            feature.AddProperty("_created", attachment.Created.Value.ToLocalTime().ToString("yyyy/MM/dd HH:mm:ss"));
+            feature.AddProperty("_created", attachment.Created.Value.ToLocalTime().ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture));
         }
         else
         {
@@ -625,7 +628,7 @@ public class AttachmentDownloadWorker : IAttachmentDownloadWorker
 
         if (attachment.Modified.HasValue)
         {
-            feature.AddProperty("_modified", attachment.Modified.Value.ToLocalTime().ToString("yyyy/MM/dd HH:mm:ss"));
+            feature.AddProperty("_modified", attachment.Modified.Value.ToLocalTime().ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture));
         }
         else
         {
@@ -634,7 +637,7 @@ public class AttachmentDownloadWorker : IAttachmentDownloadWorker
 
         if (attachment.SyncDate.HasValue)
         {
-            feature.AddProperty("_sync_date", attachment.SyncDate.Value.ToLocalTime().ToString("yyyy/MM/dd HH:mm:ss"));
+            feature.AddProperty("_sync_date", attachment.SyncDate.Value.ToLocalTime().ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture));
         }
         else
         {

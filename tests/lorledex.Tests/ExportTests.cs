@@ -57,6 +57,18 @@ public class ExportTests(PlatformServerFixture server) : IDisposable
     }
 
     [Fact]
+    public void APhotoWithoutAnIdIsLoggedAsFailedAndTheRestIsSaved()
+    {
+        var dataset = Dataset("""{"type":"Feature","geometry":{"type":"Point","coordinates":[151.2,-33.8]},"properties":{"f_name":"Bare","f_photos":[null]}}""");
+        var file = Path.Combine(_folder, "bare.geojson");
+
+        var run = Run("geojsonexport", file, "-d", dataset, "--photos");
+
+        Assert.Contains($"Successfully saved dataset '{dataset}' to '{file}'", run.StdOut);
+        Assert.Contains(",,False,False,", File.ReadAllText(Path.Combine(_folder, "bare_photos_LOG.CSV")));
+    }
+
+    [Fact]
     public void WholeNumberCoordinatesAndGeometryCollectionsArePacked()
     {
         var dataset = Dataset(
