@@ -83,6 +83,20 @@ public class ImportTests(PlatformServerFixture server) : IDisposable
     private static string[] Results(string log) => Lorledex.Tool("ogrinfo", "-ro", "-al", "-q", log).Split('\n')
         .Where(l => l.Trim().StartsWith("_result (String) =")).Select(l => l.Split('=')[1].Trim()).ToArray();
 
+    [Fact]
+    public void AColumnWhoseNameHasASpaceIsConvertedToItsTypeAsTheOthersAre()
+    {
+        var file = Path.Combine(_folder, "spaced.csv");
+        File.WriteAllText(file, "X,Y,planted,planted on\n151.2,-33.87,01/03/2020,01/03/2020\n");
+        var dataset = NewName("spaced");
+
+        var (exitCode, output) = Run("csvimport", "-f", file, "-d", dataset, "--action", "new", "--longitudefieldname", "X", "--latitudefieldname", "Y", "--excludelogfile");
+
+        Assert.True(exitCode == 0, output);
+        var properties = Records(dataset).Single()["feature"]!["properties"]!;
+        Assert.Equal((string)properties["planted"], (string)properties["plantedon"]);
+    }
+
     [Theory]
     [InlineData("csvimport", "CSV", "csv", "--longitudefieldname X --latitudefieldname Y")]
     [InlineData("tabimport", "MapInfo File", "tab", "")]

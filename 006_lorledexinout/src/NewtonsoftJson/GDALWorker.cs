@@ -627,7 +627,7 @@ namespace lorledex.inout.NewtonsoftJson
                                 var date = (DateTime)dtoken.Value;
                                 date = date.ToLocalTime();
                                 //convert to string
-                                fieldValue = new JValue(date.ToString("yyyy/MM/dd HH:mm:ss"));
+                                fieldValue = new JValue(date.ToString("yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
                             }
                         }
                         //boolean special case
@@ -871,7 +871,8 @@ namespace lorledex.inout.NewtonsoftJson
                 for (var i = 0; i < propertiesNames.Length; i++)
                 {
                     // Properties are matched on the raw name (Item2) and re-keyed to the cleaned
-                    // id (Item1), for example "Road Name" becomes "RoadName".
+                    // id (Item1), for example "Road Name" becomes "RoadName". The type is fixed
+                    // under the raw name, which the feature still carries.
                     if (featureCollection.Fields.All(f => !f.Item2.Equals(propertiesNames[i])))
                     {
                         //not found field, remove it
@@ -884,7 +885,7 @@ namespace lorledex.inout.NewtonsoftJson
                         var f = new Field
                         {
                             Id = dataTypeField.Item1,
-                            FieldName = dataTypeField.Item1,
+                            FieldName = dataTypeField.Item2,
                             Label = dataTypeField.Item2,
                             DataType = OgrTypeMapper.OgrTypeToJSONType(dataTypeField.Item3),
                             DataTypeWidth = dataTypeField.Item4,
@@ -1104,8 +1105,9 @@ namespace lorledex.inout.NewtonsoftJson
                 {
                     extractCoords(coords[i] as JArray, list);
                 }
-                else
+                else if (i < 2)
                 {
+                    // Only x and y of each position are kept, so a z value doesn't shift the pairs.
                     list.Add(Convert.ToDouble((coords[i] as JValue).Value));
                 }
             }
@@ -1143,8 +1145,8 @@ namespace lorledex.inout.NewtonsoftJson
                 return;
             }
 
-            // Coordinates arrive flattened as x, y pairs. Any third value per position, such as a
-            // z, would shift the pairing, because the stride here is always 2.
+            // Coordinates arrive flattened as x, y pairs; a third value per position, such as a z,
+            // is left out by extractCoords.
             for (var i = 0; i < points.Count / 2; i++)
             {
                 xmin = Math.Min(xmin, points[i * 2]);
