@@ -71,6 +71,19 @@ public class InoutRuleTests
     }
 
     [Fact]
+    public void RawGpsCoordinatesAreStoredWithoutTheirSign()
+    {
+        AppContext.SetSwitch("System.Drawing.EnableUnixSupport", true);
+        using var image = new System.Drawing.Bitmap(new MemoryStream(Convert.FromBase64String(
+            "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==")));
+        var metadata = new lorledex.inout.NewtonsoftJson.Entities.ImageMetadata { Raw = Newtonsoft.Json.Linq.JObject.Parse("""{"gps":{"Latitude":-33.5}}""") };
+
+        ExifWorker.AddImageMetaData(metadata, image);
+
+        Assert.Equal(33500000, BitConverter.ToInt32(image.GetPropertyItem(2)!.Value!, 0));
+    }
+
+    [Fact]
     public async Task OgrTypesThatOgrinfoPrintsBecomeTheFieldTypes()
     {
         var file = Path.Combine(Path.GetTempPath(), $"ogr_types_{Guid.NewGuid()}.geojson");

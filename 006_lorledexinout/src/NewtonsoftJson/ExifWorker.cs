@@ -336,11 +336,12 @@ namespace lorledex.inout.NewtonsoftJson
                     if (propertyType == PropertyTagType.Rational)
                     {
                         // Ids 0x02 and 0x04 are GPSLatitude and GPSLongitude. They use the same
-                        // 24-byte degree/minute/second layout as SetLocation.
+                        // 24-byte degree/minute/second layout as SetLocation, and likewise store
+                        // only the absolute value.
                         if (id == 0x04 || id == 0x02)
                         {
                             propItem.Value = new byte[24];
-                            var val = Convert.ToInt32(Math.Round((double)(value as JToken), 6) * 1000000);
+                            var val = Convert.ToInt32(Math.Round(Math.Abs((double)(value as JToken)), 6) * 1000000);
                             Array.Copy(BitConverter.GetBytes(val), propItem.Value, 4);
                             Array.Copy(BitConverter.GetBytes(1000000), 0, propItem.Value, 4, 4);
                             Array.Copy(BitConverter.GetBytes(1), 0, propItem.Value, 12, 4);
