@@ -57,11 +57,10 @@ namespace lorledex.inout.NewtonsoftJson.Repositories
                     // payload.
                     if (payloadResult != null && payloadResult.Status == HttpStatusCode.OK && payloadResult.Payload != null)
                     {
-                        // The rename is a plain text replace, so every quoted "data" token
-                        // changes, property names and equal string values alike. For example
-                        // {"data":{"a":1}} becomes {"metadata":{"a":1}}. The result is returned as
-                        // a raw JSON string, not a parsed record.
-                        var dataString = payloadResult.Payload.ToString().Replace("\"data\"", "\"metadata\"");
+                        // Every property named "data" is renamed, while values are kept. For
+                        // example {"data":{"a":1}} becomes {"metadata":{"a":1}}. The result is
+                        // returned as a raw JSON string, not a parsed record.
+                        var dataString = Rename(payloadResult.Payload as JToken, name => name == "data" ? "metadata" : name).ToString();
 
                         return dataString;
                     }
