@@ -12,7 +12,7 @@ public class AppPathWorker
     /// </summary>
     public static async Task PrepareForExport(string filePath)
     {
-        if (File.Exists(filePath))
+        if (File.Exists(filePath) && !Path.GetExtension(filePath).ToLower().Equals(".shp"))
         {
             // Waits for the file to be released before deleting, so a locked file is not removed
             // mid-write.
@@ -35,8 +35,7 @@ public class AppPathWorker
             }
         }
 
-        // Runs only if the file still exists after the first block, which deletes it whenever it
-        // was present.
+        // A shapefile is left to this block, which deletes it with its side files.
         if (File.Exists(filePath))
         {
             await FileHelper.AwaitFile(filePath);
@@ -46,15 +45,15 @@ public class AppPathWorker
             if (Path.GetExtension(filePath).ToLower().Equals(".shp"))
             {
                 // delete associated files created from ShapeFile drivers
-                var map = Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath) + ".map");
-                var ind = Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath) + ".dat");
-                var id = Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath) + ".id");
-                var dat = Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath) + ".ind");
+                var shx = Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath) + ".shx");
+                var dbf = Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath) + ".dbf");
+                var prj = Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath) + ".prj");
+                var cpg = Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath) + ".cpg");
 
-                await FileHelper.Delete(map);
-                await FileHelper.Delete(ind);
-                await FileHelper.Delete(id);
-                await FileHelper.Delete(dat);
+                await FileHelper.Delete(shx);
+                await FileHelper.Delete(dbf);
+                await FileHelper.Delete(prj);
+                await FileHelper.Delete(cpg);
             }
         }
     }

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using lorledex.inout;
 using lorledex.inout.FileWorkers;
 using lorledex.inout.NewtonsoftJson;
 
@@ -112,6 +113,21 @@ public class InoutRuleTests
         {
             File.Delete(file);
         }
+    }
+
+    [Fact]
+    public async Task PrepareForExportDeletesAShapefileWithItsSideFiles()
+    {
+        var folder = Directory.CreateTempSubdirectory("shp-").FullName;
+        foreach (var ext in new[] { "shp", "shx", "dbf", "prj", "cpg" })
+        {
+            File.WriteAllText(Path.Combine(folder, "a." + ext), "");
+        }
+
+        await AppPathWorker.PrepareForExport(Path.Combine(folder, "a.shp"));
+
+        Assert.Empty(Directory.GetFiles(folder));
+        Directory.Delete(folder);
     }
 
     [Fact]
