@@ -131,6 +131,26 @@ public class InoutRuleTests
     }
 
     [Fact]
+    public async Task CsvDateDetectionSplitsAtTheSeparatorReadsShortRowsAndCannotFailTheColumns()
+    {
+        var file = Path.Combine(Path.GetTempPath(), $"dates_{Guid.NewGuid()}.csv");
+        try
+        {
+            File.WriteAllText(file, "name;planted;note\nElm;2021-07-15\nOak;2020-03-01;x\n");
+            Assert.Equal([Tuple.Create("planted", "Date")], CsvWorker.FindDateFields(file, ";"));
+
+            // A stray quote stops the date detection; the columns are still read.
+            File.WriteAllText(file, "X,Y,name\n151.2,-33.87,6\" pole\n");
+            var info = await new CsvFileWorker().GetFileColumns(file, "X", "Y");
+            Assert.True(info.Success, info.Message);
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
     public void MergeAddsTheLogToEachFeatureAndCountsEachResult()
     {
         var features = Path.Combine(Path.GetTempPath(), $"features_{Guid.NewGuid()}.json");

@@ -5,6 +5,7 @@ using lorledex.inout.Interfaces;
 using lorledex.inout.NewtonsoftJson;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 
@@ -49,9 +50,9 @@ namespace lorledex.inout.FileWorkers
 
                     //check for special date/datetime fields
                     var dateFieldResult = FindDateFields(csvFilePath);
-                    await Task.WhenAll(dateFieldResult);
-                    // Date detection is optional. If it faults, the fields keep the types ogrinfo
-                    // reported.
+                    // WhenAny waits without rethrowing. Date detection is optional: if it faults, the
+                    // fields keep the types ogrinfo reported.
+                    await Task.WhenAny(dateFieldResult);
                     if (dateFieldResult.IsCompleted && !dateFieldResult.IsFaulted)
                     {
                         var specialDateFields = dateFieldResult.Result;
@@ -81,17 +82,22 @@ namespace lorledex.inout.FileWorkers
                     //get the transformed coordinates
                     var extendsArgsList = new string[]
                   {
-                    string.Format("{0} {1}",payload.FeatureCollection.XMin,payload.FeatureCollection.YMin),
-                    string.Format("{0} {1}",payload.FeatureCollection.XMax,payload.FeatureCollection.YMax)
+                    string.Format(CultureInfo.InvariantCulture, "{0} {1}",payload.FeatureCollection.XMin,payload.FeatureCollection.YMin),
+                    string.Format(CultureInfo.InvariantCulture, "{0} {1}",payload.FeatureCollection.XMax,payload.FeatureCollection.YMax)
                   };
                     // The two corners are fed on standard input as "x y" lines, for example "10.5
                     // 47.2" for the minimum corner.
                     var task4Transform = ProcessWorker.ExecuteProcess(AppPaths.GDALTransformExe, processArgs4Transform, extendsArgsList, 2000000);
-                    await Task.WhenAll(task4Transform);
+                    try
+                    {
+                        await Task.WhenAll(task4Transform);
+                    }
+                    finally
+                    {
+                        await FileHelper.Delete(projFilePath);
+                    }
 
-                    await FileHelper.Delete(projFilePath);
-
-                    if (FileWorkerHelper.ResultOK(task4Transform, payload, processArgs4Info))
+                    if (FileWorkerHelper.ResultOK(task4Transform, payload, processArgs4Transform))
                     {
                         var results4Transform = task4Transform.Result;
                         var gdaltransformText = results4Transform.StdOut;
@@ -240,13 +246,16 @@ namespace lorledex.inout.FileWorkers
             try
             {
                 await Task.WhenAll(task);
-                // Deleted even when no SQL file was written.
-                await lorledex.helper.FileHelper.Delete(sqlTempPath);
                 FileWorkerHelper.ResultOK(task, payload, processArgs);
             }
             catch (Exception ex)
             {
                 FileWorkerHelper.HandleException(payload, ex, "An error occurred while creating the CSV file");
+            }
+            finally
+            {
+                // Deleted even when no SQL file was written.
+                await lorledex.helper.FileHelper.Delete(sqlTempPath);
             }
 
             return payload;

@@ -1,4 +1,5 @@
 using CsvHelper;
+using CsvHelper.Configuration;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -15,8 +16,8 @@ namespace lorledex.inout.FileWorkers
 
         /// <summary>
         /// Returns each column name with "Date" or "DateTime". A column is DateTime when any value
-        /// has a nonzero time of day. Columns that are empty in every row are left out. The
-        /// separator argument is never used.
+        /// has a nonzero time of day. Columns that are empty in every row are left out. Cells are
+        /// split at the given separator.
         /// </summary>
         public static List<Tuple<string, string>> FindDateFields(string filePath, string seperator)
         {
@@ -30,7 +31,7 @@ namespace lorledex.inout.FileWorkers
                 DateTime dValue = DateTime.Now;
                 using (var sr = new StreamReader(new FileStream(filePath, FileMode.Open, FileAccess.Read)))
                 {
-                    using (var csv = new CsvParser(sr, CultureInfo.InvariantCulture, false))
+                    using (var csv = new CsvParser(sr, new CsvConfiguration(CultureInfo.InvariantCulture) { Delimiter = seperator }, false))
                     {
                         csv.Read();
                         var items = csv.Record;
@@ -60,8 +61,9 @@ namespace lorledex.inout.FileWorkers
                                 //iterate date fields
                                 for (int i = dateFields.Count - 1; i >= 0; i--)
                                 {
-                                    // Throws when a data row has fewer cells than the header.
-                                    var currentString = items[dateFields[i]];
+                                    // A cell missing from a row shorter than the header counts as
+                                    // empty.
+                                    var currentString = dateFields[i] < items.Length ? items[dateFields[i]] : null;
                                     if (!string.IsNullOrEmpty(currentString))
                                     {
                                         allEmptyFields.Remove(result[i]);
