@@ -1,4 +1,7 @@
+using System.IO.Compression;
+using System.Text;
 using System.Text.Json;
+using lorledex.api.Entities;
 using lorledex.inout;
 using lorledex.inout.FileWorkers;
 using lorledex.inout.NewtonsoftJson;
@@ -148,6 +151,36 @@ public class InoutRuleTests
         {
             File.Delete(file);
         }
+    }
+
+    [Fact]
+    public async Task PackageWrittenOnWindowsLoadsItsDataAndAttachmentFieldsWithUnderscores()
+    {
+        var kpk = Path.Combine(Path.GetTempPath(), $"windows_{Guid.NewGuid()}.kpk");
+        using (var zip = ZipFile.Open(kpk, ZipArchiveMode.Create))
+        {
+            foreach (var (name, text) in new[] { ("KpkFile", "{}"), (@"Data\trees", "{}"), (@"Photos\12_tree_photos.data", "[]"), (@"Photos\12_tree_photos\a.png", "png") })
+            {
+                using var gzip = new GZipStream(zip.CreateEntry(name).Open(), CompressionMode.Compress);
+                gzip.Write(Encoding.UTF8.GetBytes(text));
+            }
+        }
+        // Each central directory header names Windows (0) as the host that made it.
+        var bytes = File.ReadAllBytes(kpk);
+        for (var i = 0; i < bytes.Length - 5; i++)
+        {
+            if (BitConverter.ToUInt32(bytes, i) == 0x02014b50) bytes[i + 5] = 0;
+        }
+        File.WriteAllBytes(kpk, bytes);
+
+        var worker = new KpkFileWorker();
+        var package = await worker.Load(kpk, new Progress<string>());
+        await worker.ExtractAttachments(kpk, package, new Progress<Tuple<AttachmentField, int, string>>());
+        File.Delete(kpk);
+
+        Assert.Equal("trees.json", Path.GetFileName(Assert.Single(package.FeatureCollectionJsonFiles)));
+        var field = Assert.Single(package.PhotoFields);
+        Assert.Equal(("12", "tree_photos", 1), (field.FeatureTypeId, field.FieldName, field.AttachmentCount));
     }
 
     [Fact]

@@ -112,8 +112,7 @@ namespace lorledex.inout.FileWorkers
                             // The entry name drops the file extension, and Load adds ".json" back.
                             // For example, "x/roads.json" becomes entry "Data/roads" and is
                             // restored as "<temp>/roads.json". Path.Combine uses the platform
-                            // separator, which the loader also relies on through
-                            // Path.GetDirectoryName.
+                            // separator, so the loader reads '\\' and '/' alike (EntryFolder).
                             var entryKey = Path.Combine(DATA_FOLDER_KEY, Path.GetFileNameWithoutExtension(featureCollectionFilePath));
                             var dataEntry = zipArchive.CreateEntry(entryKey, CompressionLevel.NoCompression);
                             using (var entryStream = dataEntry.Open())
@@ -240,21 +239,21 @@ namespace lorledex.inout.FileWorkers
                     // Only direct children of "Photos" are matched, which are the ".data" JSON
                     // entries. Attachment files sit one level deeper under "Photos/<name>/" and
                     // are picked up per field. An empty Name excludes folder entries.
-                    var photoEntries = za.Entries.Where(currEntry => Path.GetDirectoryName(currEntry.FullName) == PHOTO_FOLDER_KEY)
+                    var photoEntries = za.Entries.Where(currEntry => EntryFolder(currEntry.FullName) == PHOTO_FOLDER_KEY)
                                                 .Where(currEntry => !string.IsNullOrEmpty(currEntry.Name));
                     var photoProgress = new Progress<Tuple<AttachmentField, int>>(progress => {
                         progressHandler.Report(new Tuple<AttachmentField, int, string>(progress.Item1, progress.Item2, "photo"));
                     });
                     photoFields = await this.ExtractAttachmentFields(za, photoEntries, photoProgress);
 
-                    var documentEntries = za.Entries.Where(currEntry => Path.GetDirectoryName(currEntry.FullName) == DOCUMENT_FOLDER_KEY)
+                    var documentEntries = za.Entries.Where(currEntry => EntryFolder(currEntry.FullName) == DOCUMENT_FOLDER_KEY)
                                                  .Where(currEntry => !string.IsNullOrEmpty(currEntry.Name));
                     var documentProgress = new Progress<Tuple<AttachmentField, int>>(progress => {
                         progressHandler.Report(new Tuple<AttachmentField, int, string>(progress.Item1, progress.Item2, "document"));
                     });
                     documentFields = await this.ExtractAttachmentFields(za, documentEntries, documentProgress);
 
-                    var signatureEntries = za.Entries.Where(currEntry => Path.GetDirectoryName(currEntry.FullName) == SIGNATURE_FOLDER_KEY)
+                    var signatureEntries = za.Entries.Where(currEntry => EntryFolder(currEntry.FullName) == SIGNATURE_FOLDER_KEY)
                                                 .Where(currEntry => !string.IsNullOrEmpty(currEntry.Name));
                     var signatureProgress = new Progress<Tuple<AttachmentField, int>>(progress => {
                         progressHandler.Report(new Tuple<AttachmentField, int, string>(progress.Item1, progress.Item2, "signature"));
@@ -278,6 +277,16 @@ namespace lorledex.inout.FileWorkers
             {
                 throw new Exception("Not a valid KPK file", ex);
             }
+        }
+
+        /// <summary>
+        /// The folder part of an entry name, read with '/' for '\' as a package written on Windows
+        /// separates with '\'. For example, "Photos\12_Pic\a.png" gives "Photos/12_Pic".
+        /// </summary>
+        private static string EntryFolder(string entryName)
+        {
+            var name = entryName.Replace('\\', '/');
+            return name.Contains('/') ? name.Substring(0, name.LastIndexOf('/')) : "";
         }
 
         private async Task<KpkFileDefinitions> ExtractKpkFileDefs(ZipArchive zipArchive)
@@ -342,7 +351,7 @@ namespace lorledex.inout.FileWorkers
 
             var featureCollectionJsonFiles = new List<string>();
 
-            var dataEntries = zipArchive.Entries.Where(currEntry => Path.GetDirectoryName(currEntry.FullName) == DATA_FOLDER_KEY)
+            var dataEntries = zipArchive.Entries.Where(currEntry => EntryFolder(currEntry.FullName) == DATA_FOLDER_KEY)
                                                   .Where(currEntry => !string.IsNullOrEmpty(currEntry.Name));
             if (dataEntries.Count() > 0)
             {
@@ -369,7 +378,8 @@ namespace lorledex.inout.FileWorkers
         /// <summary>
         /// Each JSON entry is one attachment field. Its file name must contain an underscore. For
         /// example, "Photos/12_Pic.data" gives FeatureTypeId and DataSetId "12" and FieldName
-        /// "Pic". A name without "_" throws at nameSplits[1].
+        /// "Pic"; the field name is all after the first "_". A name without "_" throws at
+        /// nameSplits[1].
         /// </summary>
         private async Task<List<AttachmentField>> ExtractAttachmentFields(ZipArchive zipArchive, IEnumerable<ZipArchiveEntry> jsonEntries, IProgress<Tuple<AttachmentField, int>> progressHandler)
         {
@@ -386,7 +396,7 @@ namespace lorledex.inout.FileWorkers
 
                 // first save the json file into the folder
                 var fileWithoutExt = Path.GetFileNameWithoutExtension(jsonEntry.Name);
-                var nameSplits = fileWithoutExt.Split('_');
+                var nameSplits = fileWithoutExt.Split('_', 2);
 
                 attachmentField.FeatureTypeId = nameSplits[0];
                 // This is a provisional value that UpdateAttachmentDatasetIds may replace with a
@@ -423,7 +433,7 @@ namespace lorledex.inout.FileWorkers
                 // "Photos/12_Pic.data" pairs with files under "Photos/12_Pic".
                 // SaveAttachmentFolder names that folder after the source folder, so it must share
                 // the JSON file's stem.
-                var attachmentEntries = zipArchive.Entries.Where(currEntry => Path.GetDirectoryName(currEntry.FullName) == jsonEntry.FullName.Substring(0, jsonEntry.FullName.IndexOf(Path.GetExtension(jsonEntry.FullName))))
+                var attachmentEntries = zipArchive.Entries.Where(currEntry => EntryFolder(currEntry.FullName) == EntryFolder(jsonEntry.FullName) + "/" + fileWithoutExt)
                                                             .Where(currEntry => !string.IsNullOrEmpty(currEntry.Name));
                 // This is the expected total, available to progress handlers during extraction. It
                 // is replaced by the actual number written at the end.
