@@ -103,6 +103,22 @@ public class ExportTests(PlatformServerFixture server) : IDisposable
     }
 
     [Fact]
+    public void PointShapefileTakesTheMultiPoints()
+    {
+        var source = Path.Combine(_folder, "posts.geojson");
+        File.WriteAllText(source, """
+            {"type":"FeatureCollection","features":[
+             {"type":"Feature","geometry":{"type":"LineString","coordinates":[[150.1,-34.1],[150.2,-34.2]]},"properties":{"code":"B2"}},
+             {"type":"Feature","geometry":{"type":"MultiPoint","coordinates":[[150.1,-34.1],[150.2,-34.2]]},"properties":{"code":"D4"}}]}
+            """);
+        var dataset = "Posts " + Guid.NewGuid();
+        Assert.Equal(0, Run("geojsonimport", source, "-d", dataset, "--action", "new").ExitCode);
+
+        Assert.Equal(0, Run("shpexport", Path.Combine(_folder, "posts.shp"), "-d", dataset, "--excludesysfields").ExitCode);
+        Assert.Contains("code (String) = D4", OgrInfo(Path.Combine(_folder, "posts_point.shp")));
+    }
+
+    [Fact]
     public void ImportedDatasetGoesToOneShapefilePerGeometryType()
     {
         var source = Path.Combine(_folder, "sites.geojson");

@@ -118,6 +118,16 @@ public class ImportTests(PlatformServerFixture server) : IDisposable
     }
 
     [Fact]
+    public void ShapefileImportLogsEachRowInTheFileOfItsGeometryTypeOnly()
+    {
+        var dataset = NewName("shp");
+        Assert.Equal(0, Run("shpimport", "-f", Input("trees", "ESRI Shapefile", "shp", Oak_Elm_Ash), "-d", dataset, "--action", "new").Item1);
+
+        Assert.Equal(3, Results(Path.Combine(_folder, $"{dataset}_import_log_point.shp")).Length);
+        Assert.Empty(Results(Path.Combine(_folder, $"{dataset}_import_log_line.shp")));
+    }
+
+    [Fact]
     public void EachActionChangesTheRecordsAsItSays()
     {
         var dataset = NewName("actions");

@@ -43,14 +43,18 @@ public class ShapeFileWorker : Interfaces.IShapeFileWorker
                 string? processArgs4Projection = string.Format("-s_srs \"{0}\" -t_srs EPSG:4326", projFilePath);
                 // The two corners go in as stdin lines of the form "x y". For example, "500000
                 // 6900000" and "510000 6910000" come back as two lon/lat pairs.
-                string[] pts = { $"{ payload.FeatureCollection.XMin } { payload.FeatureCollection.YMin }", $"{ payload.FeatureCollection.XMax } { payload.FeatureCollection.YMax }" };
+                string[] pts = { FormattableString.Invariant($"{ payload.FeatureCollection.XMin } { payload.FeatureCollection.YMin }"), FormattableString.Invariant($"{ payload.FeatureCollection.XMax } { payload.FeatureCollection.YMax }") };
                 result = ProcessWorker.ExecuteProcess(AppPaths.GDALTransformExe, processArgs4Projection, pts);
-                await Task.WhenAll(result);
-                await lorledex.helper.FileHelper.Delete(projFilePath);
+                try
+                {
+                    await Task.WhenAll(result);
+                }
+                finally
+                {
+                    await lorledex.helper.FileHelper.Delete(projFilePath);
+                }
 
-                // This check passes the info arguments rather than the projection arguments, so
-                // any error text it records names the ogrinfo call.
-                if (FileWorkerHelper.ResultOK(result, payload, processArgs4Info))
+                if (FileWorkerHelper.ResultOK(result, payload, processArgs4Projection))
                 {
                     // Parsing bounding box
                     string gdalTransformOutput = result.Result.StdOut;
@@ -61,8 +65,6 @@ public class ShapeFileWorker : Interfaces.IShapeFileWorker
         }
         catch (Exception exception)
         {
-            // If the projection step throws, the temp projection file is not deleted, because the
-            // delete sits inside the try before this catch.
             FileWorkerHelper.HandleException(payload, exception, "An error occurred while processing the Shape file:");
         }
 
@@ -135,14 +137,14 @@ public class ShapeFileWorker : Interfaces.IShapeFileWorker
         // Waits until the source GeoJSON file is ready before ogr2ogr reads it.
         await lorledex.helper.FileHelper.AwaitFile(sourceGeoJsonFile);
 
-        // Without orderedFields, no "-sql" option is used, so nothing limits the run to one
-        // geometry type. Each run then copies the whole source.
-        string processArgsPoints = string.Format("-skipfailures -f \"{0}\" \"{1}\" \"{2}\"", outputFormat, pointDestShapeFile, sourceGeoJsonFile);
-        string processArgsLines = string.Format("-skipfailures -f \"{0}\" \"{1}\" \"{2}\"", outputFormat, lineDestShapeFile, sourceGeoJsonFile);
-        string processArgsPolygons = string.Format("-skipfailures -f \"{0}\" \"{1}\" \"{2}\"", outputFormat, polygonDestShapeFile, sourceGeoJsonFile);
+        // Without orderedFields, no "-sql" option is used, and "-where" limits each run to its
+        // geometry type.
+        string processArgsPoints = string.Format("-skipfailures -f \"{0}\" -where \"OGR_GEOMETRY='Point' OR OGR_GEOMETRY='MULTIPOINT'\" \"{1}\" \"{2}\"", outputFormat, pointDestShapeFile, sourceGeoJsonFile);
+        string processArgsLines = string.Format("-skipfailures -f \"{0}\" -where \"OGR_GEOMETRY='LineString' OR OGR_GEOMETRY='MULTILINESTRING'\" \"{1}\" \"{2}\"", outputFormat, lineDestShapeFile, sourceGeoJsonFile);
+        string processArgsPolygons = string.Format("-skipfailures -f \"{0}\" -where \"OGR_GEOMETRY='Polygon' OR OGR_GEOMETRY='MULTIPOLYGON'\" \"{1}\" \"{2}\"", outputFormat, polygonDestShapeFile, sourceGeoJsonFile);
 
         // All three temp SQL paths are created even when orderedFields is null. In that case
-        // nothing is written to them.
+        // nothing is written to them. All three are deleted once the runs end.
         var tempSqlPointFilePath = GenerateTempSqlPointFilePath();
         var tempSqlLineFilePath = GenerateTempSqlLineFilePath();
         var tempSqlRegionFilePath = GenerateTempSqlRegionFilePath();
@@ -151,9 +153,9 @@ public class ShapeFileWorker : Interfaces.IShapeFileWorker
         if (orderedFields is not null)
         {
             // Each SQL statement selects the ordered columns from the layer named after the source
-            // file and filters by OGR_GEOMETRY. Multi-geometries are included for lines and
-            // polygons, but not for points.
-            File.WriteAllText(tempSqlPointFilePath, GDALWorker.GetGDALSQL(orderedFields, " WHERE OGR_GEOMETRY='Point'", transformOptions, Path.GetFileNameWithoutExtension(sourceGeoJsonFile)));
+            // file and filters by OGR_GEOMETRY. Multi-geometries are included with their single
+            // kind.
+            File.WriteAllText(tempSqlPointFilePath, GDALWorker.GetGDALSQL(orderedFields, " WHERE OGR_GEOMETRY='Point' OR OGR_GEOMETRY='MULTIPOINT'", transformOptions, Path.GetFileNameWithoutExtension(sourceGeoJsonFile)));
             File.WriteAllText(tempSqlLineFilePath, GDALWorker.GetGDALSQL(orderedFields, " WHERE OGR_GEOMETRY='LineString' OR OGR_GEOMETRY='MULTILINESTRING'", transformOptions, Path.GetFileNameWithoutExtension(sourceGeoJsonFile)));
             File.WriteAllText(tempSqlRegionFilePath, GDALWorker.GetGDALSQL(orderedFields, "WHERE OGR_GEOMETRY='Polygon' OR OGR_GEOMETRY='MULTIPOLYGON'", transformOptions, Path.GetFileNameWithoutExtension(sourceGeoJsonFile)));
 
@@ -177,9 +179,8 @@ public class ShapeFileWorker : Interfaces.IShapeFileWorker
             {
                 var resultPoint = ProcessWorker.ExecuteProcess(AppPaths.OGR2OGRExe, processArgsPoints);
                 await Task.WhenAll(resultPoint);
-                await lorledex.helper.FileHelper.Delete(tempSqlPointFilePath);
                 // The first failed type returns its own payload at once. Later types are not
-                // written, and their temp SQL files are left in place.
+                // written.
                 if (!FileWorkerHelper.ResultOK(resultPoint, payloadPoints, processArgsPoints))
                 {
                     return payloadPoints;
@@ -195,7 +196,6 @@ public class ShapeFileWorker : Interfaces.IShapeFileWorker
             {
                 var resultLine = ProcessWorker.ExecuteProcess(AppPaths.OGR2OGRExe, processArgsLines);
                 await Task.WhenAll(resultLine);
-                await lorledex.helper.FileHelper.Delete(tempSqlLineFilePath);
                 if (!FileWorkerHelper.ResultOK(resultLine, payloadLines, processArgsLines))
                 {
                     return payloadLines;
@@ -210,7 +210,6 @@ public class ShapeFileWorker : Interfaces.IShapeFileWorker
             {
                 var resultPolygon = ProcessWorker.ExecuteProcess(AppPaths.OGR2OGRExe, processArgsPolygons);
                 await Task.WhenAll(resultPolygon);
-                await lorledex.helper.FileHelper.Delete(tempSqlRegionFilePath);
                 if (!FileWorkerHelper.ResultOK(resultPolygon, payloadPolygons, processArgsPolygons))
                 {
                     return payloadPolygons;
@@ -224,6 +223,12 @@ public class ShapeFileWorker : Interfaces.IShapeFileWorker
         catch (Exception exception)
         {
             FileWorkerHelper.HandleException(payload, exception, "An error occurred while creating the Shape file");
+        }
+        finally
+        {
+            await lorledex.helper.FileHelper.Delete(tempSqlPointFilePath);
+            await lorledex.helper.FileHelper.Delete(tempSqlLineFilePath);
+            await lorledex.helper.FileHelper.Delete(tempSqlRegionFilePath);
         }
 
         return payload;
