@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 
@@ -272,15 +273,21 @@ namespace lorledex.inout.FileWorkers
                         string processArgsCoords = string.Format("-s_srs \"{0}\" -t_srs EPSG:4326", projFilePath);
                         // Two corner points, the minimum and the maximum, each as "x y". They are
                         // passed as separate input lines to be reprojected to EPSG:4326.
-                        string[] coordinates = new string[] { payload.FeatureCollection.XMin.ToString() + " " + payload.FeatureCollection.YMin.ToString(), payload.FeatureCollection.XMax.ToString() + " " + payload.FeatureCollection.YMax.ToString() };
+                        string[] coordinates = new string[] { payload.FeatureCollection.XMin.ToString(CultureInfo.InvariantCulture) + " " + payload.FeatureCollection.YMin.ToString(CultureInfo.InvariantCulture), payload.FeatureCollection.XMax.ToString(CultureInfo.InvariantCulture) + " " + payload.FeatureCollection.YMax.ToString(CultureInfo.InvariantCulture) };
 
                         result = ProcessWorker.ExecuteProcess(AppPaths.GDALTransformExe, processArgsCoords, coordinates, 2000000);
-                        await Task.WhenAll(new[] { result });
-                        // The projection file is deleted before the result is checked, so it is
-                        // removed whether or not the transform succeeded.
-                        await FileHelper.Delete(projFilePath);
+                        try
+                        {
+                            await Task.WhenAll(new[] { result });
+                        }
+                        finally
+                        {
+                            // The projection file is deleted before the result is checked, so it
+                            // is removed whether or not the transform succeeded.
+                            await FileHelper.Delete(projFilePath);
+                        }
 
-                        if (FileWorkerHelper.ResultOK(result, payload, processArgs4Info))
+                        if (FileWorkerHelper.ResultOK(result, payload, processArgsCoords))
                         {
                             string resultTransform = result.Result.StdOut;
                             // The extent is only updated when the transform succeeds; otherwise it
@@ -353,14 +360,16 @@ namespace lorledex.inout.FileWorkers
             try
             {
                 await Task.WhenAll(new[] { result });
-                // The SQL file is deleted before the result is checked, so it is removed on
-                // success and on failure.
-                await FileHelper.Delete(tempSqlFilePath);
                 FileWorkerHelper.ResultOK(result, payload, processArgs);
             }
             catch (Exception ex)
             {
                 FileWorkerHelper.HandleException(payload, ex, "An error occurred while creating the GeoJSON file");
+            }
+            finally
+            {
+                // The SQL file is removed on success and on failure.
+                await FileHelper.Delete(tempSqlFilePath);
             }
 
             return payload;
@@ -421,14 +430,20 @@ namespace lorledex.inout.FileWorkers
                     File.WriteAllText(projFilePath, payload.FeatureCollection.CoordSys);
 
                     string processArgsCoords = string.Format("-s_srs \"{0}\" -t_srs EPSG:4326", projFilePath);
-                    string[] coordinates = new string[] { payload.FeatureCollection.XMin.ToString() + " " + payload.FeatureCollection.YMin.ToString(), payload.FeatureCollection.XMax.ToString() + " " + payload.FeatureCollection.YMax.ToString() };
+                    string[] coordinates = new string[] { payload.FeatureCollection.XMin.ToString(CultureInfo.InvariantCulture) + " " + payload.FeatureCollection.YMin.ToString(CultureInfo.InvariantCulture), payload.FeatureCollection.XMax.ToString(CultureInfo.InvariantCulture) + " " + payload.FeatureCollection.YMax.ToString(CultureInfo.InvariantCulture) };
 
                     result = ProcessWorker.ExecuteProcess(AppPaths.GDALTransformExe, processArgsCoords, coordinates, 2000000);
 
-                    await Task.WhenAll(new[] { result });
-                    await FileHelper.Delete(projFilePath);
+                    try
+                    {
+                        await Task.WhenAll(new[] { result });
+                    }
+                    finally
+                    {
+                        await FileHelper.Delete(projFilePath);
+                    }
 
-                    if (FileWorkerHelper.ResultOK(result, payload, processArgs4Info))
+                    if (FileWorkerHelper.ResultOK(result, payload, processArgsCoords))
                     {
                         string resultTransform = result.Result.StdOut;
                         GDALWorker.parseCoordinates(payload.FeatureCollection, resultTransform);
@@ -503,13 +518,16 @@ namespace lorledex.inout.FileWorkers
             try
             {
                 await Task.WhenAll(new[] { result });
-                await FileHelper.Delete(tempSqlFilePath);
                 FileWorkerHelper.ResultOK(result, payload, processArgs);
 
             }
             catch (Exception ex)
             {
                 FileWorkerHelper.HandleException(payload, ex, "An error occurred while creating the GeoPackage file");
+            }
+            finally
+            {
+                await FileHelper.Delete(tempSqlFilePath);
             }
 
             return payload;
@@ -565,14 +583,20 @@ namespace lorledex.inout.FileWorkers
                     File.WriteAllText(projFilePath, payload.FeatureCollection.CoordSys);
 
                     string processArgsCoords = string.Format("-s_srs \"{0}\" -t_srs EPSG:4326", projFilePath);
-                    string[] coordinates = new string[] { payload.FeatureCollection.XMin.ToString() + " " + payload.FeatureCollection.YMin.ToString(), payload.FeatureCollection.XMax.ToString() + " " + payload.FeatureCollection.YMax.ToString() };
+                    string[] coordinates = new string[] { payload.FeatureCollection.XMin.ToString(CultureInfo.InvariantCulture) + " " + payload.FeatureCollection.YMin.ToString(CultureInfo.InvariantCulture), payload.FeatureCollection.XMax.ToString(CultureInfo.InvariantCulture) + " " + payload.FeatureCollection.YMax.ToString(CultureInfo.InvariantCulture) };
 
                     result = ProcessWorker.ExecuteProcess(AppPaths.GDALTransformExe, processArgsCoords, coordinates, 2000000);
 
-                    await Task.WhenAll(new[] { result });
-                    await FileHelper.Delete(projFilePath);
+                    try
+                    {
+                        await Task.WhenAll(new[] { result });
+                    }
+                    finally
+                    {
+                        await FileHelper.Delete(projFilePath);
+                    }
 
-                    if (FileWorkerHelper.ResultOK(result, payload, processArgs4Info))
+                    if (FileWorkerHelper.ResultOK(result, payload, processArgsCoords))
                     {
                         string resultTransform = result.Result.StdOut;
                         GDALWorker.parseCoordinates(payload.FeatureCollection, resultTransform);
@@ -661,13 +685,16 @@ namespace lorledex.inout.FileWorkers
             try
             {
                 await Task.WhenAll(new[] { result });
-                await FileHelper.Delete(tempSqlFilePath);
                 FileWorkerHelper.ResultOK(result, payload, processArgs);
 
             }
             catch (Exception ex)
             {
                 FileWorkerHelper.HandleException(payload, ex, "An error occurred while creating the KML file");
+            }
+            finally
+            {
+                await FileHelper.Delete(tempSqlFilePath);
             }
 
             return payload;

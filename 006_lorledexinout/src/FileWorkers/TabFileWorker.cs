@@ -30,14 +30,18 @@ public class TabFileWorker : Interfaces.ITabFileWorker
                 File.WriteAllText(projFilePath, payload.FeatureCollection.CoordSys);
 
                 string? processArgs4Projection = string.Format("-s_srs \"{0}\" -t_srs EPSG:4326", projFilePath);
-                string[] pts = { $"{ payload.FeatureCollection.XMin } { payload.FeatureCollection.YMin }", $"{ payload.FeatureCollection.XMax } { payload.FeatureCollection.YMax }" };
+                string[] pts = { FormattableString.Invariant($"{ payload.FeatureCollection.XMin } { payload.FeatureCollection.YMin }"), FormattableString.Invariant($"{ payload.FeatureCollection.XMax } { payload.FeatureCollection.YMax }") };
                 result = ProcessWorker.ExecuteProcess(AppPaths.GDALTransformExe, processArgs4Projection, pts);
-                await Task.WhenAll(result);
-                await lorledex.helper.FileHelper.Delete(projFilePath);
+                try
+                {
+                    await Task.WhenAll(result);
+                }
+                finally
+                {
+                    await lorledex.helper.FileHelper.Delete(projFilePath);
+                }
 
-                // As in the Shapefile version, this check is passed the ogrinfo arguments instead
-                // of the gdaltransform arguments.
-                if (FileWorkerHelper.ResultOK(result, payload, processArgs4Info))
+                if (FileWorkerHelper.ResultOK(result, payload, processArgs4Projection))
                 {
                     // Parsing bounding box
                     string gdalTransformOutput = result.Result.StdOut;
@@ -103,8 +107,6 @@ public class TabFileWorker : Interfaces.ITabFileWorker
         try
         {
             await Task.WhenAll(result);
-            // The temp SQL path is deleted whether or not it was ever written.
-            await lorledex.helper.FileHelper.Delete(tempSqlFilePath);
 
             // check results
             FileWorkerHelper.ResultOK(result, payload, processArgs);
@@ -112,6 +114,11 @@ public class TabFileWorker : Interfaces.ITabFileWorker
         catch (Exception exception)
         {
             FileWorkerHelper.HandleException(payload, exception, "An error occurred while creating the MapInfo TAB file");
+        }
+        finally
+        {
+            // The temp SQL path is deleted whether or not it was ever written.
+            await lorledex.helper.FileHelper.Delete(tempSqlFilePath);
         }
 
         return payload;
