@@ -181,6 +181,7 @@ public class InoutRuleTests
         Assert.Equal("trees.json", Path.GetFileName(Assert.Single(package.FeatureCollectionJsonFiles)));
         var field = Assert.Single(package.PhotoFields);
         Assert.Equal(("12", "tree_photos", 1), (field.FeatureTypeId, field.FieldName, field.AttachmentCount));
+        Directory.Delete(Path.GetDirectoryName(field.JsonFile)!, true);
     }
 
     [Fact]
