@@ -88,6 +88,25 @@ public class InoutRuleTests
     }
 
     [Fact]
+    public async Task ExtentIsReadAndReprojectedUnderACommaCulture()
+    {
+        var file = Temp("""{"type":"FeatureCollection","features":[{"type":"Feature","geometry":{"type":"Point","coordinates":[151.25,-33.75]},"properties":{}}]}""");
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var info = await new GeoJsonFileWorker().GetFileColumns(file);
+            Assert.True(info.Success, info.Message);
+            Assert.Equal((151.25, -33.75), (info.FeatureCollection.XMin, info.FeatureCollection.YMax));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
     public async Task OgrTypesThatOgrinfoPrintsBecomeTheFieldTypes()
     {
         var file = Path.Combine(Path.GetTempPath(), $"ogr_types_{Guid.NewGuid()}.geojson");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.ExceptionServices;
@@ -257,11 +258,11 @@ namespace lorledex.inout.NewtonsoftJson
             // corner and 3 and 4 are the other, and token 2 is skipped. Min and max are taken so
             // the corners may come in either order.
             var parts = coords.Split(new[] { " ", "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries);
-            var x1 = double.Parse(parts[0]);
-            var y1 = double.Parse(parts[1]);
+            var x1 = double.Parse(parts[0], CultureInfo.InvariantCulture);
+            var y1 = double.Parse(parts[1], CultureInfo.InvariantCulture);
 
-            var x2 = double.Parse(parts[3]);
-            var y2 = double.Parse(parts[4]);
+            var x2 = double.Parse(parts[3], CultureInfo.InvariantCulture);
+            var y2 = double.Parse(parts[4], CultureInfo.InvariantCulture);
 
             featureCollection.XMin = Math.Min(x1, x2);
             featureCollection.YMin = Math.Min(y1, y2);
@@ -377,10 +378,10 @@ namespace lorledex.inout.NewtonsoftJson
                 // parentheses pick them, and min and max normalise the corner order.
                 var str2 = str1.Substring(str1.IndexOf("(") + 1, str1.IndexOf(")") - str1.IndexOf("(") - 1);
                 var str3 = str1.Substring(str1.LastIndexOf("(") + 1, str1.LastIndexOf(")") - str1.LastIndexOf("(") - 1);
-                var x1 = double.Parse(str2.Substring(0, str2.IndexOf(",")).Trim());
-                var y1 = double.Parse(str2.Substring(str2.IndexOf(",") + 1).Trim());
-                var x2 = double.Parse(str3.Substring(0, str3.IndexOf(",")).Trim());
-                var y2 = double.Parse(str3.Substring(str3.IndexOf(",") + 1).Trim());
+                var x1 = double.Parse(str2.Substring(0, str2.IndexOf(",")).Trim(), CultureInfo.InvariantCulture);
+                var y1 = double.Parse(str2.Substring(str2.IndexOf(",") + 1).Trim(), CultureInfo.InvariantCulture);
+                var x2 = double.Parse(str3.Substring(0, str3.IndexOf(",")).Trim(), CultureInfo.InvariantCulture);
+                var y2 = double.Parse(str3.Substring(str3.IndexOf(",") + 1).Trim(), CultureInfo.InvariantCulture);
 
                 result.XMin = Math.Min(x1, x2);
                 result.YMin = Math.Min(y1, y2);
