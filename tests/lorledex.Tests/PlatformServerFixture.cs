@@ -69,13 +69,13 @@ public static class Lorledex
     public static RunResult Run(string host, params string[] args) => RunIn(host, null, args);
 
     /// <summary>
-    /// Runs `dotnet 002_lorledex/bin/Debug/net10.0/lorledex.dll ARGS` in workingDir (null: the
+    /// Runs `dotnet lorledex/bin/Debug/net10.0/lorledex.dll ARGS` in workingDir (null: the
     /// current folder) with LorledexHost=host. A run past timeoutSeconds is killed and gives exit
     /// code -1.
     /// </summary>
     public static RunResult RunIn(string host, string workingDir, string[] args, int timeoutSeconds = 180)
     {
-        using var process = Start(host, workingDir, Path.Combine(Root, "002_lorledex/bin/Debug/net10.0/lorledex.dll"), args);
+        using var process = Start(host, workingDir, Path.Combine(Root, "lorledex/bin/Debug/net10.0/lorledex.dll"), args);
         var stdout = process.StandardOutput.ReadToEndAsync();
         var stderr = process.StandardError.ReadToEndAsync();
         if (!process.WaitForExit(timeoutSeconds * 1000))
