@@ -17,8 +17,8 @@ public interface IHttpWorker {
     /// </summary>
     Task<string> GetAsync(Uri requestUri, CancellationToken token, string reuseClientId);
     /// <summary>
-    /// The only fetch here without a CancellationToken, and it returns the body as a Stream rather
-    /// than a string.
+    /// The only GetAsync overload without a CancellationToken, and it returns the body as a Stream
+    /// rather than a string.
     /// </summary>
     Task<Stream> GetAsync(Uri requestUri);
 
