@@ -23,7 +23,8 @@ namespace lorledex.entities
                 return reader.GetString();
             }
 
-            // Any other token, including null, is rejected rather than mapped.
+            // Any other token (true, false, an object or array) is rejected; a JSON null never reaches
+            // Read and reads as null.
             throw new JsonException();
         }
 

@@ -99,7 +99,7 @@ namespace lorledex.entities.Enums
         Merge,
 
         /// <summary>
-        /// The last three members have no description.
+        /// The last four members have no description.
         /// </summary>
         Cancel,
         NewDefinition,

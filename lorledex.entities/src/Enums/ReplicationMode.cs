@@ -1,7 +1,8 @@
 namespace lorledex.entities.Enums
 {
     /// <summary>
-    /// Lowercase member names, so their names read the same as the codes.
+    /// Member names are sent as they are (ToString) as the replicate mode; refresh, sync and
+    /// keep_local are lowercase, Create is not.
     /// </summary>
     public enum ReplicationMode
     {
