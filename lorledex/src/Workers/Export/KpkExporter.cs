@@ -95,7 +95,7 @@ namespace lorledex.Workers.Export
         {
             // The output path is prepared before the empty check, so it is set up even when there
             // is nothing to export.
-            var fullPath = PathHelper.InitExportFile(importFileType: _fileType, _settings.File);
+            var fullPath = PathHelper.InitExportFile(fileType: _fileType, _settings.File);
 
             // CatalogueItems is never null here because of its getter. This catches the case where
             // no datasets or projects were configured or none were resolved.

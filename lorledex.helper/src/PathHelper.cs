@@ -80,9 +80,9 @@ namespace lorledex.helper
         /// The folder of inputFilename is created if missing. The extension is appended unless the
         /// lowercased name already ends with it, so "out/Report" with "csv" gives "out/Report.csv".
         /// </summary>
-        public static string InitExportFile(ImportExportFileType importFileType, string inputFilename)
+        public static string InitExportFile(ImportExportFileType fileType, string inputFilename)
         {
-            var extension = EnumHelper.GetAttributeValue<FileExtensionAttribute, string>(importFileType);
+            var extension = EnumHelper.GetAttributeValue<FileExtensionAttribute, string>(fileType);
 
             var folder = Path.GetDirectoryName(inputFilename);
             if (!string.IsNullOrEmpty(folder))
@@ -100,9 +100,7 @@ namespace lorledex.helper
 
             // A bare file name has an empty folder, so the result stays relative to the working
             // directory.
-            string outputFilepath = Path.Combine(folder, outputFilename);
-
-            return outputFilepath;
+            return Path.Combine(folder, outputFilename);
         }
     }
 }

@@ -26,9 +26,9 @@ namespace lorledex.helper
                     T[]? attributes = fi.GetCustomAttributes(typeof(T), false) as T[];
                     if (attributes != null && attributes.Length > 0)
                     {
-                        if (attributes[0] is IAttribute<R> fileTypeAttribute)
+                        if (attributes[0] is IAttribute<R> valueAttribute)
                         {
-                            value = fileTypeAttribute.Value;
+                            value = valueAttribute.Value;
                         }
                     }
                 }
@@ -37,9 +37,10 @@ namespace lorledex.helper
         }
 
         /// <summary>
-        /// Each field is matched by its R attribute's string Value if it has one, otherwise by its
-        /// DescriptionAttribute, and only by its field name when it has neither. Matching is
-        /// case-sensitive. Throws when nothing matches.
+        /// Each field is matched by its R attribute: by its string Value when R implements
+        /// IAttribute&lt;string&gt;, by its Description when R is DescriptionAttribute; a field
+        /// without an R attribute is matched by its name. Matching is case-sensitive. Throws when
+        /// nothing matches.
         /// </summary>
         public static T? GetEnumFromAttributeValue<T, R>(this string value)
         {
