@@ -13,11 +13,11 @@ namespace lorledex.api
     /// </summary>
     public class DataStoreUrl
     {
-        // NOTE: The BASE_URI and BASE_URI_UK uri's below must not end with /.
+        // NOTE: The BASE_URI and BASE_UK_URI uri's below must not end with /.
         private static readonly Uri BASE_URI = new Uri("https://api-beta.datastore.example");
         private static readonly Uri BASE_UK_URI = new Uri("https://api.datastore.example");
 
-        // If the DEV API URI's below are not null, they will be used instead of the tradtional BASE_URI or BASE_URI_UK
+        // If the DEV API URI's below are not null, they will be used instead of the tradtional BASE_URI or BASE_UK_URI
         private static Uri? DEVAuthUri = null;
         private static Uri? DEVOrganisationUri = null;
         private static Uri? DEVUserGroupUri = null;
@@ -818,9 +818,9 @@ namespace lorledex.api
             // Spaces become "+" before escaping, so EscapeDataString then encodes each "+" as
             // "%2B". For example, "1 Main St" is sent as "1%2BMain%2BSt". The session token is not
             // escaped.
-            string addressWithSpace = address.Replace(' ', '+');
+            string addressWithPlus = address.Replace(' ', '+');
 
-            return new Uri(SearchUri, string.Format("places/autocomplete/{0}/{1}", sessionToken, Uri.EscapeDataString(addressWithSpace)));
+            return new Uri(SearchUri, string.Format("places/autocomplete/{0}/{1}", sessionToken, Uri.EscapeDataString(addressWithPlus)));
         }
         public Uri? GetGeocodeByPlaceId(string placeId)
         {

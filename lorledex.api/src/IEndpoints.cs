@@ -4,8 +4,8 @@ using lorledex.entities.Enums;
 namespace lorledex.api
 {
     /// <summary>
-    /// Builds request addresses for each environment-scoped resource; every method takes the
-    /// environment id first.
+    /// Builds request addresses for each environment-scoped resource; every method but
+    /// GetEnvironmentsUri takes the environment id first.
     /// </summary>
     public interface IEndpoints
     {

@@ -10,7 +10,7 @@ namespace lorledex.api;
 public interface ILorledexApi
 {
     /// <summary>
-    /// Resolves to null when the environment is not found.
+    /// Throws when the environment is not found.
     /// </summary>
     public Task<LorledexEnvironment?> ValidateEnvironment(string envId);
 }

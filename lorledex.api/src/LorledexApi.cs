@@ -25,19 +25,19 @@ namespace lorledex.api
             LorledexEnvironment? env = null;
             _logger.LogInformation("Validating Environment - " + envId);
 
-            var p = _authDataService.GetEnvironment(envId);
+            var getEnvironmentTask = _authDataService.GetEnvironment(envId);
 
             try
             {
                 // Awaiting a faulted task rethrows its exception, so lookup failures normally
                 // reach the catch block below.
-                await Task.WhenAll(p);
+                await Task.WhenAll(getEnvironmentTask);
 
-                if (p.Status == TaskStatus.RanToCompletion)
+                if (getEnvironmentTask.Status == TaskStatus.RanToCompletion)
                 {
-                    env = p.Result;
+                    env = getEnvironmentTask.Result;
                 }
-                else if(p.Status == TaskStatus.Faulted)
+                else if(getEnvironmentTask.Status == TaskStatus.Faulted)
                 {
                     _logger.LogCritical("Error validating Environment '" + envId + "'");
                 }

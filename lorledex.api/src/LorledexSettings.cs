@@ -3,7 +3,8 @@ using lorledex.api.Entities;
 namespace lorledex.api
 {
     /// <summary>
-    /// Every setting is nullable and has no default, so consumers must handle unset values.
+    /// Every setting but ExcludeLogFile is nullable and has no default, so consumers must handle
+    /// unset values.
     /// </summary>
     public class LorledexSettings
     {

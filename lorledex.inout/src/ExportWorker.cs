@@ -395,7 +395,7 @@ public class ExportWorker : IExportWorker
 
         public object LookUp(string id, object value)
         {
-            return _lists[id].Fields?.FirstOrDefault(i => i.Value == value?.ToString())?.Alias;
+            return _lists[id].Items?.FirstOrDefault(i => i.Value == value?.ToString())?.Alias;
         }
     }
 }

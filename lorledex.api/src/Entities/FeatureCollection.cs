@@ -27,7 +27,7 @@ namespace lorledex.api.Entities
         /// Tuple items are id, name, type and two integers. Ids are compared with ordinal string
         /// equality.
         /// </summary>
-        public List<Tuple<string, string, string, int, int>> Fields { get; set; } //(id, Name, Type)
+        public List<Tuple<string, string, string, int, int>> Fields { get; set; } //(id, Name, Type, Width, Precision)
 
         /// <summary>
         /// The "_id" field marks a collection whose fields came from this system.

@@ -5,8 +5,7 @@ using System.Text.Json.Serialization;
 namespace lorledex.api.Entities
 {
     /// <summary>
-    /// A value list that fields can point to by id. The JSON "items" array maps to the property
-    /// named Fields.
+    /// A value list that fields can point to by id.
     /// </summary>
     public class KList
     {
@@ -46,7 +45,7 @@ namespace lorledex.api.Entities
 
         [System.ComponentModel.Description("An array of list items. All list items must have a unique value across the list. The list item label can be duplicated")]
         [JsonPropertyName("items")]
-        public IEnumerable<KListItem> Fields { get; set; }
+        public IEnumerable<KListItem> Items { get; set; }
     }
 
     /// <summary>

@@ -9,6 +9,6 @@ namespace lorledex.api.Entities
     public class ListDTO : KList
     {
         [JsonIgnore]
-        public List<string> Values => Fields?.Select(i => i.Value).ToList() ?? new List<string>();
+        public List<string> Values => Items?.Select(i => i.Value).ToList() ?? new List<string>();
     }
 }

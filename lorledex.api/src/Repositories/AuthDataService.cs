@@ -50,8 +50,7 @@ namespace lorledex.api.Repositories
                 // A non-OK status in the payload gives an empty list rather than an exception.
                 if (wrapper.Status == System.Net.HttpStatusCode.OK)
                 {
-                    var envs = wrapper.Payload;
-                    return envs;
+                    return wrapper.Payload;
                 }
 
                 return new List<LorledexEnvironment>();

@@ -5,7 +5,8 @@ using lorledex.api.Entities;
 namespace lorledex.api.Repositories
 {
     /// <summary>
-    /// Reads lists for an environment; both calls can be cancelled with the token.
+    /// Reads lists for an environment. The implementation does not pass the token on, so it cannot
+    /// cancel either call.
     /// </summary>
     public interface IListDataService
     {

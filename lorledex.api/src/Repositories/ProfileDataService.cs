@@ -57,16 +57,16 @@ namespace lorledex.api.Repositories
         public async Task<FeatureType> GetProfile(string envId, string featureTypeId, CancellationToken token)
         {
             // This call returns the body as text. A null or empty body means there is no profile.
-            var hmm = await _clientWorker.GetAsync(_endpoints.GetSingleFeatureTypeUri(envId, featureTypeId), token);
+            var responseJson = await _clientWorker.GetAsync(_endpoints.GetSingleFeatureTypeUri(envId, featureTypeId), token);
 
-            if (string.IsNullOrEmpty(hmm))
+            if (string.IsNullOrEmpty(responseJson))
             {
                 return null;
             }
 
             // The payload is parsed, turned back into JSON text and parsed again as wrappers. Only
             // the first wrapper's feature type is returned, and null when there are none.
-            var featureTypeWrappers = JsonSerializer.Deserialize<IEnumerable<FeatureTypeWrapper>>((JsonSerializer.Deserialize<PayloadResponse>(hmm)).Payload.ToString());
+            var featureTypeWrappers = JsonSerializer.Deserialize<IEnumerable<FeatureTypeWrapper>>((JsonSerializer.Deserialize<PayloadResponse>(responseJson)).Payload.ToString());
             if (featureTypeWrappers.ToList().Count > 0)
             {
                 return featureTypeWrappers.ElementAt(0).FeatureType;
@@ -117,15 +117,15 @@ namespace lorledex.api.Repositories
             return result;
         }
 
-        private static void UpdateFormProperties(IEnumerable<Profile> dataTypes)
+        private static void UpdateFormProperties(IEnumerable<Profile> profiles)
         {
-            foreach (var dt in dataTypes)
+            foreach (var profile in profiles)
             {
-                UpdateFormProperties(dt);
+                UpdateFormProperties(profile);
             }
         }
 
-        private static void UpdateFormProperties(Profile dt)
+        private static void UpdateFormProperties(Profile profile)
         {
         }
 

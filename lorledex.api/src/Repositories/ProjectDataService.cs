@@ -164,16 +164,16 @@ namespace lorledex.api.Repositories
                 {
                     // The payload is parsed twice: first the envelope, then its Payload text as
                     // the definition wrapper.
-                    var settings = JsonSerializer.Deserialize<PayloadResponse>(jsonPayload.Result);
-                    if (settings != null && settings.Status == System.Net.HttpStatusCode.OK)
+                    var payloadResponse = JsonSerializer.Deserialize<PayloadResponse>(jsonPayload.Result);
+                    if (payloadResponse != null && payloadResponse.Status == System.Net.HttpStatusCode.OK)
                     {
-                        var queryWrapper = JsonSerializer.Deserialize<ProjectDefinitionWrapper>(settings.Payload.ToString());
-                        if (queryWrapper == null || queryWrapper.Project == null)
+                        var projectDefinition = JsonSerializer.Deserialize<ProjectDefinitionWrapper>(payloadResponse.Payload.ToString());
+                        if (projectDefinition == null || projectDefinition.Project == null)
                         {
                             throw new Exception("Error getting project definition id: " + projectId);
                         }
 
-                        return queryWrapper;
+                        return projectDefinition;
                     }
                 }
                 else if (jsonPayload.Status == TaskStatus.Faulted)
