@@ -81,7 +81,6 @@ public class AttachmentDownloadWorker : IAttachmentDownloadWorker
         var jsonFile = field.WorkingFile;
         var logFilename = Path.GetFileNameWithoutExtension(jsonFile) + "_LOG.CSV";
         var propertyName = field.PropertyName;
-        var inputType = field.FieldInputType;
 
         Logger.LogDebug($"[DownloadAttachments] [AccountId:{envId}] [Field:{propertyName}] [JsonFile:'{jsonFile}']");
 
@@ -156,7 +155,8 @@ public class AttachmentDownloadWorker : IAttachmentDownloadWorker
 
     /// <summary>
     /// Never throws for download problems; failures are reported through Success false and Message,
-    /// and the feature always gets a _fileName property.
+    /// and the feature gets a _fileName property unless the id is refused or the download is
+    /// cancelled.
     /// </summary>
     private async Task<DownloadAttachmentResult> DownloadAttachment(
                                                       string envId,

@@ -206,12 +206,11 @@ namespace lorledex.inout.FileWorkers
                     dataFileLocations = await ExtractFeatureCollectionJsonFiles(za, progressHandler);
                 }
 
-                var result = new KpkFileImportResult
+                return new KpkFileImportResult
                 {
                     Definitions = kpkFileDefs,
                     FeatureCollectionJsonFiles = dataFileLocations
                 };
-                return result;
             }
             catch(Exception ex)
             {
@@ -447,10 +446,10 @@ namespace lorledex.inout.FileWorkers
                     var attachmentDestFilePath = Path.Combine(attachmentFolderExtractPath, attachmentEntry.Name);
                     // Attachment files are added with CreateEntryFromFile and no gzip layer, so
                     // they are copied as is, unlike the JSON entries.
-                    using (var jsonEntryStream = attachmentEntry.Open())
-                    using (var jsonFileStream = File.Create(attachmentDestFilePath, 4096, FileOptions.Asynchronous))
+                    using (var attachmentEntryStream = attachmentEntry.Open())
+                    using (var attachmentFileStream = File.Create(attachmentDestFilePath, 4096, FileOptions.Asynchronous))
                     {
-                        await jsonEntryStream.CopyToAsync(jsonFileStream);
+                        await attachmentEntryStream.CopyToAsync(attachmentFileStream);
                     }
                     attachmentNumber += 1;
                 }
@@ -514,9 +513,9 @@ namespace lorledex.inout.FileWorkers
             // copy the json files to the zip archive
             if (settings.DocumentJsonFiles != null)
             {
-                foreach (var photoFile in settings.DocumentJsonFiles)
+                foreach (var documentFile in settings.DocumentJsonFiles)
                 {
-                    await SaveAttachmentJson(zipArchive, DOCUMENT_FOLDER_KEY, photoFile);
+                    await SaveAttachmentJson(zipArchive, DOCUMENT_FOLDER_KEY, documentFile);
                 }
             }
 
@@ -535,9 +534,9 @@ namespace lorledex.inout.FileWorkers
             // copy the json files to the zip archive
             if (settings.SignaturesJsonFiles != null)
             {
-                foreach (var photoFile in settings.SignaturesJsonFiles)
+                foreach (var signatureFile in settings.SignaturesJsonFiles)
                 {
-                    await SaveAttachmentJson(zipArchive, SIGNATURE_FOLDER_KEY, photoFile);
+                    await SaveAttachmentJson(zipArchive, SIGNATURE_FOLDER_KEY, signatureFile);
                 }
             }
 

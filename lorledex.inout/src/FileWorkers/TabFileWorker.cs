@@ -100,8 +100,6 @@ public class TabFileWorker : Interfaces.ITabFileWorker
             File.WriteAllText(tempSqlFilePath, GDALWorker.GetGDALSQL(orderedFields, transformOptions, Path.GetFileNameWithoutExtension(sourceGeoJsonFilePath)));
         }
 
-        // The process is started outside the try, so an exception thrown while launching it is not
-        // caught here.
         var result = ProcessWorker.ExecuteProcess(AppPaths.OGR2OGRExe, processArgs);
         var payload = new GDALTransformResult();
         try

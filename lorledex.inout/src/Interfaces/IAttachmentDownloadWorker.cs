@@ -13,7 +13,7 @@ public interface IAttachmentDownloadWorker
     /// <param name="AccountId">Lorledex Account Id</param>
     /// <param name="field">Field with attachment id, content type and name</param>
     /// <param name="downloadFolder">Target folder for Download</param>
-    /// <param name="saveAsJson">Used if the attachment content is Photo. Otherwise, ignored.</param>
+    /// <param name="saveAsJson">When true, the attachment's JSON is saved instead of its decoded content.</param>
     /// <param name="excludePhotoFooter">Used if the attachment content is Photo. Otherwise, ignored.</param>
     /// <param name="logFolder">Folder to write log file</param>
     /// <param name="token">Cancellation token for user cancellation</param>

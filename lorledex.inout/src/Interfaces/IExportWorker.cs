@@ -75,7 +75,6 @@ public interface IExportWorker
     #region Export Project (FeatureCollection) from Cougar to a file
     /// <summary>
     /// Export data or feature collections from Lorledex and write them to a GeoJSON file.
-    /// When a project does not exist, check if it can be retrieved as a dataset.
     /// </summary>
     /// <param name="fileType">exported file type</param>
     /// <param name="filePath">full path of export file</param>
@@ -86,7 +85,6 @@ public interface IExportWorker
 
     /// <summary>
     /// Export dataset definition from Lorledex.
-    /// When a project does not exist, check if it can be retrieved as a dataset.
     /// </summary>
     /// <param name="envId">id of environment</param>
     /// <param name="datasetId">the Id of the dataset</param>

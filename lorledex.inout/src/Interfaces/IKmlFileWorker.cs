@@ -10,7 +10,7 @@ namespace lorledex.inout.Interfaces
         /// layerName should be one of the names GetFileLayers returned for the same KML file.
         /// </summary>
         Task<GetFileInformationResult> GetFileColumns(string kmlFilePath, string layerName);
-        Task<ProcessResult> ConvertToGeoJSON(string geoJSONFilePath, string outFile, string layerName);
+        Task<ProcessResult> ConvertToGeoJSON(string kmlFilePath, string outFile, string layerName);
         /// <summary>
         /// The source is the GeoJSON form; orderedFields and transformOptions shape the written
         /// columns.

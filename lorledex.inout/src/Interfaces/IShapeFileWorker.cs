@@ -11,6 +11,6 @@ namespace lorledex.inout.Interfaces
         /// Only this save takes allowedGeometryTypes; a shapefile holds a single geometry type per
         /// file.
         /// </summary>
-        Task<GDALTransformResult> SaveFile(string sourceGeoJsonFilePath, string destinationTabFilePath, List<string> allowedGeometryTypes = null, Field[] orderedFields = null, FieldTransformationOptions[] transformOptions = null);
+        Task<GDALTransformResult> SaveFile(string sourceGeoJsonFilePath, string destinationShapeFilePath, List<string> allowedGeometryTypes = null, Field[] orderedFields = null, FieldTransformationOptions[] transformOptions = null);
     }
 }

@@ -113,7 +113,7 @@ namespace lorledex.inout.NewtonsoftJson
                 // processed.
                 try
                 {
-                    // Tiff data
+                    // Exif data
                     if (entry.Name == "exif")
                     {
                         var value = imageMetaData.Raw.exif;
@@ -292,19 +292,17 @@ namespace lorledex.inout.NewtonsoftJson
                     else if (propertyType == PropertyTagType.Byte)
                     {
                         propItem.Value = new byte[1];
-                        JToken tempToken = (value as JToken);
                         // If parsing fails, tempByte stays 0, so 0 is written. Only the low byte
                         // is copied.
-                        byte.TryParse(tempToken.Value<string>(), out tempByte);
+                        byte.TryParse((value as JToken).Value<string>(), out tempByte);
                         Array.Copy(BitConverter.GetBytes((short)tempByte), propItem.Value, 1);
                         propItem.Len = propItem.Value.Length + 1;
                     }
                     else if (propertyType == PropertyTagType.Short)
                     {
                         propItem.Value = new byte[2];
-                        JToken tempToken = (value as JToken);
                         // If parsing fails, 0 is written.
-                        short.TryParse(tempToken.Value<string>(), out tempShort);
+                        short.TryParse((value as JToken).Value<string>(), out tempShort);
                         Array.Copy(BitConverter.GetBytes(tempShort), propItem.Value, 2);
                         propItem.Len = propItem.Value.Length + 1;
                     }

@@ -42,17 +42,17 @@ namespace lorledex.inout.NewtonsoftJson
             var jsonArraysWriterMap = new Dictionary<string, GeoJSONFeatureWriter>();
             var listPropertyResults = new List<ArrayPropertyResult>();
 
-            // Array and system columns are kept on the main features. Every other property is
-            // removed further down.
-            var arrayFeatureFields = new List<Field>(exportFields);
-            arrayFeatureFields.Add(new Field()
+            // Export fields and system columns are kept on the main features; every other property
+            // is removed further down.
+            var keptFields = new List<Field>(exportFields);
+            keptFields.Add(new Field()
                 { Id = "_id", FieldName = "_id", DataType = FieldDataTypes.Text }); //include id for MergeFeatures
-            arrayFeatureFields.Add(new Field() { Id = "_created", FieldName = "_created" });
-            arrayFeatureFields.Add(new Field() { Id = "_created_by", FieldName = "_created_by" });
-            arrayFeatureFields.Add(new Field() { Id = "_modified", FieldName = "_modified" });
-            arrayFeatureFields.Add(new Field() { Id = "_modified_by", FieldName = "_modified_by" });
-            arrayFeatureFields.Add(new Field() { Id = "_sync_date", FieldName = "_sync_date" });
-            arrayFeatureFields.Add(new Field() { Id = "_parent_id", FieldName = "_parent_id" });
+            keptFields.Add(new Field() { Id = "_created", FieldName = "_created" });
+            keptFields.Add(new Field() { Id = "_created_by", FieldName = "_created_by" });
+            keptFields.Add(new Field() { Id = "_modified", FieldName = "_modified" });
+            keptFields.Add(new Field() { Id = "_modified_by", FieldName = "_modified_by" });
+            keptFields.Add(new Field() { Id = "_sync_date", FieldName = "_sync_date" });
+            keptFields.Add(new Field() { Id = "_parent_id", FieldName = "_parent_id" });
 
             using var trans = new GeoJSONFeatureTransformer(inFile, result.WorkingFile);
             trans.WriteBBOXsIfMissing = true;
@@ -108,7 +108,7 @@ namespace lorledex.inout.NewtonsoftJson
                     }
 
                     //delete if unwanted
-                    if (arrayFeatureFields.All(f => !f.Id.Equals(prop)))
+                    if (keptFields.All(f => !f.Id.Equals(prop)))
                     {
                         feature.RemoveProperty(propertiesNames[j]);
                     }
@@ -169,8 +169,8 @@ namespace lorledex.inout.NewtonsoftJson
                     CenterX = dataSet.InitX,
                     CenterY = dataSet.InitY,
                     ZoomLevel = dataSet.InitZoomLevel,
-                    MinZoomLevel = 10,
-                    MaxZoomLevel = 21
+                    MinZoomLevel = MapDefaults.MinZoomLevel,
+                    MaxZoomLevel = MapDefaults.MaxZoomLevel
                 };
                 result.Bounds = new MapBounds()
                 {
@@ -363,25 +363,25 @@ namespace lorledex.inout.NewtonsoftJson
             indexOf = ogrInfo.IndexOf(str);
             if (indexOf > -1)
             {
-                var str2 = ogrInfo.Substring(indexOf + str.Length, ogrInfo.IndexOf("\n", indexOf) - indexOf - str.Length)
+                var featureCountText = ogrInfo.Substring(indexOf + str.Length, ogrInfo.IndexOf("\n", indexOf) - indexOf - str.Length)
                     .Trim();
-                result.FeatureCount = int.Parse(str2);
+                result.FeatureCount = int.Parse(featureCountText);
             }
 
             str = "Extent:";
             indexOf = ogrInfo.IndexOf(str);
             if (indexOf > -1)
             {
-                var str1 = ogrInfo.Substring(indexOf + str.Length, ogrInfo.IndexOf("\n", indexOf) - indexOf - str.Length)
+                var extent = ogrInfo.Substring(indexOf + str.Length, ogrInfo.IndexOf("\n", indexOf) - indexOf - str.Length)
                     .Trim();
                 // The extent line has two parenthesised "x, y" pairs. The first and last
                 // parentheses pick them, and min and max normalise the corner order.
-                var str2 = str1.Substring(str1.IndexOf("(") + 1, str1.IndexOf(")") - str1.IndexOf("(") - 1);
-                var str3 = str1.Substring(str1.LastIndexOf("(") + 1, str1.LastIndexOf(")") - str1.LastIndexOf("(") - 1);
-                var x1 = double.Parse(str2.Substring(0, str2.IndexOf(",")).Trim(), CultureInfo.InvariantCulture);
-                var y1 = double.Parse(str2.Substring(str2.IndexOf(",") + 1).Trim(), CultureInfo.InvariantCulture);
-                var x2 = double.Parse(str3.Substring(0, str3.IndexOf(",")).Trim(), CultureInfo.InvariantCulture);
-                var y2 = double.Parse(str3.Substring(str3.IndexOf(",") + 1).Trim(), CultureInfo.InvariantCulture);
+                var firstCorner = extent.Substring(extent.IndexOf("(") + 1, extent.IndexOf(")") - extent.IndexOf("(") - 1);
+                var secondCorner = extent.Substring(extent.LastIndexOf("(") + 1, extent.LastIndexOf(")") - extent.LastIndexOf("(") - 1);
+                var x1 = double.Parse(firstCorner.Substring(0, firstCorner.IndexOf(",")).Trim(), CultureInfo.InvariantCulture);
+                var y1 = double.Parse(firstCorner.Substring(firstCorner.IndexOf(",") + 1).Trim(), CultureInfo.InvariantCulture);
+                var x2 = double.Parse(secondCorner.Substring(0, secondCorner.IndexOf(",")).Trim(), CultureInfo.InvariantCulture);
+                var y2 = double.Parse(secondCorner.Substring(secondCorner.IndexOf(",") + 1).Trim(), CultureInfo.InvariantCulture);
 
                 result.XMin = Math.Min(x1, x2);
                 result.YMin = Math.Min(y1, y2);
@@ -916,7 +916,7 @@ namespace lorledex.inout.NewtonsoftJson
         }
 
         public static void prepareForRefreshExistingDataset(string inFile, string outFile,
-            FeatureCollection featureCollection, KField[] columnsToAppend, bool generateBbox, bool matchReords, bool byExternalId, bool link, bool linkByExternalId)
+            FeatureCollection featureCollection, KField[] columnsToAppend, bool generateBbox, bool matchRecords, bool byExternalId, bool link, bool linkByExternalId)
         {
             if (featureCollection == null)
             {
@@ -927,7 +927,7 @@ namespace lorledex.inout.NewtonsoftJson
             var columns = new List<KField>(columnsToAppend);
 
             var rowCounter = 1;
-            if (matchReords)
+            if (matchRecords)
             {
                 if (!byExternalId)
                 {
@@ -971,7 +971,7 @@ namespace lorledex.inout.NewtonsoftJson
                     RemoveField("_change_type", featureCollection, feature, propertiesNames);
 
                     //option to match by external id only, or use master feature id for everything
-                    if (matchReords)
+                    if (matchRecords)
                     {
                         if (byExternalId)
                         {

@@ -125,7 +125,7 @@ namespace lorledex.inout.NewtonsoftJson
         /// Walks nested coordinate arrays of any depth; at the innermost level only the first two
         /// numbers count as x and y, so any third value such as altitude is ignored.
         /// </summary>
-        private double[] buildBBox(JArray coordiantes)
+        private double[] buildBBox(JArray coordinates)
         {
             double currentCoordX = 0;
             double currentCoordY = 0;
@@ -136,11 +136,11 @@ namespace lorledex.inout.NewtonsoftJson
             };
             bool pointParsed = false;
 
-            for (int i = 0; i < coordiantes.Count; i++)
+            for (int i = 0; i < coordinates.Count; i++)
             {
-                if (coordiantes[i] is JArray)
+                if (coordinates[i] is JArray)
                 {
-                    var subBbox = buildBBox(coordiantes[i] as JArray);
+                    var subBbox = buildBBox(coordinates[i] as JArray);
 
                     // Merges a child box, e.g. children (1,2)-(1,2) and (3,0)-(3,0) give
                     // (1,0)-(3,2).
@@ -156,13 +156,13 @@ namespace lorledex.inout.NewtonsoftJson
 
                     // An integer coordinate such as 5 is stored as a long, so the value is converted
                     // rather than unboxed.
-                    currentCoordX = Convert.ToDouble((coordiantes[i] as JValue).Value);
+                    currentCoordX = Convert.ToDouble((coordinates[i] as JValue).Value);
                 }
                 else if (i == 1)
                 {
                     pointParsed = true;
 
-                    currentCoordY = Convert.ToDouble((coordiantes[i] as JValue).Value);
+                    currentCoordY = Convert.ToDouble((coordinates[i] as JValue).Value);
                 }
             }
 
@@ -233,7 +233,7 @@ namespace lorledex.inout.NewtonsoftJson
             // found earlier, and the output header is written.
             if (this.getToFeatures)
             {
-                // Read the first object and confirm it's a feature collection
+                // Read the first token
                 reader.Read();
 
                 // If neither "features" nor "bbox" is ever found, the loop stops at the end of the

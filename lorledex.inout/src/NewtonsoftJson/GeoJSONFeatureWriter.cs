@@ -18,7 +18,7 @@ namespace lorledex.inout.NewtonsoftJson
         /// </summary>
         private readonly JsonTextWriter writer;
         /// <summary>
-        /// Nothing shown ever assigns this field, so no bbox is written at either end.
+        /// Nothing ever assigns this field, so no bbox is written at either end.
         /// </summary>
         private JArray bbox;
         public bool WriteBBOXsIfMissing { get; set; }
@@ -84,7 +84,7 @@ namespace lorledex.inout.NewtonsoftJson
         /// Walks the nested arrays; at the innermost level only the first two numbers count as x
         /// and y, and an empty array gives back the inverted starting box.
         /// </summary>
-        private double[] buildBBox(JArray coordiantes)
+        private double[] buildBBox(JArray coordinates)
         {
             double currentCoordX = 0;
             double currentCoordY = 0;
@@ -93,11 +93,11 @@ namespace lorledex.inout.NewtonsoftJson
             };
             bool pointParsed = false;
 
-            for(int i = 0; i < coordiantes.Count; i++)
+            for(int i = 0; i < coordinates.Count; i++)
             {
-                if(coordiantes[i] is JArray)
+                if(coordinates[i] is JArray)
                 {
-                    var subBbox = buildBBox(coordiantes[i] as JArray);
+                    var subBbox = buildBBox(coordinates[i] as JArray);
 
                     currentBbox[0] = Math.Min(currentBbox[0], subBbox[0]);
                     currentBbox[1] = Math.Min(currentBbox[1], subBbox[1]);
@@ -111,13 +111,13 @@ namespace lorledex.inout.NewtonsoftJson
 
                     // An integer coordinate such as 5 is stored as a long, so the value is
                     // converted rather than unboxed.
-                    currentCoordX = Convert.ToDouble((coordiantes[i] as JValue).Value);
+                    currentCoordX = Convert.ToDouble((coordinates[i] as JValue).Value);
                 }
                 else if(i  == 1)
                 {
                     pointParsed = true;
 
-                    currentCoordY = Convert.ToDouble((coordiantes[i] as JValue).Value);
+                    currentCoordY = Convert.ToDouble((coordinates[i] as JValue).Value);
                 }
             }
 

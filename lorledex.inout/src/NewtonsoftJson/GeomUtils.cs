@@ -12,18 +12,18 @@ namespace lorledex.inout.NewtonsoftJson
         {
             int TileSize = 256;
             double sinLatitude = Math.Sin(DegreesToRadians(yIn));
-            double pixelX = 6378137 * DegreesToRadians(xIn);
+            double mercatorX = 6378137 * DegreesToRadians(xIn);
             // 3189068.5 is half the radius 6378137, so half the log of (1+sin)/(1-sin) times the
             // radius is the Mercator northing.
-            double pixelY = 3189068.5 * Math.Log((1.0 + sinLatitude) / (1.0 - sinLatitude));
+            double mercatorY = 3189068.5 * Math.Log((1.0 + sinLatitude) / (1.0 - sinLatitude));
 
             double earthWidth = 2 * 20037508.342789244;
             // Metres per pixel; the zoom level must be below 63 or the shift overflows.
             double scale = earthWidth / ((1L << zoomLevel) * TileSize);
 
-            xOut = Convert.ToInt64((20037508.342789244 + pixelX) / scale);
+            xOut = Convert.ToInt64((20037508.342789244 + mercatorX) / scale);
             // Pixel y grows southward, so the northing is subtracted from the top edge.
-            yOut = Convert.ToInt64((20037508.342789244 - pixelY) / scale);
+            yOut = Convert.ToInt64((20037508.342789244 - mercatorY) / scale);
         }
 
         public static double DegreesToRadians(double d)
@@ -41,11 +41,11 @@ namespace lorledex.inout.NewtonsoftJson
         {
             int TileSize = 256;
             double scale = 40075016.685578488 / ((1L << zoomLevel) * TileSize);
-            double pixelX = xIn * scale - 20037508.342789244;
-            double pixelY = 20037508.342789244 - yIn * scale;
+            double mercatorX = xIn * scale - 20037508.342789244;
+            double mercatorY = 20037508.342789244 - yIn * scale;
 
-            double latitude = RadiansToDegrees(Math.PI / 2 - 2 * Math.Atan(Math.Exp(-pixelY / 6378137)));
-            double longitude = RadiansToDegrees(pixelX / 6378137);
+            double latitude = RadiansToDegrees(Math.PI / 2 - 2 * Math.Atan(Math.Exp(-mercatorY / 6378137)));
+            double longitude = RadiansToDegrees(mercatorX / 6378137);
 
             // Results are clamped to the Mercator limits of ±180 longitude and ±85.05112878
             // latitude.

@@ -49,7 +49,7 @@ namespace lorledex.inout.NewtonsoftJson
                 // Write everything to the log
                 using (GeoJSONFeatureTransformer geojsonTransformer = new GeoJSONFeatureTransformer(originalJSONFile, importAggregateResult.JsonFeatureCollectionImportLogFilePath))
                 {
-                    // Every feature must carry "_row_id"; without it the conversion below fails.
+                    // A feature without "_row_id" converts to row 0.
                     while (geojsonTransformer.Next())
                     {
                         // Get the log file value for the current feature
@@ -94,26 +94,26 @@ namespace lorledex.inout.NewtonsoftJson
         /// </summary>
         private static string GenerateTempFeatureCollectionLogFile()
         {
-            string tMPFOLDER = PathHelper.TemporaryFolder;
+            string tempFolder = PathHelper.TemporaryFolder;
 
-            if (!Directory.Exists(tMPFOLDER))
+            if (!Directory.Exists(tempFolder))
             {
-                Directory.CreateDirectory(tMPFOLDER);
+                Directory.CreateDirectory(tempFolder);
             }
 
-            return Path.Combine(tMPFOLDER, string.Format("import-log_feature-collection_{0}.json", Guid.NewGuid().ToString()));
+            return Path.Combine(tempFolder, string.Format("import-log_feature-collection_{0}.json", Guid.NewGuid().ToString()));
         }
 
         private static string GenerateTempLogSQLiteFile()
         {
-            string tMPFOLDER = PathHelper.TemporaryFolder;
+            string tempFolder = PathHelper.TemporaryFolder;
 
-            if (!Directory.Exists(tMPFOLDER))
+            if (!Directory.Exists(tempFolder))
             {
-                Directory.CreateDirectory(tMPFOLDER);
+                Directory.CreateDirectory(tempFolder);
             }
 
-            return Path.Combine(tMPFOLDER, string.Format("import-log_{0}.sqlite", Guid.NewGuid().ToString()));
+            return Path.Combine(tempFolder, string.Format("import-log_{0}.sqlite", Guid.NewGuid().ToString()));
         }
 
         /// <summary>

@@ -48,19 +48,17 @@ namespace lorledex.inout.NewtonsoftJson.Entities
         {
             // DeepClone gives the copy its own tree, so changes to it never reach the source
             // feature.
-            var value = new GeoJSONFeature(currentFeature.DeepClone() as Newtonsoft.Json.Linq.JObject, false)
+            return new GeoJSONFeature(currentFeature.DeepClone() as Newtonsoft.Json.Linq.JObject, false)
             {
                 attachedToReader = false
             };
-            return value;
         }
         public GeoJSONFeature copyGeometry()
         {
-            var value = new GeoJSONFeature(currentFeature.DeepClone() as Newtonsoft.Json.Linq.JObject, true)
+            return new GeoJSONFeature(currentFeature.DeepClone() as Newtonsoft.Json.Linq.JObject, true)
             {
                 attachedToReader = false
             };
-            return value;
         }
         internal object GetRawFeature()
         {

@@ -40,18 +40,18 @@ namespace lorledex.inout.NewtonsoftJson.Repositories
         #region Methods
         public async Task<string> GetAttachmentSingle(string envId, string attachmentId, CancellationToken token)
         {
-            var resposnse = _clientWorker.GetAsync(_endpoints.GetAttachmentUri(envId, attachmentId), token, "attachmentService");
+            var response = _clientWorker.GetAsync(_endpoints.GetAttachmentUri(envId, attachmentId), token, "attachmentService");
 
             try
             {
-                await Task.WhenAll(resposnse);
-                if (resposnse.Status == TaskStatus.RanToCompletion)
+                await Task.WhenAll(response);
+                if (response.Status == TaskStatus.RanToCompletion)
                 {
                     // An empty or null body yields null, not an exception, so callers must check
                     // for null.
-                    if (string.IsNullOrEmpty(resposnse.Result)) return null;
+                    if (string.IsNullOrEmpty(response.Result)) return null;
 
-                    var payloadResult = _deserializationWorker.DeserializeSingle<PayloadResponse>(resposnse.Result);
+                    var payloadResult = _deserializationWorker.DeserializeSingle<PayloadResponse>(response.Result);
 
                     // Null is returned unless the envelope parses, reports OK and carries a
                     // payload.
@@ -60,14 +60,12 @@ namespace lorledex.inout.NewtonsoftJson.Repositories
                         // Every property named "data" is renamed, while values are kept. For
                         // example {"data":{"a":1}} becomes {"metadata":{"a":1}}. The result is
                         // returned as a raw JSON string, not a parsed record.
-                        var dataString = Rename(payloadResult.Payload as JToken, name => name == "data" ? "metadata" : name).ToString();
-
-                        return dataString;
+                        return Rename(payloadResult.Payload as JToken, name => name == "data" ? "metadata" : name).ToString();
                     }
                 }
-                else if (resposnse.Status == TaskStatus.Faulted)
+                else if (response.Status == TaskStatus.Faulted)
                 {
-                    throw resposnse.Exception;
+                    throw response.Exception;
                 }
             }
             catch
@@ -96,18 +94,18 @@ namespace lorledex.inout.NewtonsoftJson.Repositories
         public async Task<IEnumerable<KAttachment>> GetAttachments(string envId, string[] attachmentIds, CancellationToken token)
         {
             var emptyResult = new List<KAttachment>();
-            var resposnse = _clientWorker.GetAsync(_endpoints.GetAttachmentsUri(envId, attachmentIds), token, "attachmentService");
+            var response = _clientWorker.GetAsync(_endpoints.GetAttachmentsUri(envId, attachmentIds), token, "attachmentService");
 
             try
             {
-                await Task.WhenAll(resposnse);
-                if (resposnse.Status == TaskStatus.RanToCompletion)
+                await Task.WhenAll(response);
+                if (response.Status == TaskStatus.RanToCompletion)
                 {
                     // An empty body gives an empty list rather than null, so callers can enumerate
                     // the result directly.
-                    if (string.IsNullOrEmpty(resposnse.Result)) return emptyResult;
+                    if (string.IsNullOrEmpty(response.Result)) return emptyResult;
 
-                    var payloadResult = _deserializationWorker.DeserializeSingle<PayloadResponse>(resposnse.Result);
+                    var payloadResult = _deserializationWorker.DeserializeSingle<PayloadResponse>(response.Result);
 
                     // The payload must be a JSON array. An object or scalar payload, or a non-OK
                     // envelope status, falls through to the empty list.
@@ -118,9 +116,9 @@ namespace lorledex.inout.NewtonsoftJson.Repositories
                         return _deserializationWorker.Deserialize<KAttachment>(dataString);
                     }
                 }
-                else if (resposnse.Status == TaskStatus.Faulted)
+                else if (response.Status == TaskStatus.Faulted)
                 {
-                    throw resposnse.Exception;
+                    throw response.Exception;
                 }
             }
             catch
@@ -154,9 +152,9 @@ namespace lorledex.inout.NewtonsoftJson.Repositories
                 {
                     // The body is read whatever the HTTP status. Only the status inside the
                     // envelope decides success.
-                    var resposnse = await response.Result.Content.ReadAsStringAsync();
+                    var responseBody = await response.Result.Content.ReadAsStringAsync();
 
-                    var payloadResult = _deserializationWorker.DeserializeSingle<PayloadResponse>(resposnse);
+                    var payloadResult = _deserializationWorker.DeserializeSingle<PayloadResponse>(responseBody);
 
                     if (payloadResult != null && payloadResult.Status == HttpStatusCode.OK && payloadResult.Payload is JArray)
                     {

@@ -798,7 +798,7 @@ namespace lorledex.inout.NewtonsoftJson.Repositories
             jsonWriter.WritePropertyName("features");
             jsonWriter.WriteStartArray();
         }
-        #endregion import local data (as geojson)
+        #endregion Save data local (as geojson)
         #region Dataset definition
         /// <summary>
         /// No request is made when datasetDefinition is null. When the request completes, the
