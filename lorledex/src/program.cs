@@ -430,8 +430,8 @@ internal class Program
     }
 
     /// <summary>
-    /// Builds help with error text from the parser result. When errs is null, only the usage for
-    /// the result is shown.
+    /// Builds help with error text from the parser result; errs is not read, so the errors shown
+    /// are the result's own and a result without errors shows only the usage.
     /// </summary>
     private static void DisplayHelp<T>(ParserResult<T> result, IEnumerable<Error> errs, bool wasOptions = false, string optionsFile = "")
     {

@@ -3,8 +3,8 @@ using CommandLine;
 namespace lorledex.CommandLineHelper;
 
 /// <summary>
-/// Export options shared by the CSV and GeoJSON verbs, layered on the base connection, file and
-/// logging options.
+/// Export options shared by the file export verbs (csvexport, geojsonexport, gpkgexport, kmlexport,
+/// shpexport, tabexport), layered on the base connection, file and logging options.
 /// </summary>
 public class FileExportOptions : BaseCommandLineOptions, IFileExportOptions
 {

@@ -99,8 +99,7 @@ public class FeatureTypesToFeatureTypesUpdateReferentialIntegrity(api.Repositori
             throw;
         }
 
-        // Reached only when the profile task ends neither completed nor faulted, such as when
-        // cancelled; callers then receive null rather than a list.
+        // Not reached in practice: the await above throws unless the profile task ran to completion.
         return null!;
     }
 
@@ -150,8 +149,8 @@ public class FeatureTypesToFeatureTypesUpdateReferentialIntegrity(api.Repositori
                     featureType.Fields.Where(ff => ff.InputOptions is not null && ff.InputOptions.AutovalueOptions is not null && ff.InputOptions.AutovalueOptions.FeatureTypeId is not null && ff.InputOptions.AutovalueOptions.FeatureTypeId.Equals(newFeatureType.Id)).ToList().ForEach(f =>
                     {
 
-                        // if the field is not in the parent item or it's a type mistmatch it needs to be converted back.
-                        // otherwise update it
+                        // if the field is not in the parent item it needs to be converted back,
+                        // otherwise update it where its type, precision, width or list differ
                         if (newFeatureType.Fields.Any(pf => pf.Id.Equals(f.InputOptions!.AutovalueOptions!.FieldId)))
                         {
                             api.Entities.Field newField = newFeatureType.Fields.First(pf => pf.Id.Equals(f.InputOptions!.AutovalueOptions!.FieldId));
@@ -216,19 +215,19 @@ public class FeatureTypesToFeatureTypesUpdateReferentialIntegrity(api.Repositori
                         }
 
                         //recurse
-                        Task<entities.Base.ResultBase> resurseResult = Recurse(relatedViewModel, relatedViewModel, accountId);
-                        await Task.WhenAll([resurseResult]);
-                        if (resurseResult.Status == TaskStatus.RanToCompletion)
+                        Task<entities.Base.ResultBase> recurseResult = Recurse(relatedViewModel, relatedViewModel, accountId);
+                        await Task.WhenAll([recurseResult]);
+                        if (recurseResult.Status == TaskStatus.RanToCompletion)
                         {
-                            if (!resurseResult.Result.Success)
+                            if (!recurseResult.Result.Success)
                             {
                                 result.Success = false;
-                                result.Message += resurseResult.Result.Message + "\n";
+                                result.Message += recurseResult.Result.Message + "\n";
                             }
                         }
-                        else if (resurseResult.Status == TaskStatus.Faulted)
+                        else if (recurseResult.Status == TaskStatus.Faulted)
                         {
-                            throw resurseResult.Exception!;
+                            throw recurseResult.Exception!;
                         }
                     }
 
@@ -305,19 +304,19 @@ public class FeatureTypesToFeatureTypesUpdateReferentialIntegrity(api.Repositori
         await Task.WhenAll([relatedItemsResult]);
         if (relatedItemsResult.Status == TaskStatus.RanToCompletion)
         {
-            Task<entities.Base.ResultBase> cascaseResult = Cascade(oldParent, newParent, relatedItemsResult.Result, accountId);
-            await Task.WhenAll([cascaseResult]);
-            if (cascaseResult.Status == TaskStatus.RanToCompletion)
+            Task<entities.Base.ResultBase> cascadeResult = Cascade(oldParent, newParent, relatedItemsResult.Result, accountId);
+            await Task.WhenAll([cascadeResult]);
+            if (cascadeResult.Status == TaskStatus.RanToCompletion)
             {
-                if (!cascaseResult.Result.Success)
+                if (!cascadeResult.Result.Success)
                 {
                     result.Success = false;
-                    result.Message += cascaseResult.Result.Message + "\n";
+                    result.Message += cascadeResult.Result.Message + "\n";
                 }
             }
-            else if (cascaseResult.Status == TaskStatus.Faulted)
+            else if (cascadeResult.Status == TaskStatus.Faulted)
             {
-                throw cascaseResult.Exception!;
+                throw cascadeResult.Exception!;
             }
         }
         else if (relatedItemsResult.Status == TaskStatus.Faulted)

@@ -21,10 +21,6 @@ namespace lorledex.Workers
     public interface IImportWorker
     {
         public string WorkingFeatureCollectionPath { get; }
-        /// <summary>
-        /// Returns null when the checks do not produce settings for a dataset. A null result should
-        /// stop the import before any conversion runs.
-        /// </summary>
         public Task<DatasetImportSettings?> DoPreConversionChecks(
             lorledex.api.Entities.LorledexEnvironment env,
             FileImportSettings fileImportSettings,
@@ -43,8 +39,8 @@ namespace lorledex.Workers
 
 
         /// <summary>
-        /// Writes an action log built from the converted feature collection to importLogFilePath
-        /// and returns its path.
+        /// Merges the feature collection with the import log at importLogFilePath into a new action
+        /// log file, deletes both inputs and returns the new file's path.
         /// </summary>
         public Task<string> CreateActionLogFile(string featureCollectionJson, string importLogFilePath);
 
@@ -65,8 +61,7 @@ namespace lorledex.Workers
         public Task<Dictionary<string, List<string>>?> ValidateListValues(string envId, KField[] mergeFields, string featureCollectionJsonFile);
 
         /// <summary>
-        /// Accepts a null import result, so callers can pass on a failed conversion without
-        /// checking it first.
+        /// A null import result throws ArgumentNullException.
         /// </summary>
         public Task PrepareForImport(ImportResult? importResult);
 

@@ -131,12 +131,12 @@ namespace lorledex.Workers.Export
                 var exportResult = datasetExportResult.ExportResult;
                 // The CSV is written from the working file the export produced. The include lists
                 // are copied to an array for the call.
-                var geoJsonResult = await _fileWorker.SaveFile(exportResult!.WorkingFile,
+                var transformResult = await _fileWorker.SaveFile(exportResult!.WorkingFile,
                     fullPath,
                     exportResult.IncludeLists.ToArray(),
                     exportResult.TransformationOptions);
 
-                if (geoJsonResult.Success)
+                if (transformResult.Success)
                 {
                     // Attachments are copied only after the main file saved. Signatures are copied
                     // only when photos or documents were requested.
@@ -177,8 +177,8 @@ namespace lorledex.Workers.Export
                 {
                     // When neither a message nor an error is present, the failure is not logged at
                     // all.
-                    if (!string.IsNullOrEmpty(geoJsonResult.Message)) _logger.LogError(geoJsonResult.Message);
-                    else if (geoJsonResult.Error != null) _logger.LogError(geoJsonResult.Error.Message);
+                    if (!string.IsNullOrEmpty(transformResult.Message)) _logger.LogError(transformResult.Message);
+                    else if (transformResult.Error != null) _logger.LogError(transformResult.Error.Message);
                 }
             }
             else

@@ -125,12 +125,12 @@ namespace lorledex.Workers.Export
             if (result.Success && result.ReturnedValue is DatasetExportSettings datasetExportResult)
             {
                 var exportResult = datasetExportResult.ExportResult;
-                var geoJsonResult = await _fileWorker.SaveFile(exportResult!.WorkingFile,
+                var transformResult = await _fileWorker.SaveFile(exportResult!.WorkingFile,
                     fullPath,
                     exportResult.IncludeLists.ToArray(),
                     exportResult.TransformationOptions);
 
-                if (geoJsonResult.Success)
+                if (transformResult.Success)
                 {
                     // Signatures are copied only inside this photo-or-document condition.
                     if (exportDetails.SavePhotos || exportDetails.SaveDocuments)
@@ -160,8 +160,8 @@ namespace lorledex.Workers.Export
                 else
                 {
                     // When both Message and Error are empty, the failure goes unlogged.
-                    if (!string.IsNullOrEmpty(geoJsonResult.Message)) _logger.LogError(geoJsonResult.Message);
-                    else if (geoJsonResult.Error != null) _logger.LogError(geoJsonResult.Error.Message);
+                    if (!string.IsNullOrEmpty(transformResult.Message)) _logger.LogError(transformResult.Message);
+                    else if (transformResult.Error != null) _logger.LogError(transformResult.Error.Message);
                 }
             }
             else

@@ -387,10 +387,10 @@ namespace lorledex.Workers.Export
                                     }
                                     if (!featureCollectionJsonFiles.Contains(folderPath))
                                     {
-                                        var exportFeatureCollectionResult2 = await _exportWorker.ExportFeatureCollection(fileType: FileType, envId: EnvironmentId!, featureTypeId: featureTypeId, dataSetId: dataSetId, filePath: folderPath, exportDetails: ExportDetails, lorledexSettings: _settings);
-                                        if (exportFeatureCollectionResult2.Success)
+                                        var exportFeatureCollectionResult = await _exportWorker.ExportFeatureCollection(fileType: FileType, envId: EnvironmentId!, featureTypeId: featureTypeId, dataSetId: dataSetId, filePath: folderPath, exportDetails: ExportDetails, lorledexSettings: _settings);
+                                        if (exportFeatureCollectionResult.Success)
                                         {
-                                            var exportWorkerResult = exportFeatureCollectionResult2.ReturnedValue as ExportResult;
+                                            var exportWorkerResult = exportFeatureCollectionResult.ReturnedValue as ExportResult;
                                             // The recorded path comes from the worker's
                                             // WorkingFolder, not the folder passed in. For id
                                             // "abc" it is WorkingFolder/abc.json.
@@ -439,8 +439,8 @@ namespace lorledex.Workers.Export
                                         {
                                             // The layer alias is prefixed to the message so the
                                             // combined error log says which layer failed.
-                                            exportFeatureCollectionResult2.Message = $"Failed to export data for '{layerItem.Alias}'{Environment.NewLine}{exportFeatureCollectionResult2.Message}";
-                                            results.Add(exportFeatureCollectionResult2);
+                                            exportFeatureCollectionResult.Message = $"Failed to export data for '{layerItem.Alias}'{Environment.NewLine}{exportFeatureCollectionResult.Message}";
+                                            results.Add(exportFeatureCollectionResult);
                                         }
                                     }
                                 }

@@ -55,7 +55,7 @@ namespace lorledex.Workers.Export
         private async Task ExportFile()
         {
             var fullFilename = PathHelper.InitExportFile(_fileType, _settings.File);
-            var exportResult = new ExportOptions
+            var exportDetails = new ExportOptions
             {
                 SavePhotos = _options.Photos,
                 ExcludePhotoFooter = _options.ExcludePhotoFooter,
@@ -66,14 +66,14 @@ namespace lorledex.Workers.Export
                 PreExportDetails = _preExportResult
             };
 
-            var exportResponse = await _exportWorker.ExportDataset(_fileType, fullFilename, EnvironmentId, _preExportResult.Item, exportResult, true, _settings);
+            var exportResponse = await _exportWorker.ExportDataset(_fileType, fullFilename, EnvironmentId, _preExportResult.Item, exportDetails, true, _settings);
 
             if (exportResponse.Success && exportResponse.ReturnedValue is DatasetExportSettings exportSettings)
             {
                 var result = exportSettings.ExportResult;
                 // AllowedGeometryTypes is read from the options object after ExportDataset, so it
                 // may have been filled during the export call.
-                var transformResult = await _fileWorker.SaveFile(result.WorkingFile, fullFilename, exportResult.AllowedGeometryTypes, [.. result.IncludeLists], result.TransformationOptions);
+                var transformResult = await _fileWorker.SaveFile(result.WorkingFile, fullFilename, exportDetails.AllowedGeometryTypes, [.. result.IncludeLists], result.TransformationOptions);
 
                 if (transformResult.Success)
                 {
@@ -81,9 +81,9 @@ namespace lorledex.Workers.Export
                     // successfully, and only when photos or documents were requested. Signature
                     // exports are saved in the same pass, so they are not written when both flags
                     // are off.
-                    if (exportResult.SavePhotos || exportResult.SaveDocuments)
+                    if (exportDetails.SavePhotos || exportDetails.SaveDocuments)
                     {
-                        await SaveTransformResults(result, result.ArrayPropertyResults, exportResult.AllowedGeometryTypes);
+                        await SaveTransformResults(result, result.ArrayPropertyResults, exportDetails.AllowedGeometryTypes);
                     }
 
                     _logger.LogInformation($"Successfully saved dataset '{_preExportResult.Item.Alias}' to '{fullFilename}'");
@@ -121,8 +121,8 @@ namespace lorledex.Workers.Export
             // Runs on every path, including failed export or save, so the temp folder from
             // InitExportFolderAsync is removed. An exception thrown earlier (such as a missing
             // field in SaveTransformResults) skips this cleanup and leaves the folder behind.
-            if (Directory.Exists(exportResult.ExportTempFolder))
-                Directory.Delete(exportResult.ExportTempFolder, true);
+            if (Directory.Exists(exportDetails.ExportTempFolder))
+                Directory.Delete(exportDetails.ExportTempFolder, true);
         }
 
         /// <summary>

@@ -48,7 +48,7 @@ namespace lorledex.Workers.Export
         {
             var exportFile = PathHelper.InitExportFile(_fileType, _settings.File);
             var fullFilename = Path.Combine(Path.GetDirectoryName(exportFile), FileHelper.SanitizeMapInfoFileName(exportFile));
-            var exportResult = new ExportOptions
+            var exportDetails = new ExportOptions
             {
                 SavePhotos = _options.Photos,
                 ExcludePhotoFooter = _options.ExcludePhotoFooter,
@@ -59,7 +59,7 @@ namespace lorledex.Workers.Export
                 PreExportDetails = _preExportResult
             };
 
-            var exportResponse = await _exportWorker.ExportDataset(_fileType, fullFilename, EnvironmentId, _preExportResult.Item, exportResult, true, _settings);
+            var exportResponse = await _exportWorker.ExportDataset(_fileType, fullFilename, EnvironmentId, _preExportResult.Item, exportDetails, true, _settings);
 
             if (exportResponse.Success && exportResponse.ReturnedValue is DatasetExportSettings exportSettings)
             {
@@ -68,7 +68,7 @@ namespace lorledex.Workers.Export
 
                 if (transformResult.Success)
                 {
-                    if (exportResult.SavePhotos || exportResult.SaveDocuments)
+                    if (exportDetails.SavePhotos || exportDetails.SaveDocuments)
                     {
                         await SaveTransformResults(result, result.ArrayPropertyResults);
                     }
@@ -101,8 +101,8 @@ namespace lorledex.Workers.Export
                 _logger.LogError(exportResponse.Message);
             }
 
-            if (Directory.Exists(exportResult.ExportTempFolder))
-                Directory.Delete(exportResult.ExportTempFolder, true);
+            if (Directory.Exists(exportDetails.ExportTempFolder))
+                Directory.Delete(exportDetails.ExportTempFolder, true);
         }
 
         /// <summary>

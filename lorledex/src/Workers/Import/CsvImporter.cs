@@ -60,7 +60,7 @@ public class CsvImporter : IImporter
     private readonly ImportActionHandler _importActionHandler;
 
     /// <summary>
-    /// Options from appsettings.json
+    /// Options from the command line
     /// </summary>
     private readonly FileImportSettings _options;
 
@@ -89,7 +89,7 @@ public class CsvImporter : IImporter
     public string FilePath => _settings?.File;
 
     /// <summary>
-    /// Type of Import ImportAction from JSON Settings
+    /// Type of Import ImportAction from the --action option
     /// </summary>
     public ImportAction? TypeOfImport => _options?.TypeOfImport;
 
@@ -106,7 +106,7 @@ public class CsvImporter : IImporter
     /// <param name="fileWorker">File Worker</param>
     /// <param name="importWorker">Import Worker</param>
     /// <param name="importActionHandler">Import Action Handler</param>
-    /// <param name="options">Settings from appsettings.json</param>
+    /// <param name="options">Settings from the command line</param>
     /// <param name="settings">Lorledex Settings from command line</param>
     public CsvImporter(
         ILogger<CsvImporter> logger,
@@ -428,7 +428,6 @@ public class CsvImporter : IImporter
                         Success = gdalResult.Success,
                         Message = gdalResult.Message != null ? gdalResult.Message : "",
 
-                        // New Property, Unused for now
                         FeatureCollectionJsonFile = _importWorker.WorkingFeatureCollectionPath
                     };
                 }

@@ -8,7 +8,8 @@ using System.Collections.Generic;
 namespace lorledex.Workers.Import;
 
 /// <summary>
-/// Bound from configuration through IOptions and shared by both importers.
+/// Filled from the parsed command-line options (services.Configure in program.cs) and injected
+/// through IOptions into the six file importers.
 /// </summary>
 public class FileImportSettings
 {

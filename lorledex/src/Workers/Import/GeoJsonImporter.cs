@@ -58,7 +58,7 @@ public class GeoJsonImporter : IImporter
     private readonly ImportActionHandler _importActionHandler;
 
     /// <summary>
-    /// Options from appsettings.json
+    /// Options from the command line
     /// </summary>
     private readonly FileImportSettings _options;
 
@@ -87,7 +87,7 @@ public class GeoJsonImporter : IImporter
     public string FilePath => _settings?.File;
 
     /// <summary>
-    /// Type of Import ImportAction from JSON Settings
+    /// Type of Import ImportAction from the --action option
     /// </summary>
     public ImportAction? TypeOfImport => _options?.TypeOfImport;
 
@@ -104,7 +104,7 @@ public class GeoJsonImporter : IImporter
     /// <param name="fileWorker">File Worker</param>
     /// <param name="importWorker">Import Worker</param>
     /// <param name="importActionHandler">Import Action Handler</param>
-    /// <param name="options">Settings from appsettings.json</param>
+    /// <param name="options">Settings from the command line</param>
     /// <param name="settings">Lorledex Settings from command line</param>
     public GeoJsonImporter(
         ILogger<GeoJsonImporter> logger,
@@ -387,7 +387,6 @@ public class GeoJsonImporter : IImporter
                         Success = processResult.Success,
                         Message = processResult.Message != null ? processResult.Message : "",
 
-                        // New Property, Unused for now
                         FeatureCollectionJsonFile = _importWorker.WorkingFeatureCollectionPath
                     };
                 }

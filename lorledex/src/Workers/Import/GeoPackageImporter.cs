@@ -29,7 +29,6 @@ public class GeoPackageImporter : IImporter
     private readonly LorledexSettings? _settings;
     private LorledexEnvironment? _environment;
 
-    // Present in interface
     public ImportExportFileType FileType => _fileType;
     public string? FilePath => _settings?.File;
     public ImportAction? TypeOfImport => _options?.TypeOfImport;
@@ -140,8 +139,7 @@ public class GeoPackageImporter : IImporter
 
         try
         {
-            Task<GetFileInformationResult> result = taskGetLayers;
-            await Task.WhenAll(result);
+            await Task.WhenAll(taskGetLayers);
             // A failed result is turned into an exception so it gets the same wrapping as a thrown
             // one.
             if (!taskGetLayers.Result.Success || taskGetLayers.Status == TaskStatus.Faulted)
@@ -180,10 +178,10 @@ public class GeoPackageImporter : IImporter
             _settings!.LogFolder!,
             _options!.LogFileName!);
 
-        var taskSaveFile = new GDALTransformResult();
+        var saveResult = new GDALTransformResult();
         try
         {
-            taskSaveFile = await _fileWorker.SaveFile(
+            saveResult = await _fileWorker.SaveFile(
                 geoJsonLogFilePath,
                 destLogFilePath);
         }
@@ -194,15 +192,15 @@ public class GeoPackageImporter : IImporter
         
         // The intermediate GeoJSON log file is deleted only after a successful save. On failure it
         // is kept and the error is logged without throwing.
-        if (taskSaveFile.Success)
+        if (saveResult.Success)
         {
             await FileHelper.Delete(geoJsonLogFilePath);
             _logger.LogInformation($"Import action log file created: '{destLogFilePath}'");
         }
         else
         {
-            if (taskSaveFile.Error != null)
-                _logger.LogError($"[{taskSaveFile.Error.Name}][{taskSaveFile.Error.Message}]");
+            if (saveResult.Error != null)
+                _logger.LogError($"[{saveResult.Error.Name}][{saveResult.Error.Message}]");
         }
     }
 
@@ -220,8 +218,7 @@ public class GeoPackageImporter : IImporter
         var taskGetFields = GetFields();
         try
         {
-            Task<ImportResult> result = taskGetFields;
-            await Task.WhenAll(result);
+            await Task.WhenAll(taskGetFields);
             if (!taskGetFields.Result.Success || taskGetFields.Status == TaskStatus.Faulted)
                 throw new Exception($"Failed to read {fileExtension} file '{FilePath}'. {taskGetFields.Result.Message}");
 
@@ -239,8 +236,7 @@ public class GeoPackageImporter : IImporter
         var taskConvertToGeoJSON = ConvertToGeoJSON();
         try
         {
-            Task<ImportResult> result = taskConvertToGeoJSON;
-            await Task.WhenAll(result);
+            await Task.WhenAll(taskConvertToGeoJSON);
         }
         catch (Exception ex)
         {

@@ -392,10 +392,10 @@ namespace lorledex.Workers.Import
             foreach (var listField in listFields)
             {
                 // One list fetch per list field, all made before the file is read.
-                var l = await this._listDataService.GetList(envId, listField.ListId);
+                var list = await this._listDataService.GetList(envId, listField.ListId);
                 // Keyed by export name, the name of the file's column. Two merge fields with the
                 // same name would make Add throw.
-                listDTOs.Add(listField.ExportName, l);
+                listDTOs.Add(listField.ExportName, list);
             }
 
             using (GeoJSONFeatureTransformer reader = new GeoJSONFeatureTransformer(featureCollectionJsonFile))
@@ -466,15 +466,15 @@ namespace lorledex.Workers.Import
 
             Task<string> task = new Task<string>(() =>
             {
-                var tempFeatureCollecionFilepath = this.GenerateTempFeatureCollectionPath();
+                var tempFeatureCollectionFilepath = this.GenerateTempFeatureCollectionPath();
 
                 // If this throws, the await rethrows it and the original file is not deleted.
                 GDALWorker.prepareForImport(
                     workingFeatureCollectionJson,
-                    tempFeatureCollecionFilepath,
+                    tempFeatureCollectionFilepath,
                     importResult.ImportedFeatureCollection
                 );
-                return tempFeatureCollecionFilepath;
+                return tempFeatureCollectionFilepath;
             });
             // A task built with new Task must be started explicitly, or the await below never
             // finishes.
@@ -512,16 +512,16 @@ namespace lorledex.Workers.Import
 
             Task<string> task = new Task<string>(() =>
             {
-                var savedFeatureCollecionJson = this.GenerateTempFeatureCollectionPath();
+                var savedFeatureCollectionJson = this.GenerateTempFeatureCollectionPath();
 
                 GDALWorker.prepareForRefreshExistingDataset(
                     workingFeatureCollectionJson,
-                    savedFeatureCollecionJson,
+                    savedFeatureCollectionJson,
                     importResult.ImportedFeatureCollection,
                     fieldsToAppend,
                     generateBbox,
                     matchRecords, matchOnExternalId, link, linkByExternalId);
-                return savedFeatureCollecionJson;
+                return savedFeatureCollectionJson;
             });
             task.Start();
             await Task.WhenAll(task);
@@ -550,14 +550,14 @@ namespace lorledex.Workers.Import
 
             Task<string> task = new Task<string>(() =>
             {
-                var savedFeatureCollecionJson = this.GenerateTempFeatureCollectionPath();
+                var savedFeatureCollectionJson = this.GenerateTempFeatureCollectionPath();
 
                 GDALWorker.prepareForMerge(
                     workingFeatureCollectionJson,
-                    savedFeatureCollecionJson,
+                    savedFeatureCollectionJson,
                     fieldsToMerge,
                     generateBbox);
-                return savedFeatureCollecionJson;
+                return savedFeatureCollectionJson;
             });
             task.Start();
             await Task.WhenAll(task);
@@ -619,16 +619,16 @@ namespace lorledex.Workers.Import
 
             foreach (var dataset in allOtherDatasets)
             {
-                var f = dataset.GetAssociatedObject();
-                if (f.LinkRules != null && f.LinkRules.Count > 0)
+                var featureType = dataset.GetAssociatedObject();
+                if (featureType.LinkRules != null && featureType.LinkRules.Count > 0)
                 {
-                    for (var i = 0; i < f.LinkRules.Count; i++)
+                    for (var i = 0; i < featureType.LinkRules.Count; i++)
                     {
-                        if (f.LinkRules[i].Id == parentDataset.Id)
+                        if (featureType.LinkRules[i].Id == parentDataset.Id)
                         {
                             // A dataset with several link rules to the parent is added once per
                             // rule, so it can appear more than once in the warning.
-                            result.Add(new KDataset(f));
+                            result.Add(new KDataset(featureType));
                         }
                     }
                 }
@@ -691,7 +691,7 @@ namespace lorledex.Workers.Import
                     {
                         result.Add(field);
                         fieldFound = true;
-                        break; // get out of while loop
+                        break; // get out of foreach loop
                     }
                 }
                 if (!fieldFound)
@@ -760,11 +760,11 @@ namespace lorledex.Workers.Import
         /// <summary>
         /// converts a type as defined in GDAL https://gdal.org/drivers/vector/geojson.html#geojson to a type as defined in Dataset.Fields
         /// </summary>
-        /// <param name="t">ogr type</param>
+        /// <param name="ogrType">ogr type</param>
         /// <returns></returns>
-        private static string OgrTypeToJSONType(string t)
+        private static string OgrTypeToJSONType(string ogrType)
         {
-            switch (t.ToLower())
+            switch (ogrType.ToLower())
             {
                 case "int":
                     return FieldDataTypes.Integer;
@@ -927,21 +927,21 @@ namespace lorledex.Workers.Import
                         await Task.WhenAll(relatedItemsResult);
                         if (relatedItemsResult.Status == TaskStatus.RanToCompletion)
                         {
-                            var cascaseResult = rule.Cascade(null, profileItem, relatedItemsResult.Result, envId);
-                            await Task.WhenAll(cascaseResult);
-                            if (cascaseResult.Status == TaskStatus.RanToCompletion)
+                            var cascadeResult = rule.Cascade(null, profileItem, relatedItemsResult.Result, envId);
+                            await Task.WhenAll(cascadeResult);
+                            if (cascadeResult.Status == TaskStatus.RanToCompletion)
                             {
-                                if (!cascaseResult.Result.Success)
+                                if (!cascadeResult.Result.Success)
                                 {
                                     result.Success = false;
                                     // Message starts null, which concatenation treats as empty, so
                                     // the first message has no prefix.
-                                    result.Message = result.Message + cascaseResult.Result.Message + "\n";
+                                    result.Message = result.Message + cascadeResult.Result.Message + "\n";
                                 }
                             }
-                            else if (cascaseResult.Status == TaskStatus.Faulted)
+                            else if (cascadeResult.Status == TaskStatus.Faulted)
                             {
-                                throw cascaseResult.Exception;
+                                throw cascadeResult.Exception;
                             }
                         }
                         else if (relatedItemsResult.Status == TaskStatus.Faulted)

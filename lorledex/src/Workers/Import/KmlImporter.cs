@@ -138,8 +138,8 @@ namespace lorledex.Workers.Import
         /// <summary>
         /// Checks to see if there are multiple layers to choose from (e.g in GPX
         /// file) and if found and only one found will set the layer. Otherwise continue.
-        /// The caller will then call LoadFile and if still no layer set will then choose
-        /// to show the user the layer options. This logic is a bit messy.
+        /// When no layer name was given, the layers are listed by ShowLayers here. If still
+        /// no layer is set, Run returns before calling LoadFile. This logic is a bit messy.
         /// </summary>
         /// <returns></returns>
         private async Task HandleMultiLayerFile()
@@ -195,8 +195,8 @@ namespace lorledex.Workers.Import
                     {
                         _logger.LogInformation(UIHelper.Pluralise("layer", layers.Count()) + " found...");
 
-                        foreach (string ft in layers)
-                            _logger.LogInformation(ft);
+                        foreach (string layer in layers)
+                            _logger.LogInformation(layer);
                     }
                 }
             }
@@ -211,7 +211,7 @@ namespace lorledex.Workers.Import
         }
 
         /// <summary>
-        /// Saves the GeoJSON log file created during preview. Save is done
+        /// Saves the GeoJSON action log file as KML. Save is done
         /// via the file worker to use GDAL.
         /// </summary>
         /// <param name="geoJsonLogFilePath"></param>
@@ -345,14 +345,14 @@ namespace lorledex.Workers.Import
                     GetFileInformationResult fileResult = result.Result;
                     if (fileResult.Success)
                     {
-                        FeatureType fc = GDALWorker.CreateFeatureType(fileResult.FeatureCollection.Alias!, fileResult.FeatureCollection);
+                        FeatureType featureType = GDALWorker.CreateFeatureType(fileResult.FeatureCollection.Alias!, fileResult.FeatureCollection);
 
                         importResult = new()
                         {
                             Success = fileResult.Success,
                             Message = fileResult.Message != null ? fileResult.Message : "",
                             ImportedFeatureCollection = fileResult.FeatureCollection,
-                            ImportedFeatureType = fc,
+                            ImportedFeatureType = featureType,
                             ProfileJson = null,
                             FeatureCollectionJsonFile = null,
                             FeatureTypeJsonFile = null,
